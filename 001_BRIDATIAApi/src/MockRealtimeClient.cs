@@ -1,0 +1,84 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using BRIDATIA.Core.Models;
+using WebSocket = System.Net.WebSockets.ClientWebSocket;
+using WebSocketManaged = System.Net.WebSockets.WebSocket;
+using WebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
+using WebSocketState = System.Net.WebSockets.WebSocketState;
+namespace BRIDATIA.Api;
+/// <summary>
+/// Phase 4 deliverable per execution plan §3.6: an in-process <see cref="IRealtimeClient"/>
+/// implementation backing <c>--mock</c> mode. Once started it emits three synthetic
+/// <c>gameFeedEntry</c> messages, one every 12 seconds, unless stopped first.
+///
+/// This is the canonical end-to-end demo of the realtime layer with no server, no Supabase
+/// stack, and no network — first-class use, not a "demo mode".
+/// </summary>
+public sealed class MockRealtimeClient : IRealtimeClient
+{
+    private CancellationTokenSource? _cts;
+
+    public bool IsConnected { get; private set; }
+    public event Action<bool>? ConnectionChanged;
+    public event Action<RealtimeMessage>? MessageReceived;
+
+    public Task StartAsync(CancellationToken ct = default)
+    {
+        // A second StartAsync while running returns without doing anything, so only one emitter
+        // loop ever runs per start.
+        if (_cts is not null) return Task.CompletedTask;
+        _cts = new CancellationTokenSource();
+
+        // Announce as connected immediately — the mock is ready as soon as StartAsync returns.
+        IsConnected = true;
+        // Raised synchronously inside StartAsync, so handlers attached after the call miss the
+        // connected event.
+        ConnectionChanged?.Invoke(true);
+
+        // Fire-and-forget: StartAsync returns at once, and handlers run on a thread-pool thread,
+        // not the caller's.
+        _ = Task.Run(async () =>
+        {
+            // The second sample has a null battle tag, so consumers must accept a null
+            // playerBattleTag.
+            var synthetic = new[]
+            {
+                ("Emberquill",    "PALADIN", "DEATHKNIGHT", "player"),
+                (null,            "HUNTER",  "ROGUE",       "opponent"),
+                ("Tidewarden",    "MAGE",    "WARRIOR",     "player"),
+            };
+            try
+            {
+                foreach (var s in synthetic)
+                {
+                    // The delay observes the token, so StopAsync ends the loop mid-wait. With no
+                    // stop, the three messages arrive about 12, 24 and 36 seconds after start.
+                    await Task.Delay(TimeSpan.FromSeconds(12), _cts!.Token);
+                    var entry = s;
+                    var payload = JsonSerializer.SerializeToElement(new
+                    {
+                        gameId = "hearthstone",
+                        playerBattleTag = entry.Item1,
+                        playerClass = entry.Item2,
+                        opponentClass = entry.Item3,
+                        targetPerspective = entry.Item4,
+                        occurredAt = DateTimeOffset.UtcNow.ToString("o"),
+                    });
+                    MessageReceived?.Invoke(new RealtimeMessage("gameFeedEntry", payload));
+                }
+            }
+            catch (OperationCanceledException) { /* expected on stop */ }
+        });
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync()
+    {
+        _cts?.Cancel();
+        // Clearing the source lets a later StartAsync begin a fresh run.
+        _cts = null;
+        IsConnected = false;
+        ConnectionChanged?.Invoke(false);
+        return Task.CompletedTask;
+    }
+}

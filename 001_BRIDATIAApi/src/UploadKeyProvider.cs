@@ -1,0 +1,25 @@
+namespace BRIDATIA.Api;
+
+/// <summary>The slice of <see cref="AuthFlow"/>/<see cref="TokenStore"/> that upload-key minting
+/// needs, injectable for tests. Implemented by <see cref="AuthFlow"/>.</summary>
+public interface IAuthProvider
+{
+    /// <summary>The current access token, <c>null</c> if there isn't one usable.</summary>
+    string? CurrentAccessToken { get; }
+}
+
+/// <summary>Supplies the upload key for the encrypted data writes. A provider implementation
+/// caches the key, rotates it inside the 1-hour pre-expiry window (§5.5), and prefers the
+/// authenticated key acquisition (<c>POST /key</c>) over the anonymous one when a token is
+/// available — the §3.5 gate design.</summary>
+public interface IUploadKeyProvider
+{
+    /// <summary>
+    /// Yields null when no key is available, so every caller must handle an upload without one.
+    /// </summary>
+    ValueTask<string?> GetKeyAsync(CancellationToken ct = default);
+    /// <summary>
+    /// Drops any cached key, so the next GetKeyAsync obtains a new one.
+    /// </summary>
+    void Invalidate();
+}

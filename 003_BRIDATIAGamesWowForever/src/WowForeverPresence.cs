@@ -1,0 +1,50 @@
+using BRIDATIA.Core.Abstractions;
+using BRIDATIA.Core.Models;
+
+namespace BRIDATIA.Games.WowForever;
+
+/// <summary>Reports whether the located install is running - the session overlay watches this.</summary>
+public sealed class WowForeverPresence(WowForeverService service) : IGamePresenceSource, IDisposable
+{
+	private System.Threading.Timer? _timer;
+	private GamePresence _current;
+
+	public GamePresence Current => _current;
+
+	public event EventHandler<PresenceChangedEventArgs>? PresenceChanged;
+
+	public void Start()
+	{
+		service.Changed += Recompute;
+		// The process list changes without the WOW paths changing (the player starting
+		// the game outside BRIDATIA): poll slowly, the probe is a `ps` on macOS.
+		_timer ??= new System.Threading.Timer(_ => Recompute(), null,
+			TimeSpan.Zero, TimeSpan.FromSeconds(5));
+	}
+
+	private void Recompute()
+	{
+		GamePresence next;
+		try
+		{
+			next = service.Install is null
+				? GamePresence.NoInstall
+				: service.IsGameRunning ? GamePresence.Running : GamePresence.Idle;
+		}
+		catch
+		{
+			return;
+		}
+		if (next == _current)
+			return;
+		_current = next;
+		PresenceChanged?.Invoke(this, new PresenceChangedEventArgs(GameId.WowForever, next));
+	}
+
+	public void Dispose()
+	{
+		service.Changed -= Recompute;
+		_timer?.Dispose();
+		_timer = null;
+	}
+}
