@@ -3,8 +3,7 @@ namespace BRIDATIA.Data;
 /// <summary>Where the app keeps its local database, cache and logs.</summary>
 public static class AppPaths
 {
-    public static string Root { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Deckhand Tracker");
+    public static string Root { get; } = BRIDATIA.Core.AppDataRoot.Path;
 
     /// <summary>
     /// Not created here; SQLite creates the file on first open inside Root.

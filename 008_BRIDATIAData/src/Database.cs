@@ -23,6 +23,7 @@ public sealed class Database
             turns         INTEGER NOT NULL,
             duration_sec  INTEGER NOT NULL,
             deck_local_id TEXT,
+            deck_code     TEXT,
             player_json   TEXT NOT NULL,
             opponent_json TEXT NOT NULL,
             attestation   TEXT,
@@ -44,6 +45,8 @@ public sealed class Database
             code          TEXT,
             cards_json    TEXT NOT NULL,
             share_winrate INTEGER NOT NULL DEFAULT 0,
+            published     INTEGER NOT NULL DEFAULT 0,
+            is_public     INTEGER NOT NULL DEFAULT 0,
             created_at    TEXT NOT NULL,
             updated_at    TEXT NOT NULL
         );
@@ -130,6 +133,9 @@ public sealed class Database
         {
             "ALTER TABLE decks ADD COLUMN source_id TEXT",
             "ALTER TABLE matches ADD COLUMN format INTEGER NOT NULL DEFAULT 0",
+            "ALTER TABLE matches ADD COLUMN deck_code TEXT",
+            "ALTER TABLE decks ADD COLUMN published INTEGER NOT NULL DEFAULT 0",
+            "ALTER TABLE decks ADD COLUMN is_public INTEGER NOT NULL DEFAULT 0",
         })
         {
             try

@@ -33,8 +33,8 @@ public sealed class DeckStore : IDeckStore
             var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT OR REPLACE INTO decks
   (local_id, remote_id, source_id, game, name, class_id, format, code, cards_json,
-   share_winrate, created_at, updated_at)
-VALUES ($id,$rid,$sid,$game,$name,$cls,$fmt,$code,$cards,$share,$created,$updated);";
+   share_winrate, created_at, updated_at, published, is_public)
+VALUES ($id,$rid,$sid,$game,$name,$cls,$fmt,$code,$cards,$share,$created,$updated,$pub,$public);";
             cmd.Parameters.AddWithValue("$id", d.LocalId);
             // Null optional fields must become DBNull.Value; AddWithValue rejects a plain null
             // parameter value.
@@ -53,6 +53,8 @@ VALUES ($id,$rid,$sid,$game,$name,$cls,$fmt,$code,$cards,$share,$created,$update
             // with DateTimeOffset.Parse.
             cmd.Parameters.AddWithValue("$created", d.CreatedAt.ToString("O"));
             cmd.Parameters.AddWithValue("$updated", d.UpdatedAt.ToString("O"));
+            cmd.Parameters.AddWithValue("$pub", d.Published ? 1 : 0);
+            cmd.Parameters.AddWithValue("$public", d.IsPublic ? 1 : 0);
             await cmd.ExecuteNonQueryAsync();
         }
         finally { await conn.DisposeAsync(); }
@@ -61,7 +63,7 @@ VALUES ($id,$rid,$sid,$game,$name,$cls,$fmt,$code,$cards,$share,$created,$update
     /// <summary>
     /// Column order here is the ordinal contract for Read; reordering either one breaks the other.
     /// </summary>
-    private const string Cols = "local_id,remote_id,source_id,game,name,class_id,format,code,cards_json,share_winrate,created_at,updated_at";
+    private const string Cols = "local_id,remote_id,source_id,game,name,class_id,format,code,cards_json,share_winrate,created_at,updated_at,published,is_public";
 
     /// <summary>
     /// Reads by position, so the SELECT must list columns exactly as Cols does.
@@ -80,6 +82,8 @@ VALUES ($id,$rid,$sid,$game,$name,$cls,$fmt,$code,$cards,$share,$created,$update
         ShareWinrate = r.GetInt32(9) == 1,
         CreatedAt = DateTimeOffset.Parse(r.GetString(10)),
         UpdatedAt = DateTimeOffset.Parse(r.GetString(11)),
+        Published = r.GetInt32(12) == 1,
+        IsPublic = r.GetInt32(13) == 1,
     };
 
     public async Task<IReadOnlyList<Deck>> GetAllAsync(GameId game)

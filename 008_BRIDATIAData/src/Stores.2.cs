@@ -29,8 +29,8 @@ public sealed class MatchStore : IMatchStore
             INSERT OR REPLACE INTO matches
               (local_id, remote_id, game, outcome, mode, format, source, went_first, turns,
                duration_sec, deck_local_id, player_json, opponent_json, attestation,
-               started_at, ended_at, uploaded)
-            VALUES ($id,$rid,$game,$out,$mode,$fmt,$src,$first,$turns,$dur,$deck,$pj,$oj,$att,$s,$e,
+               started_at, ended_at, deck_code, uploaded)
+            VALUES ($id,$rid,$game,$out,$mode,$fmt,$src,$first,$turns,$dur,$deck,$pj,$oj,$att,$s,$e,$code,
                COALESCE((SELECT uploaded FROM matches WHERE local_id=$id),0));
             """;
         cmd.Parameters.AddWithValue("$id", m.LocalId);
@@ -48,7 +48,8 @@ public sealed class MatchStore : IMatchStore
         cmd.Parameters.AddWithValue("$deck", (object?)m.DeckLocalId ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$pj", Json.Write(m.Player));
         cmd.Parameters.AddWithValue("$oj", Json.Write(m.Opponent));
-        cmd.Parameters.AddWithValue("$att", (object?)m.Attestation ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$att", m.Attestation is null ? DBNull.Value : Json.Write(m.Attestation));
+        cmd.Parameters.AddWithValue("$code", (object?)m.DeckCode ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$s", m.StartedAt.ToString("O"));
         cmd.Parameters.AddWithValue("$e", m.EndedAt.ToString("O"));
         await cmd.ExecuteNonQueryAsync();
@@ -69,15 +70,16 @@ public sealed class MatchStore : IMatchStore
         DeckLocalId = r.IsDBNull(10) ? null : r.GetString(10),
         Player = Json.Read<MatchPlayer>(r.GetString(11))!,
         Opponent = Json.Read<MatchPlayer>(r.GetString(12))!,
-        Attestation = r.IsDBNull(13) ? null : r.GetString(13),
+        Attestation = r.IsDBNull(13) ? null : Json.Read<MatchAttestation>(r.GetString(13)),
         StartedAt = DateTimeOffset.Parse(r.GetString(14)),
         EndedAt = DateTimeOffset.Parse(r.GetString(15)),
+        DeckCode = r.IsDBNull(16) ? null : r.GetString(16),
     };
 
     /// <summary>
     /// Column order must match the ordinals used in Read.
     /// </summary>
-    private const string SelectCols = "local_id,remote_id,game,outcome,mode,format,source,went_first,turns,duration_sec,deck_local_id,player_json,opponent_json,attestation,started_at,ended_at";
+    private const string SelectCols = "local_id,remote_id,game,outcome,mode,format,source,went_first,turns,duration_sec,deck_local_id,player_json,opponent_json,attestation,started_at,ended_at,deck_code";
 
     public async Task<IReadOnlyList<Match>> GetRecentAsync(GameId game, int take = 50)
     {

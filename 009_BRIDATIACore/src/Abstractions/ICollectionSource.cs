@@ -11,5 +11,5 @@ public interface ICollectionSource
     /// <summary>
     /// Full snapshot each call; run-start and run-end reads give the diff.
     /// </summary>
-    Task<CollectionSnapshot> ReadAsync(CancellationToken ct = default);
+    Task<CollectionSnapshot?> ReadAsync(CancellationToken ct = default);
 }

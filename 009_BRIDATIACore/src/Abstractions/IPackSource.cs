@@ -12,5 +12,5 @@ public interface IPackSource
     /// <summary>
     /// Each call is a fresh snapshot; events come from diffing two reads.
     /// </summary>
-    Task<IReadOnlyList<PackStack>> ReadAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<PackStack>?> ReadAsync(CancellationToken ct = default);
 }

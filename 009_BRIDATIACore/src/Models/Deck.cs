@@ -8,6 +8,8 @@ namespace BRIDATIA.Core.Models;
 public sealed record Deck
 {
     public required string LocalId { get; init; }
+    /// <summary>The server's id once the deck has been published; null for local-only decks.</summary>
+    public string? RemoteId { get; init; }
     public string?         SourceId { get; init; }
     public required GameId Game { get; init; }
     public required string Name { get; init; }

@@ -5,16 +5,16 @@ namespace BRIDATIA.Core.Models;
 public enum GameCapabilities
 {
     None = 0,
-    CollectionSync = 1,
-    MatchTracking = 2,
-    DeckTracking = 4,
-    Overlay = 8,
-    News = 16,
-    PackStats = 32,
-    AddonSync = 64,
+    Collection = 1,
+    Matches = 2,
+    Decks = 4,
+    LiveTracking = 8,
+    Feed = 16,
+    Packs = 32,
+    Addons = 64,
     DataSync = 128,
     /// <summary>
-    /// All leaves out AddonSync and DataSync; test those flags separately.
+    /// All leaves out Addons and DataSync; test those flags separately.
     /// </summary>
-    All = CollectionSync | MatchTracking | DeckTracking | Overlay | News | PackStats,
+    All = Collection | Matches | Decks | LiveTracking | Feed | Packs,
 }

@@ -8,5 +8,5 @@ public enum GamePresence
     NotInstalled,
     Installed,
     Running,
-    InGame,
+    InMatch,
 }

@@ -22,9 +22,3 @@ public sealed record PackEvent
     /// </summary>
     public DateTimeOffset OccurredAt { get; init; } = DateTimeOffset.UtcNow;
 }
-
-public enum PackEventKind
-{
-    Opened,
-    Acquired,
-}

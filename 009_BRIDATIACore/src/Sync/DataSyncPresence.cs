@@ -62,7 +62,7 @@ public sealed class DataSyncPresence : IGamePresenceSource, IDisposable
         {
             // Running wins: installed is asked only when the game is not running.
             presence = _running() ? GamePresence.Running
-                : _installed() ? GamePresence.Installed : GamePresence.None;
+                : _installed() ? GamePresence.Installed : GamePresence.NotInstalled;
         }
         catch
         {

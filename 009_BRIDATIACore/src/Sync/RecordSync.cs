@@ -153,7 +153,7 @@ public sealed class RecordSync
 
                 switch (outcome)
                 {
-                    case BatchUploadOutcome.Stored:
+                    case BatchUploadOutcome.Accepted:
                         TryDelete(file);
                         uploaded++;
                         break;
