@@ -11,13 +11,18 @@ public sealed record DeviceLogin(
     int ExpiresInSeconds,
     int IntervalSeconds);
 
-public sealed record UploadResult(bool Accepted, string? Error = null);
+public sealed record UploadResult(BatchUploadOutcome Outcome, string? RemoteId = null, string? Message = null)
+{
+    public bool Accepted => Outcome == BatchUploadOutcome.Accepted;
+}
 
 /// <summary>Gamestats feed entry.</summary>
-public sealed record GameFeedEntry(
-    string Game,
-    string? Username,
-    string? DeckClass,      // hero class of the player's deck
-    string? OpponentClass,  // hero class the opponent reported
-    string? PlayedAt,       // ISO 8601, null when not reported
-    bool FromOpponent = false); // opponent reported this match
+public sealed record GameFeedEntry
+{
+    public string Game { get; init; } = "";
+    public string? Player { get; init; }                // null when shared anonymously
+    public string PlayerClass { get; init; } = "";      // hero class of the player's deck
+    public string OpponentClass { get; init; } = "";    // hero class the opponent reported
+    public string? Winner { get; init; }                // "player", "opponent" or "tie"
+    public DateTimeOffset At { get; init; }             // when the match ended
+}

@@ -43,5 +43,25 @@ namespace BRIDATIA.Api
         public string MeUrl { get; set; } = "https://companion-site.example/api/v2/me";
 
         public bool UseMockBackend { get; set; }
+
+        /// <summary>
+        /// A copy whose every URL keeps its path but takes the given http(s) origin (ws/wss for
+        /// <see cref="RealtimeUrl"/>), e.g. "http://127.0.0.1:5080" for a server on this machine.
+        /// </summary>
+        public IxneLorApiOptions WithOrigin(string origin)
+        {
+            var o = new Uri(origin);
+            string Move(string url, string scheme) =>
+                new UriBuilder(url) { Scheme = scheme, Host = o.Host, Port = o.Port }.Uri.AbsoluteUri;
+            var copy = (IxneLorApiOptions)MemberwiseClone();
+            copy.BaseUrl = Move(BaseUrl, o.Scheme);
+            copy.OAuthAuthorizeUrl = Move(OAuthAuthorizeUrl, o.Scheme);
+            copy.OAuthTokenUrl = Move(OAuthTokenUrl, o.Scheme);
+            copy.RealtimeUrl = Move(RealtimeUrl, o.Scheme == Uri.UriSchemeHttps ? "wss" : "ws");
+            copy.FeedSubmitUrl = Move(FeedSubmitUrl, o.Scheme);
+            copy.NewsApiUrl = Move(NewsApiUrl, o.Scheme);
+            copy.MeUrl = Move(MeUrl, o.Scheme);
+            return copy;
+        }
     }
 }

@@ -14,13 +14,13 @@ public sealed class MockIxneLorApi : IIxneLorApi
         // so "1a2b3c4d" becomes "1A2B-3C4D".
         var code = Guid.NewGuid().ToString("N")[..8];
         _pendingLogins[code] = DateTimeOffset.UtcNow;  // auto-approve after a few polls
-        return Task.FromResult(new DeviceLogin
-        {
-            VerificationUrl = "https://deckhall.example/link",
-            UserCode = code[..4].ToUpperInvariant() + "-" + code[4..].ToUpperInvariant(),
-            DeviceCode = code,
-            PollInterval = TimeSpan.FromSeconds(2),
-        });
+        return Task.FromResult(new DeviceLogin(
+            VerificationUrl: "https://deckhall.example/link",
+            UserCode: code[..4].ToUpperInvariant() + "-" + code[4..].ToUpperInvariant(),
+            DeviceCode: code,
+            // Pending codes are never dropped here; the expiry only tells the caller how long to poll.
+            ExpiresInSeconds: 600,
+            IntervalSeconds: 2));
     }
 
     public Task<AuthTokens?> PollLoginAsync(string deviceCode, CancellationToken ct = default)
@@ -122,7 +122,7 @@ public sealed class MockIxneLorApi : IIxneLorApi
     public Task<BatchUploadOutcome> UploadDataBatchAsync(DataBatch batch, CancellationToken ct = default)
     {
         // Only the file's existence is checked; its contents are never read.
-        if (!File.Exists(batch.FilePath)) return Task.FromResult(BatchUploadOutcome.Failed);
+        if (!File.Exists(batch.FilePath)) return Task.FromResult(BatchUploadOutcome.Rejected);
         // A repeated BatchId overwrites the earlier entry count.
         ReceivedBatches[batch.BatchId] = batch.EntryCount;
         return Task.FromResult(BatchUploadOutcome.Accepted);

@@ -39,8 +39,8 @@ public sealed class MockRealtimeClient : IRealtimeClient
         // not the caller's.
         _ = Task.Run(async () =>
         {
-            // The second sample has a null battle tag, so consumers must accept a null
-            // playerBattleTag.
+            // The second sample has a null player, so consumers must accept a null
+            // player.
             var synthetic = new[]
             {
                 ("Emberquill",    "PALADIN", "DEATHKNIGHT", "player"),
@@ -57,12 +57,13 @@ public sealed class MockRealtimeClient : IRealtimeClient
                     var entry = s;
                     var payload = JsonSerializer.SerializeToElement(new
                     {
-                        gameId = "hearthstone",
-                        playerBattleTag = entry.Item1,
+                        // The GameFeedEntry shape the App reads: the winner is "player" or "opponent".
+                        game = "hearthstone",
+                        player = entry.Item1,
                         playerClass = entry.Item2,
                         opponentClass = entry.Item3,
-                        targetPerspective = entry.Item4,
-                        occurredAt = DateTimeOffset.UtcNow.ToString("o"),
+                        winner = entry.Item4,
+                        at = DateTimeOffset.UtcNow,
                     });
                     MessageReceived?.Invoke(new RealtimeMessage("gameFeedEntry", payload));
                 }

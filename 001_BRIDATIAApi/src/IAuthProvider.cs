@@ -1,8 +1,0 @@
-using BRIDATIA.Core.Models;
-
-namespace BRIDATIA.Api;
-
-public interface IAuthProvider
-{
-    string? CurrentAccessToken { get; }
-}
