@@ -163,7 +163,7 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
         {
             // A card counts as revealed once it reaches play, graveyard or removed, or leaves the
             // hand, for example when played or discarded.
-            var shown = move.To is HsZone.Play or HsZone.Graveyard or HsZone.Removed
+            var shown = move.To is HsZone.Play or HsZone.Graveyard or HsZone.RemovedFromGame
                         || move.From == HsZone.Hand;
 
             if( shown )
@@ -264,7 +264,7 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
                     Cost   = c?.ManaCost ?? 0,
                     Rarity = c?.Rarity  ?? CardRarity.Free,
                     Count  = kv.Value.Count,
-                    Origin = kv.Value.Origin ? LiveCardOrigin.Summoned : LiveCardOrigin.Drawn,
+                    Origin = kv.Value.Origin ? LiveCardOrigin.Created : LiveCardOrigin.Deck,
                 };
             })
             .OrderBy( l => l.Cost )

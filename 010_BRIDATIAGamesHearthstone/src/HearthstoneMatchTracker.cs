@@ -4,7 +4,7 @@ using BRIDATIA.Core.Models;
 namespace BRIDATIA.Games.Hearthstone;
 
 /// <summary>
-/// Turns power log lines into finished, signed Match records and keeps presence in step with match
+/// Turns power log lines into finished Match records and keeps presence in step with match
 /// start and end.
 /// </summary>
 public sealed class HearthstoneMatchTracker : IMatchTracker
@@ -13,7 +13,6 @@ public sealed class HearthstoneMatchTracker : IMatchTracker
     private readonly CardDatabase              _cards;
     private readonly IHearthstoneMemoryReader  _memory;
     private readonly HearthstonePresence       _presence;
-    private readonly Func<string>              _deviceKey;
     private readonly PowerLogParser _parser = new();
     private bool _listening;
 
@@ -23,13 +22,11 @@ public sealed class HearthstoneMatchTracker : IMatchTracker
         CardDatabase cards,
         IHearthstoneMemoryReader memory,
         HearthstonePresence presence,
-        Func<string> deviceKey,
         PowerLogFeed feed)
     {
         _cards     = cards;
         _memory    = memory;
         _presence  = presence;
-        _deviceKey = deviceKey;
         _feed      = feed;
         _parser.GameCompleted += OnGameCompleted;
     }
@@ -69,7 +66,7 @@ public sealed class HearthstoneMatchTracker : IMatchTracker
     {
         // Presence is cleared before the match is built, so it updates even if Create throws.
         _presence.SetInGame(false);
-        var match = HearthstoneMatchFactory.Create(game, _cards, _deviceKey(), _memory.LocalPlayerName);
+        var match = HearthstoneMatchFactory.Create(game, _cards, _memory.LocalPlayerName);
         MatchCompleted?.Invoke(this, new MatchCompletedEventArgs(match));
     }
 }
@@ -79,19 +76,20 @@ public static class HearthstoneMatchFactory
     /// <summary>
     /// Assumes the game has at least two players. First throws if no other player can be found.
     /// </summary>
-    public static Match Create(ParsedGame game, CardDatabase cards, string deviceKey, string? localPlayerName)
+    public static Match Create(ParsedGame game, CardDatabase cards, string? localPlayerName)
     {
         var local    = ResolveLocal(game, localPlayerName);
         var opponent = game.Players.First(p => !ReferenceEquals(p, local));
 
-        var match = new Match
+        // Unsigned here: the App's MatchAttestor signs the record when it is saved.
+        return new Match
         {
             LocalId     = Guid.NewGuid().ToString("N"),
             Game        = GameId.Hearthstone,
             Outcome     = local.Outcome,
             Mode        = game.Mode,
             Format      = game.Format,
-            Source      = MatchSource.Parsed,
+            Source      = MatchSource.Client,
             WentFirst   = local.FirstPlayer,
             Turns       = (game.Turns + 1) / 2,   // Hearthstone "turns" counter increments per player
             Duration    = game.EndedAt > game.StartedAt ? game.EndedAt - game.StartedAt : TimeSpan.Zero,
@@ -111,9 +109,6 @@ public static class HearthstoneMatchFactory
             StartedAt   = new DateTimeOffset(game.StartedAt),
             EndedAt     = new DateTimeOffset(game.EndedAt),
         };
-
-        // The attestation is made last, over the finished record, so it covers every other field.
-        return match with { Attestation = Attestation.Create(match, deviceKey) };
     }
 
     /// <summary>

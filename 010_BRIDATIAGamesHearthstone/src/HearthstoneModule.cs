@@ -24,7 +24,7 @@ public sealed class HearthstoneModule : IGameModule
         IsAvailable       = true,
         Capabilities      = GameCapabilities.Collection | GameCapabilities.Matches
                           | GameCapabilities.Decks      | GameCapabilities.Packs
-                          | GameCapabilities.LiveTracking,
+                          | GameCapabilities.LiveTracking | GameCapabilities.Feed,
     };
 
     public IGamePresenceSource  Presence   => _presence;
@@ -39,15 +39,14 @@ public sealed class HearthstoneModule : IGameModule
     public HearthstoneModule(
         CardDatabase cards,
         IHearthstoneMemoryReader memory,
-        Func<string> deviceKey,
         string? logDirOverride = null)
     {
         _cards        = cards;
         _presence     = new HearthstonePresence();
         _feed         = new PowerLogFeed(logDirOverride);
         Collection    = new HearthstoneCollectionSource(memory);
-        Matches       = new HearthstoneMatchTracker(cards, memory, _presence, deviceKey, _feed);
-        MatchCatchUp  = new HearthstoneCatchUpScanner(cards, deviceKey, logDirOverride);
+        Matches       = new HearthstoneMatchTracker(cards, memory, _presence, _feed);
+        MatchCatchUp  = new HearthstoneCatchUpScanner(cards, logDirOverride);
         Decks         = new HearthstoneDeckService(cards, memory);
         Packs         = new HearthstonePackSource(memory);
 

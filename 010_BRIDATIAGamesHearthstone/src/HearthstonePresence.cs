@@ -11,7 +11,7 @@ public sealed class HearthstonePresence : IGamePresenceSource, IDisposable
 {
     private Timer?        _timer;
     private bool          _inGame;
-    private GamePresence  _current = GamePresence.NotFound;
+    private GamePresence  _current = GamePresence.NotInstalled;
 
     public GamePresence Current => _current;
     public event EventHandler<PresenceChangedEventArgs>? PresenceChanged;
@@ -41,8 +41,8 @@ public sealed class HearthstonePresence : IGamePresenceSource, IDisposable
 
         var next = _inGame && running ? GamePresence.InMatch
                  : running            ? GamePresence.Running
-                 : found              ? GamePresence.Found
-                 :                      GamePresence.NotFound;
+                 : found              ? GamePresence.Installed
+                 :                      GamePresence.NotInstalled;
 
         // The event fires only on real changes.
         if( next == _current ) return;

@@ -235,7 +235,7 @@ public sealed partial class PowerLogParser
                     {
                         "WON" => MatchOutcome.Win,
                         "LOST" => MatchOutcome.Loss,
-                        "TIED" => MatchOutcome.Draw,
+                        "TIED" => MatchOutcome.Tie,
                         _ => p.Outcome,
                     };
                 break;
