@@ -13,7 +13,7 @@ public sealed class WowForeverModule(WowForeverService service) : IGameModule
         AccentColor = "#F8B700",
         IconPath = "Assets/Games/wow-forever.png",
         IsAvailable = true,
-        Capabilities = GameCapabilities.Collection | GameCapabilities.Presence,
+        Capabilities = GameCapabilities.Addons | GameCapabilities.Feed,
     };
 
     private readonly WowForeverPresence _presence = new(service);

@@ -28,8 +28,8 @@ public sealed class WowForeverPresence(WowForeverService service) : IGamePresenc
 		try
 		{
 			next = service.Install is null
-				? GamePresence.NoInstall
-				: service.IsGameRunning ? GamePresence.Running : GamePresence.Idle;
+				? GamePresence.NotInstalled
+				: service.IsGameRunning ? GamePresence.Running : GamePresence.Installed;
 		}
 		catch
 		{

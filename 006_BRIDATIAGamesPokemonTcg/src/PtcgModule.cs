@@ -22,7 +22,7 @@ public sealed class PtcgModule(PtcgSyncService service) : IGameModule
         AccentColor = "#F5C518",
         IconPath = "Assets/Games/pokemon-tcg-live.png",
         IsAvailable = true,
-        Capabilities = GameCapabilities.Decks | GameCapabilities.Matches
+        Capabilities = GameCapabilities.DataSync | GameCapabilities.Feed
     };
 
     public IGamePresenceSource Presence => _presence;

@@ -34,7 +34,7 @@ public sealed class SnapModule : IGameModule
         AccentColor = "#8A46E8",
         IconPath = "Assets/Games/marvel-snap.png",
         IsAvailable = true,
-        Capabilities = GameCapabilities.Collection | GameCapabilities.DataSync,
+        Capabilities = GameCapabilities.DataSync | GameCapabilities.Feed,
     };
 
     public IGamePresenceSource Presence => _presence;

@@ -230,10 +230,10 @@ public static class SnapStateReader
             if (doc.Int(rank, "Points") is { } p) payload["rankPoints"] = p;
         }
 
-        // syncedAt is the read time in Unix seconds, not any time recorded in the file.
+        // lastSeen is the read time in Unix seconds, not any time recorded in the file.
         return payload.Count == 0
             ? null
-            : SyncRecord.Create("profile", payload, syncedAt: DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            : SyncRecord.Create("profile", payload, lastSeen: DateTimeOffset.UtcNow.ToUnixTimeSeconds());
     }
 
     /// <summary>

@@ -289,7 +289,7 @@ public sealed class AddonInstaller
             // UnauthorizedAccessException is not an IOException, so it needs its own clause. The
             // specific clauses must stay ahead of the catch-all.
             return AddonInstallResult.Failed(
-                $"{(OperatingSystem.IsWindows() ? "Windows" : "macOS")} wouldn't let the companion write to {plan.Install.AddOnsDir}. " +
+                $"{(OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsLinux() ? "Linux" : "macOS")} wouldn't let the companion write to {plan.Install.AddOnsDir}. " +
                 "The companion doesn't ask for administrator rights; check the folder's permissions or copy the addon in by hand.");
         }
         catch (IOException ex)

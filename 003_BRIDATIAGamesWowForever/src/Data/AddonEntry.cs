@@ -28,7 +28,7 @@ public sealed class AddonEntry
     {
         using var buffer = new MemoryStream();
         using (var writer = new Utf8JsonWriter(buffer, LuaJson.Compact))
-            LuaJson.WriteEntry(writer, this, includeTimestamps: false);
+            LuaJson.WriteEntry(writer, this, includeSighting: false);
         // GetBuffer can be longer than the data written, so only Length bytes are hashed.
         var digest = System.Security.Cryptography.SHA256.HashData(buffer.GetBuffer().AsSpan(0, (int)buffer.Length));
         // The first 8 digest bytes give 16 lowercase hex characters.

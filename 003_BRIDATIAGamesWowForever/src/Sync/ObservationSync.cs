@@ -164,7 +164,7 @@ public sealed class ObservationSync
                 }
                 catch
                 {
-                    outcome = BatchUploadOutcome.Transient;
+                    outcome = BatchUploadOutcome.RetryLater;
                 }
 
                 switch (outcome)
@@ -174,12 +174,12 @@ public sealed class ObservationSync
                         uploaded++;
                         break;
 
-                    case BatchUploadOutcome.InvalidBatch:
+                    case BatchUploadOutcome.Rejected:
                         MoveToRejected(path);
                         rejected++;
                         break;
 
-                    case BatchUploadOutcome.Transient:
+                    case BatchUploadOutcome.RetryLater:
                     // Outcome values not handled above also stall, so nothing later is sent past
                     // this batch.
                     default:
@@ -293,7 +293,7 @@ public sealed class ObservationSync
                     // flushes before the newline byte is written. Timestamps are included here,
                     // but ContentHash leaves them out.
                     using (var line = new Utf8JsonWriter(stream, LuaJson.Compact))
-                        LuaJson.WriteEntry(line, entry, includeTimestamps: true);
+                        LuaJson.WriteEntry(line, entry, includeSighting: true);
                     stream.WriteByte((byte)'\n');
                 }
             }
