@@ -6,11 +6,11 @@ using Xunit;
 
 namespace BRIDATIA.Tests.Games;
 
-/// <summary>The game tests set process-wide variables (WINEPREFIX, BRIDATIA_SNAP_STATE_DIR), so they run one at a time.</summary>
+/// <summary>The game tests set process-wide variables (WINEPREFIX, BRIDATIA_SNAP_STATE_DIR), so they run one at a time, with the Hearthstone tests that set WINEPREFIX too.</summary>
 [CollectionDefinition(Name)]
 public sealed class GamesCollection
 {
-    public const string Name = "Games";
+    public const string Name = "WINEPREFIX";
 }
 
 /// <summary>Settings kept in memory, for both settings surfaces the game parts take.</summary>

@@ -7,7 +7,7 @@ using static BRIDATIA.Tests.Hearthstone.HsTestKit;
 namespace BRIDATIA.Tests.Hearthstone;
 
 /// <summary>Tests that point WINEPREFIX at a fake prefix; they share one collection so none run at once.</summary>
-[Collection("WINEPREFIX")]
+[Collection(BRIDATIA.Tests.Games.GamesCollection.Name)]
 public class HearthstoneInstallTests
 {
     // Job 1: the missing zones are appended to log.config in the prefix; what is there stays.
