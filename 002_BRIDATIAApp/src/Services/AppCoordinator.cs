@@ -101,7 +101,7 @@ public sealed class AppCoordinator
         // Watch for newly opened packs while the game is on screen.
         _liveTimer ??= new System.Threading.Timer(_ =>
         {
-            if (_state.Presence is Core.Models.GamePresence.PresentInMenu
+            if (_state.Presence is Core.Models.GamePresence.Running
                                 or Core.Models.GamePresence.InMatch)
                 _ = CapturePacksAsync(silent: true);
         }, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
@@ -132,11 +132,11 @@ public sealed class AppCoordinator
         if (e.Game == _state.CurrentGame)
             _state.Presence = e.Presence;
 
-        var isPresent = e.Presence is GamePresence.PresentInMenu or GamePresence.InMatch;
+        var isPresent = e.Presence is GamePresence.Running or GamePresence.InMatch;
         // A game never seen before counts as gone, so its first present report is treated as a
         // launch. Only gone-to-present edges trigger capture; menu-to-match changes do not.
         var wasGone = !_lastPresence.TryGetValue(e.Game, out var before)
-                      || before is GamePresence.NotRunning or GamePresence.GameClosed;
+                      || before is GamePresence.Installed or GamePresence.NotInstalled;
         // Recorded for every game, not just the current one, so a game that was already running
         // doesn't look freshly launched when it becomes current.
         _lastPresence[e.Game] = e.Presence;
@@ -214,7 +214,7 @@ public sealed class AppCoordinator
             }
             // Feed sharing is independent of upload queue — a match without
             // a resolved deck still reports as long as both toggles allow.
-            if (_prefs.FeedSharingEnabled && match.Mode != BRIDATIA.Core.Models.GameMode.Menu &&
+            if (_prefs.FeedSharingEnabled && match.Mode != BRIDATIA.Core.Models.GameMode.Practice &&
                 match.Outcome is BRIDATIA.Core.Models.MatchOutcome.Win or BRIDATIA.Core.Models.MatchOutcome.Loss or BRIDATIA.Core.Models.MatchOutcome.Tie)
             {
                 var username = _auth.Account?.Username;
@@ -627,5 +627,5 @@ public sealed class AppCoordinator
     /// The returned Task is discarded. Dispatch returns once the async lambda reaches its first
     /// pending await, and any exception thrown after that is not observed here.
     /// </summary>
-    private static void Dispatch(Func<Task> action) => Dispatch(() => _ = action());
+    private static void Dispatch(Func<Task> action) => Dispatch(() => { _ = action(); });
 }

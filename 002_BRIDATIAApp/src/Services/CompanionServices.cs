@@ -52,6 +52,12 @@ public static class CompanionServices
         {
             options.UseMockBackend = true;
         }
+        // Read with it: an http(s) origin (e.g. "http://127.0.0.1:5080") that every endpoint of the
+        // options moves to, paths kept. Unset or empty keeps the built-in endpoints.
+        if (Environment.GetEnvironmentVariable("BRIDATIA_BACKEND_URL") is { Length: > 0 } origin)
+        {
+            options = options.WithOrigin(origin);
+        }
         s.AddSingleton(options);
         s.AddSingleton<DeviceIdentity>();
         s.AddSingleton<InstallKey>();
@@ -149,7 +155,10 @@ public static class CompanionServices
         s.AddSingleton(sp => new MeClient(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("oauth"),
             sp.GetRequiredService<IxneLorApiOptions>()));
-        s.AddSingleton<IRealtimeClient>(sp => new ValrefenRealtimeClient(
+        // The mock backend's realtime side is the in-process emulator.
+        s.AddSingleton<IRealtimeClient>(sp => sp.GetRequiredService<IxneLorApiOptions>().UseMockBackend
+            ? new MockRealtimeClient()
+            : new ValrefenRealtimeClient(
             sp.GetRequiredService<IxneLorApiOptions>(),
             () =>
             {
@@ -221,6 +230,7 @@ public static class CompanionServices
         // resolved as IDataSyncGame, its own type, or through its module.
         s.AddSingleton<IDataSyncGame>(sp => sp.GetRequiredService<SnapSyncService>());
         s.AddSingleton<IDataSyncGame>(sp => sp.GetRequiredService<PtcgSyncService>());
+        s.AddSingleton<PtcgClipboardWatcher>();
         return s;
     }
 
@@ -264,6 +274,8 @@ public static class CompanionServices
         services.GetRequiredService<AppCoordinator>().StartAsync();
         services.GetRequiredService<RealtimeCoordinator>().Start();
         services.GetRequiredService<UpdateService>().CheckAsync();
+        // Only where the data-contributor games are registered.
+        services.GetService<PtcgClipboardWatcher>()?.Start();
     }
 
     public static async Task StopAsync(IServiceProvider services)

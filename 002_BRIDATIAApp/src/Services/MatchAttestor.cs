@@ -23,7 +23,7 @@ public sealed class MatchAttestor
 
     public async Task<Match> SignAsync(Match m)
     {
-        if (m.Source != MatchSource.Online || m.Attestation is not null) return m;   // not an online match, or already attested — leave it
+        if (m.Source != MatchSource.Client || m.Attestation is not null) return m;   // not an online match, or already attested — leave it
         if (!long.TryParse(_auth.Account?.Id, out var userId)) return m;             // not signed in (or an unparseable id) — can't attribute it, leave unsigned
 
         var deckCode = m.DeckCode;

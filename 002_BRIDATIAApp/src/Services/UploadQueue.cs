@@ -186,7 +186,7 @@ public sealed class UploadQueue : IDisposable
                 // Any failure other than cancellation counts as Retry and ends the pass.
                 try { result = await DispatchAsync(env, ct); }
                 catch (OperationCanceledException) { throw; }
-                catch { result = new UploadResult(BatchUploadOutcome.Retry, null, null); }
+                catch { result = new UploadResult(BatchUploadOutcome.RetryLater, null, null); }
 
                 switch (result.Outcome)
                 {

@@ -121,9 +121,9 @@ public sealed class WowForeverActions
             ConfirmText = wasManaged ? "Update" : "Install",
             CancelText = "Cancel",
             CheckboxText = "Keep this addon updated automatically",
+            // The checkbox starts at the addon's current auto-update setting.
+            CheckboxChecked = await _service.GetAutoUpdateAsync(package.Id),
         };
-        // The checkbox starts at the addon's current auto-update setting.
-        request.CheckboxChecked = await _service.GetAutoUpdateAsync(package.Id);
 
         var answer = await _prompts.ConfirmAsync(request);
         if (!answer.Confirmed)
@@ -236,11 +236,11 @@ public sealed class WowForeverActions
     }
 
     /// <summary>
-    /// Any kind other than Add or Replace is shown as a removal.
+    /// Any kind other than Create or Replace is shown as a removal.
     /// </summary>
     private static string Describe(PlannedFileChange change) => change.Kind switch
     {
-        FileChangeKind.Add => $"Add {change.RelativePath}",
+        FileChangeKind.Create => $"Add {change.RelativePath}",
         FileChangeKind.Replace => $"Replace {change.RelativePath}",
         _ => $"Remove {change.RelativePath}",
     };

@@ -51,15 +51,12 @@ public sealed partial class DecksViewModel : PageViewModel
     {
         Decks.Clear();
         var module = _catalog.Module(State.CurrentGame);
-        // With no module for the game, or no deck parser, the list stays empty and IsEmpty becomes
-        // true.
-        if (module?.Decks is { } parser)
+        // The current game's decks from the store, each with its stats and its cards resolved by
+        // the game's module (raw card ids when there is no module).
+        foreach (var deck in await _store.GetAllAsync(State.CurrentGame))
         {
-            foreach (var deck in await parser.ReadDecksAsync())
-            {
-                var stats = await _statsService.GetDiagnosticsAsync(deck);
-                Decks.Add(new DeckRowViewModel(deck, stats));
-            }
+            var stats = await _statsService.ComputeAsync(deck.LocalId);
+            Decks.Add(new DeckRowViewModel(deck, stats, module is null ? null : module.ResolveCard));
         }
         IsEmpty = Decks.Count == 0;
 

@@ -96,9 +96,9 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public bool ShowSyncCollection => !IsHubContext && Has(GameCapabilities.Collection);
     /// <summary>
-    /// Only this game exposes a game settings tab.
+    /// Hearthstone (game logging) and WoW Forever (its game folder) expose a game settings tab.
     /// </summary>
-    public bool HasGameSettings => State.CurrentGame == GameId.Hearthstone;
+    public bool HasGameSettings => State.CurrentGame == GameId.Hearthstone || State.CurrentGame == GameId.WowForever;
 
     private bool IsAddonGame => Has(GameCapabilities.Addons);
     private bool IsDataSyncGame => Has(GameCapabilities.DataSync);
@@ -194,7 +194,8 @@ public sealed partial class MainViewModel : ObservableObject
         // Coordinator and realtime changes re-activate whichever page is current. The returned
         // task is not awaited.
         _coordinator.Changed += () => CurrentPage?.ActivateAsync();
-        realtime.Changed += () => CurrentPage?.ActivateAsync();
+        // A live change can be a newly published article, so the unread badge is asked again too.
+        realtime.Changed += () => { CurrentPage?.ActivateAsync(); _ = RefreshNewsBadgeAsync(); };
 
         // Runs before _restored is set, so this initial Home is not written to settings.
         Navigate(AppSection.Home);

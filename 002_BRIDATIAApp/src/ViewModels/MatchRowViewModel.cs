@@ -38,9 +38,9 @@ public sealed class MatchRowViewModel
         GameMode.Ranked => ("Ranked " + (Match.Format != DeckFormat.Unknown ? Match.Format.ToString() : "")).TrimEnd(),
         GameMode.Casual => ("Casual " + (Match.Format != DeckFormat.Unknown ? Match.Format.ToString() : "")).TrimEnd(),
         GameMode.Arena => "Arena",
-        GameMode.TavernBrawl => "Tavern Brawl",
+        GameMode.Brawl => "Tavern Brawl",
         GameMode.Friendly => "Friendly",
-        GameMode.AdventurePlayerOne => "Solo Adventure",
+        GameMode.Practice => "Solo Adventure",
         GameMode.Battlegrounds => "Battlegrounds",
         GameMode.Duels => "Duels",
         _ => Match.Format != DeckFormat.Unknown ? Match.Format.ToString() : "—",
@@ -51,5 +51,5 @@ public sealed class MatchRowViewModel
     /// </summary>
     public string SubText => string.Join(" · ", new[] { CoinText, TurnsText, WhereText }.Where(s => s.Length > 0 && s != "—"));
     public DateTimeOffset When => Match.StartedAt;
-    public bool IsVerified => Match.Source == MatchSource.Tracked;
+    public bool IsVerified => Match.Source == MatchSource.Client;
 }

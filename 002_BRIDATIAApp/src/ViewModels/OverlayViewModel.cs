@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using BRIDATIA.App.Services;
+using BRIDATIA.Core.Models;
 using BRIDATIA.Data;
 
 namespace BRIDATIA.App.ViewModels;

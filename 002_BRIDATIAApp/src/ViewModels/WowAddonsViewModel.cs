@@ -57,7 +57,7 @@ public sealed class AddonItemViewModel : ObservableObject
         AddonState.NotInstalled => "Not installed",
         AddonState.UpToDate => "Installed · " + Status.InstalledVersion,
         AddonState.UpdateAvailable => "Update available · " + Status.InstalledVersion + " → " + Status.Package.Version,
-        AddonState.NewerThanCatalog => $"Installed · {Status.InstalledVersion} (newer than {Status.Package.Version})",
+        AddonState.NewerInstalled => $"Installed · {Status.InstalledVersion} (newer than {Status.Package.Version})",
         _ => "Installed outside the companion" + (Status.InstalledVersion is null ? "" : " · " + Status.InstalledVersion),
     };
 

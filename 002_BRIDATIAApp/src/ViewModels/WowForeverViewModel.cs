@@ -143,7 +143,7 @@ public sealed class WowForeverViewModel : PageViewModel
         { State: AddonState.NotInstalled } c => $"Not installed. Version {c.Package.Version} is available.",
         { State: AddonState.UpToDate } c => $"Installed, version {c.InstalledVersion}. Up to date.",
         { State: AddonState.UpdateAvailable } c => $"Version {c.InstalledVersion} installed. Version {c.Package.Version} is available.",
-        { State: AddonState.NewerThanCatalog } c => $"Version {c.InstalledVersion} installed (newer than the companion's {c.Package.Version}).",
+        { State: AddonState.NewerInstalled } c => $"Version {c.InstalledVersion} installed (newer than the companion's {c.Package.Version}).",
         { State: AddonState.Unmanaged } c => "A copy the companion didn't install is in place" + (c.InstalledVersion is null ? "." : $" (version {c.InstalledVersion})."),
         _ => "",
     };

@@ -59,7 +59,9 @@ public sealed partial class AuthState : ObservableObject, IAuthProvider
         var fresh = await me.GetAsync(_tokens.AccessToken);
         if (fresh is not null)
         {
-            Account = fresh;
+            // This runs in the background at start: the account changes on the UI thread, where
+            // its listeners (MainViewModel navigates) and the views' bindings expect it.
+            await UiThread.InvokeAsync(() => { Account = fresh; });
             _store.Save(_tokens, fresh);
         }
     }

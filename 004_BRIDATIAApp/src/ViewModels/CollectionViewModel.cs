@@ -50,7 +50,7 @@ public sealed partial class CollectionViewModel : PageViewModel
             var snapshot = await _store.GetLatestAsync(game);
             if (snapshot is null)
             {
-                await _coordinator.CaptureCollectionAsync();
+                await _coordinator.CaptureCollectionAsync(silent: true);
                 snapshot = await _store.GetLatestAsync(game);
             }
 
