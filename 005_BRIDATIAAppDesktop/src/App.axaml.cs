@@ -70,6 +70,8 @@ public class App : Avalonia.Application
         services.AddSingleton<IGameModule>(sp => new HearthstoneModule(
             sp.GetRequiredService<CardDatabase>(),
             sp.GetRequiredService<IHearthstoneMemoryReader>()));
+        // Marvel Snap and Pokemon TCG (their modules and data-sync services).
+        services.AddDataContributorGames();
 
         // These come after AddCompanionCore. A single-service lookup returns the last
         // registration, so these take precedence over any earlier ones.
@@ -93,6 +95,7 @@ public class App : Avalonia.Application
             typeof(MainViewModel), typeof(HubViewModel), typeof(DashboardViewModel),
             typeof(DecksViewModel), typeof(MatchesViewModel), typeof(NewsViewModel),
             typeof(SettingsViewModel), typeof(WowForeverViewModel), typeof(WowAddonsViewModel),
+            typeof(GameSyncViewModel),
         };
         foreach (var type in tops)
         {

@@ -37,14 +37,15 @@ public static class DevSnapshots
         await Dispatcher.UIThread.InvokeAsync(async () =>
         {
             vm.DismissLoginCommand.Execute(null);
-            vm.NavigateCommand.Execute(AppSection.Home);
+            vm.NavigateCommand.Execute(AppSection.Hub);
             await Capture("00-hub");
 
             // The loop walks a copy, so changes to Games during navigation do not disturb it.
             foreach (var game in vm.Games.ToList())
             {
                 vm.SelectGameCommand.Execute(game);
-                foreach (var section in Enum.GetValues<AppSection>().Where(s => s != AppSection.Home))
+                // Collection and Packs have no page in this window (they need the Windows app).
+                foreach (var section in Enum.GetValues<AppSection>().Where(s => s is not (AppSection.Hub or AppSection.Collection or AppSection.Packs)))
                 {
                     vm.NavigateCommand.Execute(section);
                     // Pages that navigation refuses for this game are skipped. Names look like
