@@ -23,6 +23,27 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("BRIDATIA_MOCK_BACKEND", "1");
     }
 
+    /// <summary>
+    /// The browser: an xdg-open first on PATH that writes down the URL it is given, in the
+    /// returned folder's "url" file. Disposing puts PATH back.
+    /// </summary>
+    public static IDisposable RecordOpenedUrls(out string urlFile)
+    {
+        var bin = NewDir();
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s' \"$1\" > {bin}/url.tmp && mv {bin}/url.tmp {bin}/url\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        urlFile = Path.Combine(bin, "url");
+        return new RestorePath(path);
+    }
+
+    private sealed class RestorePath(string? path) : IDisposable
+    {
+        public void Dispose() => Environment.SetEnvironmentVariable("PATH", path);
+    }
+
     /// <summary>A new empty folder under the test root.</summary>
     public static string NewDir()
     {

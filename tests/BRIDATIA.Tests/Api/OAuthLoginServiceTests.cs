@@ -10,19 +10,8 @@ public class OAuthLoginServiceTests
     [Fact]
     public async Task SignIn_catches_code_on_loopback_ignores_stray_requests_and_refreshes()
     {
-        // The browser: an xdg-open first on PATH that writes down the URL it is given.
-        var bin = TestEnvironment.NewDir();
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s' \"$1\" > {bin}/url.tmp && mv {bin}/url.tmp {bin}/url\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try { await SignInAndRefresh(bin); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-    }
+        using var recorder = TestEnvironment.RecordOpenedUrls(out var urlFile);
 
-    private static async Task SignInAndRefresh(string bin)
-    {
         var options = new IxneLorApiOptions { OAuthClientId = "cid" }.WithOrigin("http://127.0.0.1:9");
         var forms = new List<Dictionary<string, string>>();
         using var http = FakeHandler.Client(async req =>
@@ -35,7 +24,6 @@ public class OAuthLoginServiceTests
         var oauth = new OAuthLoginService(http, options);
 
         var signIn = oauth.SignInAsync();
-        var urlFile = Path.Combine(bin, "url");
         for (var i = 0; i < 200 && !File.Exists(urlFile); i++) await Task.Delay(50);
         var authorize = new Uri(File.ReadAllText(urlFile));
         var q = HttpUtility.ParseQueryString(authorize.Query);

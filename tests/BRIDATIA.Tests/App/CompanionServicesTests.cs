@@ -188,18 +188,11 @@ public class CompanionServicesTests
     [Fact]
     public async Task Sign_in_saves_the_account_and_sign_out_clears_it()
     {
-        var bin = TestEnvironment.NewDir();
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s' \"$1\" > {bin}/url.tmp && mv {bin}/url.tmp {bin}/url\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
+        using (TestEnvironment.RecordOpenedUrls(out var url))
         {
             using var sp = await StartAsync();
             var auth = sp.GetRequiredService<AuthState>();
             var connect = sp.GetRequiredService<LoginViewModel>().ConnectCommand.ExecuteAsync(null);
-            var url = Path.Combine(bin, "url");
             Assert.True(await WaitUntil(() => File.Exists(url)));
             var q = HttpUtility.ParseQueryString(new Uri(File.ReadAllText(url)).Query);
             using (var browser = new HttpClient()) await browser.GetAsync($"{q["redirect_uri"]}?code=c0de&state={q["state"]}");
@@ -213,6 +206,5 @@ public class CompanionServicesTests
             Assert.False(auth.IsAuthenticated);
             Assert.Null(new TokenStore().Load());
         }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
