@@ -76,7 +76,7 @@ public sealed class HexToBrush : IValueConverter
 public sealed class PresenceToBrush : IValueConverter
 {
     public object? Convert(object? v, Type t, object? p, CultureInfo c) => v is GamePresence g
-        ? Brushes.Get(g switch { GamePresence.Running or GamePresence.InMatch => "Positive", GamePresence.Installed => "Accent", _ => "Text.Muted" })
+        ? Brushes.Get(g switch { GamePresence.Running => "Positive", GamePresence.Installed => "Accent", _ => "Text.Muted" })
         : Brushes.Get("Text.Muted");
     public object? ConvertBack(object? v, Type t, object? p, CultureInfo c) => BindingOperations.DoNothing;
 }
