@@ -32,11 +32,12 @@ var snake = new JsonSerializerOptions
     DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
 };
 
-// The one account every sign-in approves: not a supporter.
+// The one account every sign-in approves: not a supporter. Its id is a number in a string, as the
+// app's MatchAttestor signs matches over the user id as a long.
 var userName = app.Configuration["user"] ?? "LocalPlayer";
 var account = new
 {
-    id = "u-" + userName.ToLowerInvariant(),
+    id = "1001",
     username = userName,
     displayName = userName,
     avatarUrl = (string?)null,
