@@ -59,13 +59,18 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public string UnreadNewsText => UnreadNews > 9 ? "9+" : UnreadNews.ToString();
 
+    private int _badgeRefreshes;
+
     private async Task RefreshNewsBadgeAsync()
     {
+        // Refreshes can overlap (every realtime change asks); only the latest one's count lands.
+        var ticket = Interlocked.Increment(ref _badgeRefreshes);
         var unread = await _newsBadge.GetUnreadAsync(State.CurrentGame);
         // The count is fetched asynchronously, and the property update is sent through
         // UiThread.InvokeAsync.
         await UiThread.InvokeAsync(() =>
         {
+            if (ticket != Volatile.Read(ref _badgeRefreshes)) return;
             UnreadNews = unread;
             // UnreadNewsText is computed and not linked to UnreadNews, so it needs its own
             // notification.
@@ -320,7 +325,9 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (section == AppSection.News)
         {
-            // Opening News clears the badge locally and marks the current game's news as seen.
+            // Opening News clears the badge locally and marks the current game's news as seen; a
+            // refresh still under way would bring back the old count, so it is dropped.
+            Interlocked.Increment(ref _badgeRefreshes);
             UnreadNews = 0;
             OnPropertyChanged(nameof(UnreadNewsText));
             _ = _newsBadge.MarkSeenAsync(State.CurrentGame);
