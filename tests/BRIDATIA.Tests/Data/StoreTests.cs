@@ -116,6 +116,10 @@ public class StoreTests
         Assert.Equal(1, latest.UniqueCardsOwned);
         Assert.Equal(3, latest.TotalCards);
         Assert.Null(await store.GetLatestAsync(GameId.MarvelSnap));
+
+        // The upload queue keeps snapshots as JSON.
+        var copy = System.Text.Json.JsonSerializer.Deserialize<CollectionSnapshot>(System.Text.Json.JsonSerializer.Serialize(latest))!;
+        Assert.Equal((GameId.Hearthstone, "new", 3, latest.CapturedAt), (copy.Game, copy.ContentHash, copy.TotalCards, copy.CapturedAt));
     }
 
     [Fact]
