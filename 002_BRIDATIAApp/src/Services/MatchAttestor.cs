@@ -3,7 +3,7 @@ using BRIDATIA.Data;
 
 namespace BRIDATIA.App.Services;
 
-/// <summary>Signs online-source matches with this install's key at save time, so a
+/// <summary>Signs client-captured matches with this install's key at save time, so a
 /// match pulled back down keeps its signature. Does nothing unless the user is signed
 /// in (an account id is part of what's signed) and the match isn't attested yet.</summary>
 public sealed class MatchAttestor
@@ -23,7 +23,7 @@ public sealed class MatchAttestor
 
     public async Task<Match> SignAsync(Match m)
     {
-        if (m.Source != MatchSource.Client || m.Attestation is not null) return m;   // not an online match, or already attested — leave it
+        if (m.Source != MatchSource.Client || m.Attestation is not null) return m;   // not captured by the client, or already attested — leave it
         if (!long.TryParse(_auth.Account?.Id, out var userId)) return m;             // not signed in (or an unparseable id) — can't attribute it, leave unsigned
 
         var deckCode = m.DeckCode;
