@@ -183,7 +183,7 @@ public sealed class UploadQueue : IDisposable
                 if (!_canUpload()) return;
 
                 UploadResult result;
-                // Any failure other than cancellation counts as Retry and ends the pass.
+                // Any failure other than cancellation counts as RetryLater and ends the pass.
                 try { result = await DispatchAsync(env, ct); }
                 catch (OperationCanceledException) { throw; }
                 catch { result = new UploadResult(BatchUploadOutcome.RetryLater, null, null); }
@@ -206,7 +206,7 @@ public sealed class UploadQueue : IDisposable
                         TryMoveToRejected(file);
                         break;
 
-                    // Stopping at the first Retry keeps order: nothing queued after this item is
+                    // Stopping at the first RetryLater keeps order: nothing queued after this item is
                     // sent ahead of it.
                     default:
                         return;     // stop, retry next pass

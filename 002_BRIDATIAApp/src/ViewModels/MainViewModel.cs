@@ -59,18 +59,13 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public string UnreadNewsText => UnreadNews > 9 ? "9+" : UnreadNews.ToString();
 
-    private int _badgeRefreshes;
-
     private async Task RefreshNewsBadgeAsync()
     {
-        // Refreshes can overlap (every realtime change asks); only the latest one's count lands.
-        var ticket = Interlocked.Increment(ref _badgeRefreshes);
         var unread = await _newsBadge.GetUnreadAsync(State.CurrentGame);
         // The count is fetched asynchronously, and the property update is sent through
         // UiThread.InvokeAsync.
         await UiThread.InvokeAsync(() =>
         {
-            if (ticket != Volatile.Read(ref _badgeRefreshes)) return;
             UnreadNews = unread;
             // UnreadNewsText is computed and not linked to UnreadNews, so it needs its own
             // notification.
@@ -199,8 +194,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Coordinator and realtime changes re-activate whichever page is current. The returned
         // task is not awaited.
         _coordinator.Changed += () => CurrentPage?.ActivateAsync();
-        // A live change can be a newly published article, so the unread badge is asked again too.
-        realtime.Changed += () => { CurrentPage?.ActivateAsync(); _ = RefreshNewsBadgeAsync(); };
+        realtime.Changed += () => CurrentPage?.ActivateAsync();
 
         // Runs before _restored is set, so this initial Home is not written to settings.
         Navigate(AppSection.Home);
@@ -325,9 +319,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (section == AppSection.News)
         {
-            // Opening News clears the badge locally and marks the current game's news as seen; a
-            // refresh still under way would bring back the old count, so it is dropped.
-            Interlocked.Increment(ref _badgeRefreshes);
+            // Opening News clears the badge locally and marks the current game's news as seen.
             UnreadNews = 0;
             OnPropertyChanged(nameof(UnreadNewsText));
             _ = _newsBadge.MarkSeenAsync(State.CurrentGame);

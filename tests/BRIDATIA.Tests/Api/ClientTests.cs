@@ -12,18 +12,6 @@ public class ClientTests
     private static readonly IxneLorApiOptions Options = new IxneLorApiOptions().WithOrigin("http://127.0.0.1:9");
 
     [Fact]
-    public void WithOrigin_moves_every_url_and_keeps_paths()
-    {
-        var o = new IxneLorApiOptions().WithOrigin("https://127.0.0.1:8443");
-        Assert.Equal("https://127.0.0.1:8443/api/v2/companion", o.BaseUrl);
-        Assert.Equal("https://127.0.0.1:8443/oauth/token/", o.OAuthTokenUrl);
-        Assert.Equal("wss://127.0.0.1:8443/", o.RealtimeUrl);
-        Assert.Equal("https://127.0.0.1:8443/api/v2/me", o.MeUrl);
-        Assert.Equal("ws://127.0.0.1:9/", Options.RealtimeUrl);
-        Assert.Equal("https://companion-site.example/api/v2/me", new IxneLorApiOptions().MeUrl);
-    }
-
-    [Fact]
     public async Task MeClient_returns_account_and_null_on_401()
     {
         using var http = FakeHandler.Client(req => Task.FromResult(

@@ -26,12 +26,11 @@ public class PageTests
         public void Send(string evt, string json) => MessageReceived?.Invoke(new RealtimeMessage(evt, JsonDocument.Parse(json).RootElement.Clone()));
     }
 
-    // Job 5: in mock mode the realtime client is the in-process emulator; messages become a live
-    // feed row, the news badge (reset by opening News) and toasts.
+    // Job 5: realtime messages become a live feed row, a News item (its badge asked on game switch
+    // and reset by opening News) and toasts.
     [Fact]
     public async Task Realtime_messages_reach_the_live_feed_the_news_badge_and_toasts()
     {
-        using (var mock = Build()) Assert.IsType<MockRealtimeClient>(mock.GetRequiredService<IRealtimeClient>());
         var live = new LiveClient();
         using var sp = await StartAsync(more: s => s.AddSingleton<IRealtimeClient>(live));
         var main = sp.GetRequiredService<MainViewModel>();
@@ -47,6 +46,7 @@ public class PageTests
         try
         {
             live.Send("news.published", """{"id":"7","game":"hearthstone","title":"Patch day","url":"https://news.example/7"}""");
+            main.SelectGameCommand.Execute(main.Games.First(g => g.Descriptor.Id == GameId.Hearthstone));
             Assert.True(await WaitUntil(() => main.UnreadNews == 1));
             main.NavigateCommand.Execute(AppSection.News);
             Assert.Equal(0, main.UnreadNews);

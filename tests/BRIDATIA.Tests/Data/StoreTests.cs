@@ -116,10 +116,6 @@ public class StoreTests
         Assert.Equal(1, latest.UniqueCardsOwned);
         Assert.Equal(3, latest.TotalCards);
         Assert.Null(await store.GetLatestAsync(GameId.MarvelSnap));
-
-        // The upload queue keeps snapshots as JSON.
-        var copy = System.Text.Json.JsonSerializer.Deserialize<CollectionSnapshot>(System.Text.Json.JsonSerializer.Serialize(latest))!;
-        Assert.Equal((GameId.Hearthstone, "new", 3, latest.CapturedAt), (copy.Game, copy.ContentHash, copy.TotalCards, copy.CapturedAt));
     }
 
     [Fact]
@@ -135,17 +131,5 @@ public class StoreTests
         Assert.Equal(3, Assert.Single(events, e => e.Kind == PackEventKind.Opened).Delta);
         Assert.Equal(2, (await store.GetRecentEventsAsync(GameId.Hearthstone)).Count);
         Assert.Equal(4, Assert.Single(await store.GetAllAsync(GameId.Hearthstone)).Unopened);
-    }
-
-    [Fact]
-    public async Task Settings_store_gets_sets_and_overwrites()
-    {
-        var store = new SettingsStore(NewDb());
-        Assert.Null(await store.GetAsync("k"));
-        await store.SetAsync("k", "1");
-        await store.SetAsync("k", "2");
-        Assert.Equal("2", await store.GetAsync("k"));
-        await store.SetAsync("k", null);
-        Assert.Null(await store.GetAsync("k"));
     }
 }

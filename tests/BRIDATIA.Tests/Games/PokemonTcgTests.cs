@@ -77,7 +77,8 @@ public sealed class PokemonTcgTests
         Directory.CreateDirectory(PtcgLocator.DataDir);
         var module = new PtcgModule(NewService(new MockIxneLorApi()));
         await module.InitializeAsync();
-        await WaitFor(() => module.Presence.Current == GamePresence.Installed);
+        // A game running elsewhere on the machine would show as Running.
+        await WaitFor(() => module.Presence.Current != GamePresence.NotInstalled);
         await module.ShutdownAsync();
 
         using (FakeProcess(Path.Combine(TestEnvironment.NewDir(), "PokemonTCGLive")))
@@ -87,6 +88,5 @@ public sealed class PokemonTcgTests
             await WaitFor(() => module.Presence.Current == GamePresence.Running);
             await module.ShutdownAsync();
         }
-        Assert.False(PtcgLocator.IsRunning());
     }
 }

@@ -48,8 +48,8 @@ public sealed class WowForeverTests
         Environment.SetEnvironmentVariable("WINEPREFIX", prefix);
         try
         {
-            var found = Assert.Single(WowForeverLocator.Detect());
-            Assert.Equal(flavor, found.FlavorDir);
+            // Installs elsewhere on the machine (or a client running there) are found too.
+            var found = Assert.Single(WowForeverLocator.Detect(), i => i.FlavorDir == flavor);
             Assert.Equal(InstallSource.BattleNet, found.Source);
         }
         finally

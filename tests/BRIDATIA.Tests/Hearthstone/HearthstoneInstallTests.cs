@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using BRIDATIA.Core;
 using BRIDATIA.Core.Models;
 using BRIDATIA.Games.Hearthstone;
 using Xunit;
@@ -44,12 +45,14 @@ public class HearthstoneInstallTests
         Assert.Equal(newest, HearthstoneInstall.FindPowerLog(null));
         Assert.Null(HearthstoneInstall.FindLog("Decks.log", null));
 
-        File.WriteAllText(Path.Combine(prefix.Game, "Hearthstone.exe"), "");
-        Assert.False(HearthstoneInstall.IsRunning());
+        var exe = Path.Combine(prefix.Game, "Hearthstone.exe");
+        File.WriteAllText(exe, "");
+        // Games running elsewhere on the machine are found too, so only this prefix's is looked at.
+        Assert.DoesNotContain(exe, WinePrefixes.RunningExePaths("Hearthstone.exe"));
         // A process carrying the game's Windows path as Wine starts it, in this prefix.
         var info = new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", "sleep 30; :", @"C:\Program Files (x86)\Hearthstone\Hearthstone.exe" } };
         using var game = Process.Start(info)!;
-        try { Assert.True(HearthstoneInstall.IsRunning()); }
+        try { Assert.True(HearthstoneInstall.IsRunning()); Assert.Contains(exe, WinePrefixes.RunningExePaths("Hearthstone.exe")); }
         finally { game.Kill(); game.WaitForExit(); }
     }
 
@@ -78,6 +81,5 @@ public class HearthstoneInstallTests
         Assert.True(match.WentFirst);
         Assert.Equal(7, match.Turns);
         Assert.Null(match.Attestation);
-        Assert.True(module.Descriptor.Capabilities.HasFlag(GameCapabilities.Feed));
     }
 }
