@@ -26,37 +26,37 @@ public class PageTests
         public void Send(string evt, string json) => MessageReceived?.Invoke(new RealtimeMessage(evt, JsonDocument.Parse(json).RootElement.Clone()));
     }
 
-    // Job 5: realtime messages become a live feed row, a News item (its badge asked on game switch
-    // and reset by opening News) and toasts.
+    // Job 5: realtime messages become a live feed row, a News item and toasts; the news badge,
+    // asked at start, counts the backend's article and is reset by opening News.
     [Fact]
     public async Task Realtime_messages_reach_the_live_feed_the_news_badge_and_toasts()
     {
         var live = new LiveClient();
-        using var sp = await StartAsync(more: s => s.AddSingleton<IRealtimeClient>(live));
-        var main = sp.GetRequiredService<MainViewModel>();
-        sp.GetRequiredService<RealtimeCoordinator>().Start();
-        Assert.Equal("Connected", main.State.RealtimeStatus);
-        Assert.IsType<DashboardViewModel>(main.CurrentPage);
-
-        live.Send("gameFeedEntry", """{"game":"hearthstone","player":"Ann","playerClass":"MAGE","opponentClass":"WARRIOR","winner":"player","at":"2026-01-01T00:00:00Z"}""");
-        var dashboard = sp.GetRequiredService<DashboardViewModel>();
-        Assert.True(await WaitUntil(() => dashboard.LiveFeed.Any(r => r.IsWin && r.Text.StartsWith("Ann"))));
-
         AppHost.Backend.News = $$"""[{"id":7,"title":"Patch day","url":"https://news.example/7","published_at":"{{DateTimeOffset.UtcNow.AddMinutes(-1):O}}"}]""";
         try
         {
-            live.Send("news.published", """{"id":"7","game":"hearthstone","title":"Patch day","url":"https://news.example/7"}""");
-            main.SelectGameCommand.Execute(main.Games.First(g => g.Descriptor.Id == GameId.Hearthstone));
+            using var sp = await StartAsync(more: s => s.AddSingleton<IRealtimeClient>(live));
+            var main = sp.GetRequiredService<MainViewModel>();
+            sp.GetRequiredService<RealtimeCoordinator>().Start();
+            Assert.Equal("Connected", main.State.RealtimeStatus);
+            Assert.IsType<DashboardViewModel>(main.CurrentPage);
+
+            live.Send("gameFeedEntry", """{"game":"hearthstone","player":"Ann","playerClass":"MAGE","opponentClass":"WARRIOR","winner":"player","at":"2026-01-01T00:00:00Z"}""");
+            var dashboard = sp.GetRequiredService<DashboardViewModel>();
+            Assert.True(await WaitUntil(() => dashboard.LiveFeed.Any(r => r.IsWin && r.Text.StartsWith("Ann"))));
+
+            live.Send("news.published", """{"id":"8","game":"hearthstone","title":"Hotfix","url":"https://news.example/8"}""");
             Assert.True(await WaitUntil(() => main.UnreadNews == 1));
             main.NavigateCommand.Execute(AppSection.News);
             Assert.Equal(0, main.UnreadNews);
-            Assert.True(await WaitUntil(() => sp.GetRequiredService<NewsViewModel>().Items.Any(i => i.Title == "Patch day")));
+            var news = sp.GetRequiredService<NewsViewModel>();
+            Assert.True(await WaitUntil(() => news.Items.Any(i => i.Title == "Hotfix") && news.Items.Any(i => i.Title == "Patch day")));
             Assert.True(await WaitUntil(async () => await sp.GetRequiredService<NewsBadgeService>().GetUnreadAsync(GameId.Hearthstone) == 0));
+
+            live.Send("notify", """{"title":"Maintenance tonight","body":"Back soon"}""");
+            Assert.Contains(sp.GetRequiredService<Toasts>().Items, t => t.Title == "Maintenance tonight");
         }
         finally { AppHost.Backend.News = "[]"; }
-
-        live.Send("notify", """{"title":"Maintenance tonight","body":"Back soon"}""");
-        Assert.Contains(sp.GetRequiredService<Toasts>().Items, t => t.Title == "Maintenance tonight");
     }
 
     // Job 6a: Dashboard and Matches figures for one game; Settings toggles land in the settings
