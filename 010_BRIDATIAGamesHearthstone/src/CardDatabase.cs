@@ -26,11 +26,14 @@ public sealed partial class CardDatabase
     private readonly Dictionary<int, Card> _byDbf = new();
     private readonly string _cacheFile;
     private readonly HttpClient _http;
+    private readonly string _endpoint;
 
-    public CardDatabase(HttpClient http, string cacheDir)
+    /// <param name="origin">An http(s) origin the endpoint moves to, path and query kept; null keeps it.</param>
+    public CardDatabase(HttpClient http, string cacheDir, string? origin = null)
     {
         _http = http;
         _cacheFile = System.IO.Path.Combine(cacheDir, "bridatia-cards.json");
+        _endpoint = string.IsNullOrEmpty(origin) ? Endpoint : origin.TrimEnd('/') + Endpoint[Endpoint.IndexOf('/', "https://".Length)..];
     }
 
     public IReadOnlyCollection<Card> AllCollectible => _byId.Values;
@@ -82,7 +85,7 @@ public sealed partial class CardDatabase
         {
             // Any one failed class request faults Task.WhenAll, so the whole fetch fails rather
             // than returning partial pools.
-            var json = await _http.GetStringAsync(string.Format(Endpoint, cls), ct);
+            var json = await _http.GetStringAsync(string.Format(_endpoint, cls), ct);
             return JsonSerializer.Deserialize<List<CardDto>>(json) ?? new List<CardDto>();
         }));
 

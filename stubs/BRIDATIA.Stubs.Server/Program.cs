@@ -1,13 +1,15 @@
 // Stand-in for the outside services the companion talks to, which can't be had on this machine:
 // the sign-in provider (OAuth authorize + token), the profile endpoint (me), the news content API,
-// the game-feed submit endpoint, the realtime websocket and the companion API (upload keys,
-// uploads, deck mirror, data-batch ingest). It serves the path of every default URL in
-// 001_BRIDATIAApi/src/IxneLorApiOptions.cs on one origin (http for REST, ws for realtime at "/").
+// the game-feed submit endpoint, the realtime websocket, the companion API (upload keys,
+// uploads, deck mirror, data-batch ingest) and the Hearthstone card API. It serves the path of every
+// default URL in 001_BRIDATIAApi/src/IxneLorApiOptions.cs and CardDatabase's endpoint on one
+// origin (http for REST, ws for realtime at "/").
 // Everything is kept in memory for the life of the process.
 //
-//   dotnet run --project stubs/BRIDATIA.Stubs.Server -- --port 5099 --news stubs/news.json [--user Name] [--token-lifetime 3600]
+//   dotnet run --project stubs/BRIDATIA.Stubs.Server -- --port 5099 --news stubs/news.json --cards stubs/cards.json [--user Name] [--token-lifetime 3600]
 //
 // Extra paths for a person: POST /api/v2/content/news (add an article, pushed live as news.published),
+// POST /stub/notify (a server notice { title, body }, pushed live as notify),
 // GET /stub/received (what was uploaded, fed and connected), GET /stub/batches/{id} (a batch's body).
 
 using System.Collections.Concurrent;
@@ -70,6 +72,11 @@ if (app.Configuration["news"] is { } newsPath)
     foreach (var a in (file as JsonArray ?? file!["articles"])!.Deserialize<List<Article>>(snake)!) AddArticle(a);
     log.LogInformation("Loaded {Count} articles from {Path}", articles.Count, newsPath);
 }
+
+// {"cards": [...]} as in stubs/cards.json: the whole catalogue, in the card API's shape.
+var cards = app.Configuration["cards"] is { } cardsPath
+    ? JsonNode.Parse(File.ReadAllText(cardsPath))!["cards"]!.AsArray()
+    : new JsonArray();
 
 // ------------------------------------------------------------------ sign-in provider
 
@@ -145,6 +152,17 @@ app.MapPost("/api/v2/content/news", async (HttpRequest r) =>
     return Results.Json(stored, snake, statusCode: 201);
 });
 
+// ------------------------------------------------------------------ server notices
+
+app.MapPost("/stub/notify", async (HttpRequest r) =>
+{
+    if (await JsonBody(r) is not JsonObject notice || Str(notice, "title") is null)
+        return Results.BadRequest(new { error = "a notice needs a title" });
+    log.LogInformation("notify: '{Title}' to {Count} realtime clients", Str(notice, "title"), sockets.Count);
+    await Broadcast("notify", new JsonObject { ["title"] = Str(notice, "title"), ["body"] = Str(notice, "body") }, joinedOnly: false);
+    return Results.Accepted();
+});
+
 // ------------------------------------------------------------------ game feed
 
 app.MapPost("/api/gamestats/feed", async (HttpRequest r) =>
@@ -208,6 +226,13 @@ app.Map("/", async (HttpContext ctx) =>
     catch (Exception e) when (e is WebSocketException or OperationCanceledException) { /* client went away */ }
     finally { sockets.TryRemove(conn, out _); }
 });
+
+// ------------------------------------------------------------------ card API
+
+// One class pool per request: the cards whose class, as a slug ("Demon Hunter" -> demon-hunter), is hsclass.
+app.MapGet("/realms/hearthstone/deckbuilder/api/cards/", (string? hsclass) =>
+    Results.Json(new JsonArray(cards.Where(c => Str(c, "hsclass_name")?.ToLowerInvariant().Replace(' ', '-') == hsclass)
+        .Select(c => c!.DeepClone()).ToArray())));
 
 // ------------------------------------------------------------------ companion API
 

@@ -169,6 +169,18 @@ public sealed class AppCoordinator
                     // If no stored deck has this source id, the match stays without a deck. If
                     // several do, the first one wins.
                     var played = decks.FirstOrDefault(d => d.SourceId == sourceId);
+                    // A deck pasted from a code has no source id yet: the one holding the queued
+                    // deck's cards is it, and takes the game's deck id. Encode sorts, so equal card
+                    // lists encode alike.
+                    if (played is null && module!.LiveTracker is HearthstoneLiveTracker { DeckWatcher.Current: { } queued }
+                        && queued.DeckId == sourceId)
+                    {
+                        var cards = Deckstring.Encode(0, [], queued.Deck.Cards);
+                        played = decks.FirstOrDefault(d => d.SourceId is null
+                            && Deckstring.TryDecode(d.Code, out var own) && Deckstring.Encode(0, [], own.Cards) == cards);
+                        if (played is not null)
+                            await _deckStore.UpsertAsync(played with { SourceId = sourceId });
+                    }
                     if (played is not null)
                         match = match with { DeckLocalId = played.LocalId };
                 }

@@ -53,8 +53,9 @@ public static class CompanionServices
             options.UseMockBackend = true;
         }
         // Read with it: an http(s) origin (e.g. "http://127.0.0.1:5080") that every endpoint of the
-        // options moves to, paths kept. Unset or empty keeps the built-in endpoints.
-        if (Environment.GetEnvironmentVariable("BRIDATIA_BACKEND_URL") is { Length: > 0 } origin)
+        // options (and the card database's) moves to, paths kept. Unset or empty keeps the built-in endpoints.
+        var origin = Environment.GetEnvironmentVariable("BRIDATIA_BACKEND_URL");
+        if (origin is { Length: > 0 })
         {
             options = options.WithOrigin(origin);
         }
@@ -125,7 +126,8 @@ public static class CompanionServices
 
         s.AddSingleton(sp => new CardDatabase(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("cards"),
-            AppPaths.CacheDir));
+            AppPaths.CacheDir,
+            origin));
 
         s.AddSingleton(sp => WowForeverHost.Create(
             sp.GetRequiredService<ISettingsStore>(),

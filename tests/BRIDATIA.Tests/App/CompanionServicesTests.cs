@@ -71,7 +71,9 @@ public class CompanionServicesTests
     private static string P(string body) => "D 10:00:00.0000000 GameState.DebugPrintPower() - " + body;
     private static string G(string body) => "D 10:00:00.0000000 GameState.DebugPrintGame() - " + body;
 
-    // Job 2: a game in Power.log, played with the deck Decks.log says was queued.
+    // Job 2: a game in Power.log, played with the deck Decks.log says was queued. The pasted deck
+    // has no game deck id: a game queued with other cards stays off it, one queued with its cards
+    // gives it the logged id and is filed under it.
     [Fact]
     public async Task Completed_match_is_stored_with_its_deck_signed_uploaded_counted_and_shared()
     {
@@ -80,36 +82,48 @@ public class CompanionServicesTests
         File.WriteAllText(Power, "");
         File.WriteAllText(Decks, "");
         using var sp = await StartAsync(signedIn: true, hsLogDir: logs);
+        var code = Deckstring.Encode(2, [637], [(315, 2), (906, 2)]);
         var deck = new Deck
         {
-            LocalId = Guid.NewGuid().ToString("N"), SourceId = "1234567", Game = GameId.Hearthstone, Name = "Big Spells",
+            LocalId = Guid.NewGuid().ToString("N"), Game = GameId.Hearthstone, Name = "Big Spells", Code = code,
             Published = true, ShareWinrate = true,
         };
-        await sp.GetRequiredService<IDeckStore>().UpsertAsync(deck);
+        var decks = sp.GetRequiredService<IDeckStore>();
+        await decks.UpsertAsync(deck);
+        var store = sp.GetRequiredService<IMatchStore>();
         CompanionServices.Start(sp);
         try
         {
             var hs = sp.GetRequiredService<GameCatalog>().Module(GameId.Hearthstone)!;
-            var code = Deckstring.Encode(2, [637], [(315, 2), (906, 2)]);
-            // The tailers start at each file's end once the module is up: append until it is read.
-            Assert.True(await WaitUntil(() =>
+            async Task Play(string id, string queued, string result)
             {
-                File.AppendAllLines(Decks, ["I 10:00:00.0000000 Finding Game With Deck:", "I 10:00:00.0000000 ### Big Spells",
-                    "I 10:00:00.0000000 # Deck ID: 1234567", "I 10:00:00.0000000 " + code]);
-                Thread.Sleep(400);
-                return hs.LiveTracker!.ActiveDeckSourceId == "1234567";
-            }));
-            await Task.Delay(500);
-            File.AppendAllLines(Power, [P("CREATE_GAME"), P("    Player EntityID=2 PlayerID=1 GameAccountId=[hi=1 lo=2]"),
-                P("    Player EntityID=3 PlayerID=2 GameAccountId=[hi=1 lo=3]"),
-                P("    FULL_ENTITY - Creating ID=4 CardID=HERO_08"), P("        tag=CONTROLLER value=1"), P("        tag=CARDTYPE value=HERO"),
-                P("    FULL_ENTITY - Creating ID=5 CardID=HERO_01"), P("        tag=CONTROLLER value=2"), P("        tag=CARDTYPE value=HERO"),
-                G("GameType=GT_RANKED"), G("FormatType=FT_STANDARD"), G("PlayerID=1, PlayerName=Me#1234"),
-                G("PlayerID=2, PlayerName=UNKNOWN HUMAN PLAYER"), P("TAG_CHANGE Entity=Me#1234 tag=FIRST_PLAYER value=1"),
-                P("TAG_CHANGE Entity=GameEntity tag=TURN value=13"), P("TAG_CHANGE Entity=Me#1234 tag=PLAYSTATE value=WON"),
-                P("TAG_CHANGE Entity=Opp#5678 tag=PLAYSTATE value=LOST"), P("TAG_CHANGE Entity=GameEntity tag=STATE value=COMPLETE")]);
+                // The tailers start at each file's end once the module is up: append until it is read.
+                Assert.True(await WaitUntil(() =>
+                {
+                    File.AppendAllLines(Decks, ["I 10:00:00.0000000 Finding Game With Deck:", "I 10:00:00.0000000 ### Big Spells",
+                        "I 10:00:00.0000000 # Deck ID: " + id, "I 10:00:00.0000000 " + queued]);
+                    Thread.Sleep(400);
+                    return hs.LiveTracker!.ActiveDeckSourceId == id;
+                }));
+                await Task.Delay(500);
+                var before = await store.CountAsync(GameId.Hearthstone);
+                File.AppendAllLines(Power, [P("CREATE_GAME"), P("    Player EntityID=2 PlayerID=1 GameAccountId=[hi=1 lo=2]"),
+                    P("    Player EntityID=3 PlayerID=2 GameAccountId=[hi=1 lo=3]"),
+                    P("    FULL_ENTITY - Creating ID=4 CardID=HERO_08"), P("        tag=CONTROLLER value=1"), P("        tag=CARDTYPE value=HERO"),
+                    P("    FULL_ENTITY - Creating ID=5 CardID=HERO_01"), P("        tag=CONTROLLER value=2"), P("        tag=CARDTYPE value=HERO"),
+                    G("GameType=GT_RANKED"), G("FormatType=FT_STANDARD"), G("PlayerID=1, PlayerName=Me#1234"),
+                    G("PlayerID=2, PlayerName=UNKNOWN HUMAN PLAYER"), P("TAG_CHANGE Entity=Me#1234 tag=FIRST_PLAYER value=1"),
+                    P("TAG_CHANGE Entity=GameEntity tag=TURN value=13"), P($"TAG_CHANGE Entity=Me#1234 tag=PLAYSTATE value={result}"),
+                    P($"TAG_CHANGE Entity=Opp#5678 tag=PLAYSTATE value={(result == "WON" ? "LOST" : "WON")}"),
+                    P("TAG_CHANGE Entity=GameEntity tag=STATE value=COMPLETE")]);
+                Assert.True(await WaitUntil(async () => await store.CountAsync(GameId.Hearthstone) == before + 1));
+            }
 
-            var store = sp.GetRequiredService<IMatchStore>();
+            await Play("999", Deckstring.Encode(2, [637], [(315, 2), (77, 2)]), "LOST");
+            Assert.Empty(await store.GetForDeckAsync(deck.LocalId));
+            await Play("1234567", Deckstring.Encode(2, [637], [(906, 2), (315, 2)]), "WON");
+            Assert.Equal("1234567", (await decks.GetAllAsync(GameId.Hearthstone)).Single(d => d.LocalId == deck.LocalId).SourceId);
+
             Match? match = null;
             Assert.True(await WaitUntil(async () => (match = (await store.GetForDeckAsync(deck.LocalId)).FirstOrDefault()) is not null));
             Assert.Equal(MatchOutcome.Win, match!.Outcome);

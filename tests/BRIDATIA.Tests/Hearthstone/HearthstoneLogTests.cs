@@ -95,14 +95,34 @@ public class HearthstoneLogTests
         Assert.False(service.TryImportCode("not a deck code", "x", out _));
     }
 
-    // Job 7: with the fetch failing, the card database loads its cache file; unknown ids resolve to null.
+    // Job 7: the card database reads each class pool from the card API at the origin it is given
+    // and keeps them in its cache; with the fetch failing it loads that cache. Unknown ids resolve to null.
     [Fact]
-    public async Task CardDatabaseFallsBackToItsCache()
+    public async Task CardDatabaseLoadsThePoolsAndFallsBackToItsCache()
     {
-        var module = new HearthstoneModule(await LoadedCards(), NullMemoryReader.Instance, TestEnvironment.NewDir());
+        var asked = new List<string>();
+        var dir = TestEnvironment.NewDir();
+        using var api = BRIDATIA.Tests.Api.FakeHandler.Client(r =>
+        {
+            lock (asked) asked.Add(r.RequestUri!.AbsoluteUri);
+            return Task.FromResult(BRIDATIA.Tests.Api.FakeHandler.Json(r.RequestUri.Query switch
+            {
+                "?hsclass=mage" => """[{"id_dbf":"315","name":"Fireball","cost":4,"rarity_name":"Common","hsclass_name":"Mage","type_name":"Spell","image":"/cards/final/CS2_029/en.png","collectible":true}]""",
+                "?hsclass=neutral" => """[{"id_dbf":"1","name":"Token","image":"/cards/final/T_1/en.png","collectible":false}]""",
+                _ => "[]",
+            }));
+        });
+        await new CardDatabase(api, dir, "http://127.0.0.1:9/").LoadAsync();
+        Assert.Equal(12, asked.Count);
+        Assert.Contains("http://127.0.0.1:9/realms/hearthstone/deckbuilder/api/cards/?hsclass=demon-hunter", asked);
 
-        Assert.Equal("Fireball", module.ResolveCard("CS2_029")?.Name);
+        var offline = new CardDatabase(BRIDATIA.Tests.Api.FakeHandler.Client(_ => throw new HttpRequestException("offline")), dir);
+        await offline.LoadAsync();
+        var module = new HearthstoneModule(offline, NullMemoryReader.Instance, TestEnvironment.NewDir());
+
+        Assert.Equal(("Fireball", "mage"), (module.ResolveCard("CS2_029")?.Name, module.ResolveCard("CS2_029")?.ClassId));
         Assert.Equal(315, module.ResolveCard("cs2_029")?.NumericId);
+        Assert.Null(module.ResolveCard("T_1"));
         Assert.Null(module.ResolveCard("NOT_A_CARD"));
     }
 }
