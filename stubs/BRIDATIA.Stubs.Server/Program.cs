@@ -156,10 +156,10 @@ app.MapPost("/api/v2/content/news", async (HttpRequest r) =>
 
 app.MapPost("/stub/notify", async (HttpRequest r) =>
 {
-    if (await JsonBody(r) is not JsonObject notice || Str(notice, "title") is null)
+    if (await JsonBody(r) is not JsonObject notice || Str(notice, "title") is not { } title)
         return Results.BadRequest(new { error = "a notice needs a title" });
-    log.LogInformation("notify: '{Title}' to {Count} realtime clients", Str(notice, "title"), sockets.Count);
-    await Broadcast("notify", new JsonObject { ["title"] = Str(notice, "title"), ["body"] = Str(notice, "body") }, joinedOnly: false);
+    log.LogInformation("notify: '{Title}' to {Count} realtime clients", title, sockets.Count);
+    await Broadcast("notify", new JsonObject { ["title"] = title, ["body"] = Str(notice, "body") }, joinedOnly: false);
     return Results.Accepted();
 });
 

@@ -8,6 +8,7 @@ using BRIDATIA.Data;
 using BRIDATIA.Games.Hearthstone;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using BRIDATIA.Tests.Hearthstone;
 using static BRIDATIA.Tests.App.AppHost;
 
 namespace BRIDATIA.Tests.App;
@@ -68,9 +69,6 @@ public class CompanionServicesTests
         }
     }
 
-    private static string P(string body) => "D 10:00:00.0000000 GameState.DebugPrintPower() - " + body;
-    private static string G(string body) => "D 10:00:00.0000000 GameState.DebugPrintGame() - " + body;
-
     // Job 2: a game in Power.log, played with the deck Decks.log says was queued. The pasted deck
     // has no game deck id: a game queued with other cards stays off it, one queued with its cards
     // gives it the logged id and is filed under it.
@@ -95,33 +93,25 @@ public class CompanionServicesTests
         try
         {
             var hs = sp.GetRequiredService<GameCatalog>().Module(GameId.Hearthstone)!;
-            async Task Play(string id, string queued, string result)
+            async Task Play(string id, string queued, string[] ending)
             {
                 // The tailers start at each file's end once the module is up: append until it is read.
                 Assert.True(await WaitUntil(() =>
                 {
-                    File.AppendAllLines(Decks, ["I 10:00:00.0000000 Finding Game With Deck:", "I 10:00:00.0000000 ### Big Spells",
-                        "I 10:00:00.0000000 # Deck ID: " + id, "I 10:00:00.0000000 " + queued]);
+                    File.AppendAllLines(Decks, HsTestKit.Queued("10:00:00.0000000", "Big Spells", id, queued));
                     Thread.Sleep(400);
                     return hs.LiveTracker!.ActiveDeckSourceId == id;
                 }));
                 await Task.Delay(500);
                 var before = await store.CountAsync(GameId.Hearthstone);
-                File.AppendAllLines(Power, [P("CREATE_GAME"), P("    Player EntityID=2 PlayerID=1 GameAccountId=[hi=1 lo=2]"),
-                    P("    Player EntityID=3 PlayerID=2 GameAccountId=[hi=1 lo=3]"),
-                    P("    FULL_ENTITY - Creating ID=4 CardID=HERO_08"), P("        tag=CONTROLLER value=1"), P("        tag=CARDTYPE value=HERO"),
-                    P("    FULL_ENTITY - Creating ID=5 CardID=HERO_01"), P("        tag=CONTROLLER value=2"), P("        tag=CARDTYPE value=HERO"),
-                    G("GameType=GT_RANKED"), G("FormatType=FT_STANDARD"), G("PlayerID=1, PlayerName=Me#1234"),
-                    G("PlayerID=2, PlayerName=UNKNOWN HUMAN PLAYER"), P("TAG_CHANGE Entity=Me#1234 tag=FIRST_PLAYER value=1"),
-                    P("TAG_CHANGE Entity=GameEntity tag=TURN value=13"), P($"TAG_CHANGE Entity=Me#1234 tag=PLAYSTATE value={result}"),
-                    P($"TAG_CHANGE Entity=Opp#5678 tag=PLAYSTATE value={(result == "WON" ? "LOST" : "WON")}"),
-                    P("TAG_CHANGE Entity=GameEntity tag=STATE value=COMPLETE")]);
+                File.AppendAllLines(Power, HsTestKit.Game("10:00:00.0000000", "10:00:00.0000000", ending));
                 Assert.True(await WaitUntil(async () => await store.CountAsync(GameId.Hearthstone) == before + 1));
             }
 
-            await Play("999", Deckstring.Encode(2, [637], [(315, 2), (77, 2)]), "LOST");
+            await Play("999", Deckstring.Encode(2, [637], [(315, 2), (77, 2)]),
+                ["TAG_CHANGE Entity=Me#1234 tag=PLAYSTATE value=LOST", "TAG_CHANGE Entity=Opp#5678 tag=PLAYSTATE value=WON", HsTestKit.Complete]);
             Assert.Empty(await store.GetForDeckAsync(deck.LocalId));
-            await Play("1234567", Deckstring.Encode(2, [637], [(906, 2), (315, 2)]), "WON");
+            await Play("1234567", Deckstring.Encode(2, [637], [(906, 2), (315, 2)]), HsTestKit.Won);
             Assert.Equal("1234567", (await decks.GetAllAsync(GameId.Hearthstone)).Single(d => d.LocalId == deck.LocalId).SourceId);
 
             Match? match = null;

@@ -116,7 +116,7 @@ public class HearthstoneLogTests
         Assert.Equal(12, asked.Count);
         Assert.Contains("http://127.0.0.1:9/realms/hearthstone/deckbuilder/api/cards/?hsclass=demon-hunter", asked);
 
-        var offline = new CardDatabase(BRIDATIA.Tests.Api.FakeHandler.Client(_ => throw new HttpRequestException("offline")), dir);
+        var offline = new CardDatabase(new HttpClient(new NoNetwork()), dir);
         await offline.LoadAsync();
         var module = new HearthstoneModule(offline, NullMemoryReader.Instance, TestEnvironment.NewDir());
 

@@ -6,7 +6,7 @@ namespace BRIDATIA.Tests.Hearthstone;
 internal static class HsTestKit
 {
     /// <summary>Every request fails, so CardDatabase falls back to its cache file.</summary>
-    private sealed class NoNetwork : HttpMessageHandler
+    internal sealed class NoNetwork : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) =>
             throw new HttpRequestException("offline");
