@@ -121,7 +121,8 @@ public class CompanionServicesTests
             Assert.True(await WaitUntil(async () => (await store.GetPendingUploadAsync()).All(m => m.LocalId != match.LocalId)));
             Assert.Equal(1, (await sp.GetRequiredService<IDeckStatsService>().ComputeAsync(deck.LocalId)).Wins);
             Assert.True(await WaitUntil(() => Requested("POST /api/gamestats/feed/")));
-            Assert.True(Requested("\"playerClass\":\"MAGE\",\"opponentClass\":\"WARRIOR\",\"winner\":\"player\""));
+            // The lost game's entry may be the one seen first; the won game's follows.
+            Assert.True(await WaitUntil(() => Requested("\"playerClass\":\"MAGE\",\"opponentClass\":\"WARRIOR\",\"winner\":\"player\"")));
         }
         finally { await CompanionServices.StopAsync(sp); }
     }

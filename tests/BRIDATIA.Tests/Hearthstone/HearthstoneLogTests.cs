@@ -40,10 +40,13 @@ public class HearthstoneLogTests
         QueuedDeck? raised = null;
         live.DeckWatcher.DeckQueued += d => raised = d;
         live.Start();
-        await Task.Delay(1000);   // the tailer starts at the file's end
-        File.AppendAllLines(decksLog, Queued("09:01:00.0000000", "Big Spells", "1234567", Code));
-
-        Assert.True(await WaitUntil(() => live.ActiveDeckSourceId is not null));
+        // The tailer starts at the file's end once it is up: append until it is read.
+        Assert.True(await WaitUntil(() =>
+        {
+            File.AppendAllLines(decksLog, Queued("09:01:00.0000000", "Big Spells", "1234567", Code));
+            Thread.Sleep(400);
+            return live.ActiveDeckSourceId is not null;
+        }));
         await live.StopAsync();
         Assert.Equal("1234567", live.ActiveDeckSourceId);
         Assert.Equal("Big Spells", raised!.Name);
