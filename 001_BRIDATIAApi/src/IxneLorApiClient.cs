@@ -107,9 +107,10 @@ namespace BRIDATIA.Api
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation reaches the caller instead of being turned into RetryLater.
+                // The caller's cancellation reaches the caller instead of being turned into
+                // RetryLater; an HttpClient timeout falls through to RetryLater below.
                 throw;
             }
             catch (Exception ex)
@@ -234,8 +235,8 @@ namespace BRIDATIA.Api
                 if (!res.IsSuccessStatusCode) return null;
                 return await res.Content.ReadFromJsonAsync<DeckRemoteInfo>(Json, ct);
             }
-            catch (OperationCanceledException) { throw; }
-            catch { return null; } // transport errors
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch { return null; } // transport errors and timeouts
         }
 
         // ====================================================== Pack inventory

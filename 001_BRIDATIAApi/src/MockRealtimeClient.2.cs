@@ -16,6 +16,8 @@ public sealed class MockRealtimeClient : IRealtimeClient
     {
         if (_cts is not null) return Task.CompletedTask;
         _cts = new CancellationTokenSource();
+        // The loop keeps this run's token: StopAsync clears the field and a restart replaces it.
+        var token = _cts.Token;
         IsConnected = true;
         ConnectionChanged?.Invoke(true);
 
@@ -32,7 +34,7 @@ public sealed class MockRealtimeClient : IRealtimeClient
             {
                 foreach (var d in decks)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(12), _cts.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(12), token);
                     var dt = JsonSerializer.SerializeToElement(new
                     {
                         game = "hearthstone",

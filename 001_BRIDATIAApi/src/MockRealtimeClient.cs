@@ -28,6 +28,8 @@ public sealed class MockRealtimeClient : IRealtimeClient
         // loop ever runs per start.
         if (_cts is not null) return Task.CompletedTask;
         _cts = new CancellationTokenSource();
+        // The loop keeps this run's token: StopAsync clears the field and a restart replaces it.
+        var token = _cts.Token;
 
         // Announce as connected immediately — the mock is ready as soon as StartAsync returns.
         IsConnected = true;
@@ -53,7 +55,7 @@ public sealed class MockRealtimeClient : IRealtimeClient
                 {
                     // The delay observes the token, so StopAsync ends the loop mid-wait. With no
                     // stop, the three messages arrive about 12, 24 and 36 seconds after start.
-                    await Task.Delay(TimeSpan.FromSeconds(12), _cts!.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(12), token);
                     var entry = s;
                     var payload = JsonSerializer.SerializeToElement(new
                     {

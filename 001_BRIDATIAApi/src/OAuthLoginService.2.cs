@@ -97,7 +97,7 @@ public sealed class OAuthLoginService
                 redirectUri = prefix;
                 return listener;
             }
-            catch { /* port taken - try next */ }
+            catch { listener.Close(); /* port taken - try next */ }
         }
         throw new InvalidOperationException("No free localhost port for the sign-in redirect.");
     }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
@@ -31,10 +32,13 @@ public sealed class OAuthLoginService
             // 32 random bytes give 64 hex characters. Only a redirect echoing this exact value
             // (ordinal compare) is accepted.
             var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            // PKCE (RFC 7636): only the holder of the verifier can swap the code for tokens.
+            var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            var codeChallenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
             var authorize =
                 $"{_options.OAuthAuthorizeUrl}?client_id={Uri.EscapeDataString(_options.OAuthClientId)}&response_type=code" +
                 $"&scope={Uri.EscapeDataString(_options.OAuthScopes)}&redirect_uri={Uri.EscapeDataString(redirectUri)}" +
-                $"&state={Uri.EscapeDataString(state)}";
+                $"&state={Uri.EscapeDataString(state)}&code_challenge={codeChallenge}&code_challenge_method=S256";
             Process.Start(new ProcessStartInfo(authorize) { UseShellExecute = true });
 
             // Linked so that either the caller's token or the five-minute limit ends the wait with
@@ -81,6 +85,7 @@ public sealed class OAuthLoginService
                 ["code"] = code,
                 ["redirect_uri"] = redirectUri,
                 ["client_id"] = _options.OAuthClientId,
+                ["code_verifier"] = codeVerifier,
             }, ct);
         }
         finally
@@ -120,7 +125,8 @@ public sealed class OAuthLoginService
             }
             catch
             {
-                // port taken — try the next
+                // port taken — release this listener and try the next
+                listener.Close();
             }
         }
         throw new InvalidOperationException("No free localhost port for the sign-in redirect.");

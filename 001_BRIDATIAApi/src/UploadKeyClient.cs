@@ -61,8 +61,8 @@ public sealed class UploadKeyClient
             // non-empty key.
             return dto is { Key.Length: > 0 } ? new UploadKey(dto.Key, dto.ExpiresAt) : null;
         }
-        catch (OperationCanceledException) { throw; }
-        catch { return null; } // a key request failing is non-fatal; callers retry
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch { return null; } // a key request failing or timing out is non-fatal; callers retry
     }
 
     /// <summary>

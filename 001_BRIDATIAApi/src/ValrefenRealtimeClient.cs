@@ -100,13 +100,16 @@ public sealed class ValrefenRealtimeClient : IRealtimeClient
     {
         var buffer = new byte[16 * 1024];
         var message = new StringBuilder();
+        // One decoder across reads keeps a UTF-8 character split between two reads intact.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
         while (_socket is { State: WebSocketState.Open } && !ct.IsCancellationRequested)
         {
             var result = await _socket.ReceiveAsync(buffer, ct);
             if (result.MessageType == WebSocketMessageType.Close) return;
 
-            message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            message.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
             if (!result.EndOfMessage) continue;
 
             var frame = message.ToString();

@@ -8,6 +8,8 @@ public sealed class WowForeverPresence(WowForeverService service) : IGamePresenc
 {
 	private System.Threading.Timer? _timer;
 	private GamePresence _current;
+	// The timer and the service's Changed event both recompute; one at a time keeps events in order.
+	private readonly System.Threading.Lock _gate = new();
 
 	public GamePresence Current => _current;
 
@@ -24,6 +26,7 @@ public sealed class WowForeverPresence(WowForeverService service) : IGamePresenc
 
 	private void Recompute()
 	{
+		using var scope = _gate.EnterScope();
 		GamePresence next;
 		try
 		{

@@ -132,9 +132,16 @@ public sealed class WowForeverService : IDisposable
 
         if (changed)
         {
-            _seenWrites.Clear(); // re-read from the new account directories
-            // Counters restart for the new install, but the last upload time carries over.
-            Stats = WowForeverStats.Empty with { LastUploadAt = Stats.LastUploadAt };
+            // Under the refresh gate, so a refresh running on the timer neither sees the fingerprints
+            // cleared midway nor writes the old install's Stats over the reset.
+            await _refreshGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                _seenWrites.Clear(); // re-read from the new account directories
+                // Counters restart for the new install, but the last upload time carries over.
+                Stats = WowForeverStats.Empty with { LastUploadAt = Stats.LastUploadAt };
+            }
+            finally { _refreshGate.Release(); }
         }
 
         Changed?.Invoke();
@@ -347,6 +354,8 @@ public sealed class WowForeverService : IDisposable
                 var snapshots = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
                 var newWrites = new List<AddonSnapshot>();
                 DateTimeOffset? lastSaved = null;
+                // Every file still there is recorded again below; a deleted one must not linger.
+                _seenWrites.Clear();
 
                 foreach (var file in files)
                 {

@@ -52,7 +52,17 @@ public class App : Avalonia.Application
             mainWindow.Show();
             DevSnapshots.ScheduleIfRequested(mainWindow, mainVm);
 
-            desktop.ShutdownRequested += async (_, _) => await CompanionServices.StopAsync(Services);
+            // The first request is held until the services have stopped, then the app shuts down
+            // for real (Shutdown raises no further request).
+            var stopping = false;
+            desktop.ShutdownRequested += async (_, e) =>
+            {
+                e.Cancel = true;
+                if (stopping) return;
+                stopping = true;
+                await CompanionServices.StopAsync(Services);
+                desktop.Shutdown();
+            };
 
             // Started only after the window is shown and the shutdown handler is attached.
             CompanionServices.Start(Services);

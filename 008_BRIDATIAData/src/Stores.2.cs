@@ -40,7 +40,7 @@ public sealed class MatchStore : IMatchStore
         cmd.Parameters.AddWithValue("$mode", (int)m.Mode);
         cmd.Parameters.AddWithValue("$fmt", (int)m.Format);
         cmd.Parameters.AddWithValue("$src", (int)m.Source);
-        // A null WentFirst is stored as 1, so on read it comes back as true.
+        // WentFirst is a plain bool: stored as 1 or 0.
         cmd.Parameters.AddWithValue("$first", m.WentFirst != false ? 1 : 0);
         cmd.Parameters.AddWithValue("$turns", m.Turns);
         // Truncates to whole seconds; 90.9 s is stored as 90.

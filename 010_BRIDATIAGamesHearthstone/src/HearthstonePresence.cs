@@ -12,6 +12,7 @@ public sealed class HearthstonePresence : IGamePresenceSource, IDisposable
     private Timer?        _timer;
     private bool          _inGame;
     private GamePresence  _current = GamePresence.NotInstalled;
+    private readonly Lock _gate = new();
 
     public GamePresence Current => _current;
     public event EventHandler<PresenceChangedEventArgs>? PresenceChanged;
@@ -36,6 +37,8 @@ public sealed class HearthstonePresence : IGamePresenceSource, IDisposable
     /// </summary>
     private void Recompute()
     {
+        // One at a time: a timer tick and SetInGame must not overwrite each other's newer state.
+        using var scope = _gate.EnterScope();
         var running = HearthstoneInstall.IsRunning();
         var found   = running || HearthstoneInstall.CandidateLogDirs().Any(Directory.Exists);
 

@@ -82,6 +82,7 @@ public sealed partial class PowerEntityTracker
 
     private readonly Dictionary<int, HsEntity> _entities = new();
     private readonly Dictionary<int, int> _playerEntityToPlayerId = new(); // entityId → playerId(1|2)
+    private readonly Dictionary<string, int> _playerNameToPlayerId = new(StringComparer.Ordinal); // name → playerId
 
     private int _localPlayerId;
     private bool _localFromName;
@@ -106,6 +107,7 @@ public sealed partial class PowerEntityTracker
     {
         _entities.Clear();
         _playerEntityToPlayerId.Clear();
+        _playerNameToPlayerId.Clear();
         _localPlayerId = 0;
         _localFromName = false;
         _inMulligan = true;
@@ -134,6 +136,8 @@ public sealed partial class PowerEntityTracker
 
         if (PlayerNameRx().Match(line) is { Success: true } pn)
         {
+            // Kept so that TAG_CHANGE lines naming a player (MULLIGAN_STATE) resolve to its id.
+            _playerNameToPlayerId[pn.Groups[2].Value] = int.Parse(pn.Groups[1].Value);
             // '#' 付きのタグ名が見えるのは本人の名前だけ。
             if (pn.Groups[2].Value.Contains('#'))
             {
@@ -283,8 +287,8 @@ public sealed partial class PowerEntityTracker
                 if (int.TryParse(value, out var t)) TurnChanged?.Invoke(t);
                 break;
             case "MULLIGAN_STATE":
-                // While _localPlayerId is still 0, a DONE from a player that resolves to 0 also
-                // ends the mulligan.
+                // The player may be named, numbered or bracketed. While _localPlayerId is still 0, a
+                // DONE from a player that resolves to 0 also ends the mulligan.
                 if (value == "DONE" && ResolvePlayerId(entityRef) == _localPlayerId)
                     _inMulligan = false;
                 break;
@@ -336,6 +340,9 @@ public sealed partial class PowerEntityTracker
         if (ent is not null &&
             _playerEntityToPlayerId.TryGetValue(ent.Id, out var pid))
             return pid;
+        // A player named in the reference, e.g. "Me#1234".
+        if (ent is null && _playerNameToPlayerId.TryGetValue(entityRef.Trim(), out var named))
+            return named;
         // Falls back to the controller when the entity is not a mapped player entity; 0 when
         // nothing resolves.
         return ent?.Controller ?? 0;

@@ -36,9 +36,9 @@ public sealed class StubMemoryReader : IHearthstoneMemoryReader
             // The roll depends only on the card id, so the same id always yields the same counts.
             var roll = StableRoll(card.Id);
             var max = card.Rarity == CardRarity.Legendary ? 1 : 2;
-            // Gives 0 to max copies. For example, with max 2 and roll 7: 7 % 3 + 1 = 2, Min(2, 2)
-            // = 2, and 7 % 2 = 1 copy. With roll 6, the Min is 1, so 6 % 1 = 0 copies.
-            var normal = roll % Math.Min(max, roll % (max + 1) + 1);
+            // Gives 0 to max copies. For example, with max 2: roll 6 gives 6 % 3 = 0 copies, roll 7
+            // gives 1 and roll 8 gives 2.
+            var normal = roll % (max + 1);
             // About one card in eleven gets a golden copy, independent of the normal count.
             var golden = roll % 11 == 0 ? 1 : 0;
             // Cards with no copies are left out rather than listed as zero.

@@ -341,8 +341,8 @@ public sealed class UnitySpyMemoryReader : IHearthstoneMemoryReader, IDisposable
     if (Arr(list, "_items", "m_items") is not { } items) return null;
 
     var size = Int(list, "_size", "m_size");
-    // For example, _size 0 with 8 slots keeps all 8, which may include stale values.
-    if (size <= 0 || size > items.Length) size = items.Length; // unknown/corrupt count: all slots
+    // _size 0 is an empty list, whatever its 8 slots still hold.
+    if (size < 0 || size > items.Length) size = items.Length; // corrupt count: all slots
 
     return items.Take(size).ToArray();
   }

@@ -88,7 +88,8 @@ app.MapGet("/oauth/authorize", (HttpRequest r) =>
         return Results.BadRequest(new { error = "invalid_request", error_description = "response_type=code and a loopback http redirect_uri are needed" });
     // Approved at once: the code is bound to the redirect_uri and client_id it was asked for.
     var code = Secret();
-    codes[code] = new AuthCode(redirect, r.Query["client_id"].ToString(), r.Query["scope"].ToString(), DateTimeOffset.UtcNow.AddMinutes(5));
+    codes[code] = new AuthCode(redirect, r.Query["client_id"].ToString(), r.Query["scope"].ToString(), DateTimeOffset.UtcNow.AddMinutes(5),
+        r.Query["code_challenge"].ToString());
     var target = redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + Uri.EscapeDataString(code);
     if (state.Length > 0) target += "&state=" + Uri.EscapeDataString(state);
     log.LogInformation("authorize: approved {User}, redirecting to {Redirect}", userName, redirect);
@@ -102,9 +103,12 @@ app.MapPost("/oauth/token", async (HttpRequest r) =>
     switch (form["grant_type"].ToString())
     {
         case "authorization_code":
-            // A code is good once, before it expires, with the redirect_uri and client_id it was issued for.
+            // A code is good once, before it expires, with the redirect_uri and client_id it was issued for,
+            // and (PKCE, S256) with the verifier of the challenge it was asked with.
             if (!codes.TryRemove(form["code"].ToString(), out var code) || code.Expires < DateTimeOffset.UtcNow
-                || code.RedirectUri != form["redirect_uri"] || code.ClientId != form["client_id"])
+                || code.RedirectUri != form["redirect_uri"] || code.ClientId != form["client_id"]
+                || (code.Challenge.Length > 0 && code.Challenge != System.Buffers.Text.Base64Url.EncodeToString(
+                    SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(form["code_verifier"].ToString())))))
                 return Results.BadRequest(new { error = "invalid_grant" });
             return Results.Json(IssueTokens(code.Scope));
         case "refresh_token":
@@ -449,7 +453,7 @@ async Task Broadcast(string evt, JsonNode? dt, bool joinedOnly)
         await conn.SendAsync(evt, dt?.DeepClone(), web);
 }
 
-record AuthCode(string RedirectUri, string ClientId, string Scope, DateTimeOffset Expires);
+record AuthCode(string RedirectUri, string ClientId, string Scope, DateTimeOffset Expires, string Challenge);
 record UploadKeyRec(string Key, string DeviceHash, string? UserId, DateTimeOffset ExpiresAt);
 record DeckRec(string Game, string RemoteId, JsonNode Deck);
 record BatchRec(string Id, string Game, string Sha256, int Entries, byte[] Body, string Key, DateTimeOffset At);

@@ -158,8 +158,11 @@ public sealed class UploadQueue : IDisposable
             // counter breaks ties within one millisecond.
             var name = $"{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds():D14}-" +
                        $"{Interlocked.Increment(ref _seq):D4}-{env.Kind}.json";
-            await File.WriteAllTextAsync(Path.Combine(_dir, name.ToLowerInvariant()),
-                                         JsonSerializer.Serialize(env, Json));
+            // Written under a .tmp name and then renamed, so a flush (which reads only *.json) never
+            // sees a half-written item.
+            var path = Path.Combine(_dir, name.ToLowerInvariant());
+            await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(env, Json));
+            File.Move(path + ".tmp", path);
         }
         finally { _writeGate.Release(); }
     }
@@ -183,9 +186,11 @@ public sealed class UploadQueue : IDisposable
                 if (!_canUpload()) return;
 
                 UploadResult result;
-                // Any failure other than cancellation counts as RetryLater and ends the pass.
+                // A payload that does not read back is Rejected; any other failure other than
+                // cancellation counts as RetryLater and ends the pass.
                 try { result = await DispatchAsync(env, ct); }
                 catch (OperationCanceledException) { throw; }
+                catch (JsonException) { result = new UploadResult(BatchUploadOutcome.Rejected, null, "Unreadable payload."); }
                 catch { result = new UploadResult(BatchUploadOutcome.RetryLater, null, null); }
 
                 switch (result.Outcome)
@@ -229,24 +234,24 @@ public sealed class UploadQueue : IDisposable
         return env.Kind switch
         {
             Kind.Collection      => await _api.UploadCollectionAsync(
-                                        JsonSerializer.Deserialize<CollectionSnapshot>(env.Payload, Json)!, ct),
+                                        JsonSerializer.Deserialize<CollectionSnapshot>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
             Kind.Match           => await _api.UploadMatchAsync(
-                                        JsonSerializer.Deserialize<Match>(env.Payload, Json)!, ct),
+                                        JsonSerializer.Deserialize<Match>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
             Kind.DeckPublish     => await PublishAsync(env, ct),
             Kind.DeckDelete      => await _api.DeleteDeckAsync(env.EntityId!, env.OpId!, ct),
             Kind.DeckStats       => await _api.UpdateDeckStatsAsync(env.EntityId!,
-                                        JsonSerializer.Deserialize<DeckStats>(env.Payload, Json)!, env.OpId!, ct),
+                                        JsonSerializer.Deserialize<DeckStats>(env.Payload, Json) ?? throw new JsonException("Empty payload."), env.OpId!, ct),
             Kind.DeckVisibility  => await _api.SetDeckVisibilityAsync(env.EntityId!, env.Payload == "true",
                                         env.OpId!, ct),
             Kind.Packs           => await _api.UploadPacksAsync(game,
-                                        JsonSerializer.Deserialize<List<PackStack>>(env.Payload, Json)!, ct),
+                                        JsonSerializer.Deserialize<List<PackStack>>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
             _                    => new UploadResult(BatchUploadOutcome.Rejected, null, "Unknown upload kind.")
         };
     }
 
     async Task<UploadResult> PublishAsync(Envelope env, CancellationToken ct)
     {
-        var (deck, stats) = JsonSerializer.Deserialize<DeckPublishPayload>(env.Payload, Json)!;
+        var (deck, stats) = JsonSerializer.Deserialize<DeckPublishPayload>(env.Payload, Json) ?? throw new JsonException("Empty payload.");
         return await _api.PublishDeckAsync(deck, stats, env.OpId!, ct);
     }
 

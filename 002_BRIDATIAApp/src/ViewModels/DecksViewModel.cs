@@ -95,7 +95,12 @@ public sealed partial class DecksViewModel : PageViewModel
             _toasts.Show("No deck code", "This deck has no cards to encode.", ToastKind.Warning);
             return;
         }
-        try { await PlatformServices.Clipboard.SetTextAsync(code); } catch { }
+        try { await PlatformServices.Clipboard.SetTextAsync(code); }
+        catch
+        {
+            _toasts.Show("Couldn't copy the deck code", "The clipboard is busy. Try again.", ToastKind.Warning);
+            return;
+        }
         _toasts.Show("Deck code copied", row.Name, ToastKind.Success);
     }
 

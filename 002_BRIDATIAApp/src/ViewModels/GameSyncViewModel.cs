@@ -86,7 +86,11 @@ public sealed partial class GameSyncViewModel : PageViewModel
             TopNews.Clear();
             foreach (var a in articles) TopNews.Add(new NewsCardViewModel(a));
         }
-        catch { /* news is optional here, not an error */ }
+        catch
+        {
+            // News is optional here, not an error, but another game's cards must not stay.
+            if (_state.CurrentGame == game2) TopNews.Clear();
+        }
         HasNews = TopNews.Count > 0;
     }
 

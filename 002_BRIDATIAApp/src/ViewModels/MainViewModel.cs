@@ -61,11 +61,13 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task RefreshNewsBadgeAsync()
     {
-        var unread = await _newsBadge.GetUnreadAsync(State.CurrentGame);
+        var game = State.CurrentGame;
+        var unread = await _newsBadge.GetUnreadAsync(game);
         // The count is fetched asynchronously, and the property update is sent through
-        // UiThread.InvokeAsync.
+        // UiThread.InvokeAsync; a count for a game no longer selected is dropped.
         await UiThread.InvokeAsync(() =>
         {
+            if (game != State.CurrentGame) return;
             UnreadNews = unread;
             // UnreadNewsText is computed and not linked to UnreadNews, so it needs its own
             // notification.
@@ -222,6 +224,7 @@ public sealed partial class MainViewModel : ObservableObject
                         foreach (var g in Games) g.IsSelected = g == tile;
                         State.CurrentGame = tile.Descriptor.Id;
                         RaiseGameChanged();
+                        _ = RefreshNewsBadgeAsync();
                     }
                 }
                 // The section is restored after the game, so IsSectionAvailable checks it against
@@ -258,10 +261,12 @@ public sealed partial class MainViewModel : ObservableObject
         // pop the login prompt, while starting signed out still shows it.
         if (_wasAuthenticated && !Auth.IsAuthenticated)
             LoginDismissed = true;
+        // Only signing in goes Home; a profile or token refresh while signed in leaves the page.
+        var signedIn = !_wasAuthenticated && Auth.IsAuthenticated;
         _wasAuthenticated = Auth.IsAuthenticated;
         OnPropertyChanged(nameof(ShowLogin));
 
-        if (Auth.IsAuthenticated)
+        if (signedIn)
         {
             Navigate(AppSection.Home);
         }

@@ -98,7 +98,8 @@ public sealed class AppCoordinator
         CaptureCollectionAsync(silent: true);
         ImportDecksAsync(silent: true);
         CapturePacksAsync(silent: true);
-        CatchUpMissedMatchesAsync();
+        // The flush waits for the catch-up, so a recovered match is not uploaded by both.
+        await CatchUpMissedMatchesAsync();
         FlushPendingAsync();
 
         // Keep pack stats fresh. Quest progress and freshly opened packs don't
@@ -145,8 +146,11 @@ public sealed class AppCoordinator
             // loaded its current card data — capture while it's in memory.
             bool justEnteredMenu = e.Presence is GamePresence.InMenu or GamePresence.InCollection &
                                    _lastPresence is GamePresence.Unknown or GamePresence.NotRunning;
-            // This is updated for every game's events, not only the current one.
-            _lastPresence = e.Presence;
+            // Only the current game's events move it, so another game cannot hide a menu entry.
+            if (e.Game == _state.CurrentGame)
+            {
+                _lastPresence = e.Presence;
+            }
 
             if (justEnteredMenu && e.Game == _state.CurrentGame)
             {

@@ -180,9 +180,8 @@ public sealed partial class DashboardViewModel : PageViewModel
                 foreach (var item in items)
                     TopNews.Add(new NewsCardViewModel(item));
             }
-            catch { }
-            // Set outside the try, so a failed news request leaves the previous cards in place and
-            // the flag follows them.
+            catch { TopNews.Clear(); }
+            // Set outside the try; a failed news request clears the cards, so no other game's stay.
             HasNews = TopNews.Count > 0;
         });
     }

@@ -81,9 +81,13 @@ public sealed partial class DecksViewModel : PageViewModel
             toasts.Show("No deck code", "This deck has no cards to encode.", ToastKind.Warning);
             return;
         }
-        // Clipboard failures are swallowed, so the success toast still shows even when nothing was
-        // copied.
-        try { System.Windows.Clipboard.SetText(code); } catch { }
+        // A clipboard failure shows instead of the success toast.
+        try { System.Windows.Clipboard.SetText(code); }
+        catch
+        {
+            toasts.Show("Couldn't copy the deck code", "The clipboard is busy. Try again.", ToastKind.Warning);
+            return;
+        }
         toasts.Show("Deck code copied", row.Name, ToastKind.Success);
     }
 
@@ -145,9 +149,13 @@ public sealed partial class DecksViewModel : PageViewModel
     private async Task Unpublish(DeckRowViewModel row)
     {
         if (row.Deck.RemoteId is null) return;
-        // A failed remote withdrawal is ignored; the local link is cleared anyway, so the deck
-        // shows as unpublished even if it stays online.
-        try { await api.UnpublishDeckAsync(row.Deck.RemoteId); } catch { }
+        // A failed remote withdrawal keeps the local link, so the deck still shows as published.
+        try { await api.UnpublishDeckAsync(row.Deck.RemoteId); }
+        catch (Exception ex)
+        {
+            toasts.Show("Unpublish failed", ex.Message, ToastKind.Warning);
+            return;
+        }
         await deckStore.UpsertAsync(row.Deck with { RemoteId = null });
         toasts.Show("Deck unpublished", row.Name, ToastKind.Info);
         await ActivateAsync();

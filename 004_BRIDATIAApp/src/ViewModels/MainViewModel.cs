@@ -31,11 +31,13 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task RefreshNewsBadgeAsync()
     {
-        var count = await _newsBadge.GetUnreadAsync(State.CurrentGame);
+        var game = State.CurrentGame;
+        var count = await _newsBadge.GetUnreadAsync(game);
         // The count may come back off the UI thread. The ?. skips the update when no application
-        // is running.
+        // is running; a count for a game no longer selected is dropped.
         App.Current?.Dispatcher.Invoke(() =>
         {
+            if (game != State.CurrentGame) return;
             UnreadNews = count;
             OnPropertyChanged(nameof(UnreadNewsText));
         });
@@ -136,6 +138,7 @@ public sealed partial class MainViewModel : ObservableObject
                         foreach (var g in Games) g.IsSelected = g == tile;
                         State.CurrentGame = tile.Descriptor.Id;
                         OnPropertyChanged(nameof(ActiveGameName));
+                        RefreshNewsBadgeAsync();
                     }
                 }
                 // An unknown or stale section name fails TryParse, and the current section is

@@ -135,7 +135,9 @@ public sealed class AssetToBitmap : IValueConverter
         Bitmap? bitmap = null;
         try
         {
-            bitmap = new Bitmap(AssetLoader.Open(new Uri("avares://BRIDATIA.App.Desktop" + (path.StartsWith('/') ? path : "/" + path))));
+            // The bitmap decodes the whole stream, so the stream is closed once it is built.
+            using var stream = AssetLoader.Open(new Uri("avares://BRIDATIA.App.Desktop" + (path.StartsWith('/') ? path : "/" + path)));
+            bitmap = new Bitmap(stream);
         }
         catch { }
         Cache[path] = bitmap;

@@ -195,9 +195,16 @@ public abstract class DataSyncGameService : IDataSyncGame, IDisposable
         await _settings.SetAsync(_sharingKey, enabled ? "1" : "0").ConfigureAwait(false);
         if (!enabled)
         {
-            // Uncancellable, so a caller cannot stop the reset partway.
-            await _sync.ResetAsync(CancellationToken.None).ConfigureAwait(false);
-            _status = _status with { LastQueued = 0, LastError = null };
+            // Behind the sync gate: a running pass finishes (and, seeing sharing off, sends nothing)
+            // before the outbox is reset, so it cannot queue into it again afterwards.
+            await _syncGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                // Uncancellable, so a caller cannot stop the reset partway.
+                await _sync.ResetAsync(CancellationToken.None).ConfigureAwait(false);
+                _status = _status with { LastQueued = 0, LastError = null };
+            }
+            finally { _syncGate.Release(); }
         }
         RaiseChanged();
         // Changed fires first, so the page shows sharing on before the pass marks itself busy.
@@ -242,6 +249,7 @@ public abstract class DataSyncGameService : IDataSyncGame, IDisposable
 
             // --- capture ---
             IReadOnlyList<SyncSnapshot> snapshots = Array.Empty<SyncSnapshot>();
+            var captureFailed = false;
             try
             {
                 snapshots = await ReadSnapshotsAsync(ct).ConfigureAwait(false);
@@ -249,6 +257,7 @@ public abstract class DataSyncGameService : IDataSyncGame, IDisposable
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
+                captureFailed = true;
                 _status = _status with { LastError = ex.Message };
                 // Capture failed, but any already-queued outbox batches may still upload.
             }
@@ -275,13 +284,15 @@ public abstract class DataSyncGameService : IDataSyncGame, IDisposable
                 };
             }
 
-            // --- upload: saved work always goes; eligibility only gates sends ---
-            if (_canUpload())
+            // --- upload: saved work always goes; eligibility only gates sends, and nothing goes
+            // once sharing was turned off during the pass ---
+            if (SharingEnabled && _canUpload())
             {
                 var flushResult = await _sync.FlushAsync(_uploader, ct).ConfigureAwait(false);
 
+                // An upload clears an earlier error, unless this pass's capture failed.
                 if (flushResult.Uploaded > 0)
-                    _status = _status with { LastUploadAt = DateTimeOffset.UtcNow };
+                    _status = _status with { LastUploadAt = DateTimeOffset.UtcNow, LastError = captureFailed ? _status.LastError : null };
                 if (flushResult.Stalled)
                     _status = _status with { LastError = "Upload paused — will retry." };
             }
@@ -313,6 +324,7 @@ public abstract class DataSyncGameService : IDataSyncGame, IDisposable
             await _syncGate.WaitAsync().ConfigureAwait(false);
             try
             {
+                if (!SharingEnabled) return;   // turned off while this tick waited
                 var result = await _sync.FlushAsync(_uploader, CancellationToken.None).ConfigureAwait(false);
                 if (result.Uploaded > 0)
                 {

@@ -99,6 +99,8 @@ public class ClientTests
                          : ""));
             if (req.Content is StreamContent) zip = await req.Content.ReadAsByteArrayAsync();
             var status = statuses.Dequeue();
+            // 0: the server answers slower than HttpClient.Timeout, which HttpClient reports this way.
+            if (status == 0) throw new TaskCanceledException("HttpClient.Timeout elapsed", new TimeoutException());
             return status == 200 ? FakeHandler.Json("""{"remoteId":"r1"}""") : new HttpResponseMessage((HttpStatusCode)status);
         });
         var api = new IxneLorApiClient(http, new SignedIn(), new KeyCache(new UploadKeyClient(http, Options)), Options);
@@ -115,6 +117,7 @@ public class ClientTests
         Assert.True((await Send(409)).Accepted);
         Assert.Equal(BatchUploadOutcome.Rejected, (await Send(422)).Outcome);
         Assert.Equal(BatchUploadOutcome.RetryLater, (await Send(503)).Outcome);
+        Assert.Equal(BatchUploadOutcome.RetryLater, (await Send(0)).Outcome);
         // 401: the key is dropped, a fresh one fetched and the upload sent once more.
         Assert.Equal(BatchUploadOutcome.Accepted, (await Send(401, 200)).Outcome);
         Assert.EndsWith("Bearer k2 op=op-1", sent[^1]);

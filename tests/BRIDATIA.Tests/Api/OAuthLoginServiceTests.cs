@@ -1,4 +1,7 @@
+using System.Buffers.Text;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 using BRIDATIA.Api;
 using Xunit;
@@ -43,6 +46,9 @@ public class OAuthLoginServiceTests
         Assert.Equal(("at1", "rt1"), (tokens.AccessToken, tokens.RefreshToken));
         Assert.InRange(tokens.ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(29), TimeSpan.FromMinutes(30));
         Assert.Equal(("authorization_code", "good", q["redirect_uri"]), (forms[0]["grant_type"], forms[0]["code"], forms[0]["redirect_uri"]));
+        // PKCE: the token request carries the verifier whose S256 hash went to the authorize page.
+        Assert.Equal("S256", q["code_challenge_method"]);
+        Assert.Equal(q["code_challenge"], Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(forms[0]["code_verifier"]))));
 
         var refreshed = await oauth.RefreshAsync("rt1");
         Assert.Equal("at2", refreshed.AccessToken);

@@ -197,6 +197,8 @@ public class CompanionServicesTests
         {
             using var sp = await StartAsync();
             var auth = sp.GetRequiredService<AuthState>();
+            var main = sp.GetRequiredService<MainViewModel>();
+            main.NavigateCommand.Execute(AppSection.Matches);
             var connect = sp.GetRequiredService<LoginViewModel>().ConnectCommand.ExecuteAsync(null);
             Assert.True(await WaitUntil(() => File.Exists(url)));
             var q = HttpUtility.ParseQueryString(new Uri(File.ReadAllText(url)).Query);
@@ -206,6 +208,11 @@ public class CompanionServicesTests
             Assert.Equal("tester", auth.Account?.Username);
             Assert.True(Requested("POST /oauth/token/") && Requested("code=c0de") && Requested("GET /api/v2/me Bearer at-1"));
             Assert.Equal("at-1", new TokenStore().Load()?.Tokens.AccessToken);
+            // Signing in goes Home; a later profile change while signed in leaves the page alone.
+            Assert.Equal(AppSection.Home, main.CurrentSection);
+            main.NavigateCommand.Execute(AppSection.Matches);
+            auth.Account = auth.Account! with { DisplayName = "Tess T." };
+            Assert.Equal(AppSection.Matches, main.CurrentSection);
 
             sp.GetRequiredService<SettingsViewModel>().SignOutCommand.Execute(null);
             Assert.False(auth.IsAuthenticated);

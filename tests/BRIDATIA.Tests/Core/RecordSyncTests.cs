@@ -58,4 +58,36 @@ public class RecordSyncTests
         var rejectedDir = Path.Combine(dir, "rejected");
         Assert.Equal(rejectedFiles, Directory.Exists(rejectedDir) ? Directory.GetFiles(rejectedDir).Length : 0);
     }
+
+    private sealed class MemorySettings : IKeyValueSettings
+    {
+        private readonly Dictionary<string, string?> _values = [];
+        public Task<string?> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));
+        public Task SetAsync(string key, string? value) { _values[key] = value; return Task.CompletedTask; }
+    }
+
+    /// <summary>A game whose read waits until the test lets it go.</summary>
+    private sealed class HeldGame(RecordSync sync, IDataBatchUploader uploader) : DataSyncGameService(
+        GameId.WowForever, new MemorySettings(), sync, uploader, () => true, () => new SyncClientInfo())
+    {
+        public readonly TaskCompletionSource<IReadOnlyList<SyncSnapshot>> Read = new();
+        public override DataSyncConsent Consent => new() { Title = "t", Message = "m", Details = [] };
+        protected override Task<IReadOnlyList<SyncSnapshot>> ReadSnapshotsAsync(CancellationToken ct) => Read.Task;
+    }
+
+    [Fact]
+    public async Task Turning_sharing_off_mid_pass_sends_nothing_and_leaves_the_outbox_empty()
+    {
+        var sync = new RecordSync(TestEnvironment.NewDir(), GameId.WowForever);
+        var uploader = new Uploader(BatchUploadOutcome.Accepted);
+        using var game = new HeldGame(sync, uploader);
+        await game.SetSharingAsync(true);       // starts a pass, held in its read
+        var off = game.SetSharingAsync(false);
+        game.Read.SetResult([Snapshot(("a", 1))]);
+        await off;
+        for (var i = 0; i < 100 && game.Status.Busy; i++) await Task.Delay(50);
+
+        Assert.Empty(uploader.Seen);
+        Assert.Empty(sync.Outbox());
+    }
 }

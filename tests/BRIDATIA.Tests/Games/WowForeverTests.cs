@@ -193,6 +193,21 @@ public sealed class WowForeverTests
 
         await service.SyncNowAsync();
         Assert.Single(api.ReceivedBatches);
+
+        // A second account's file, then that account removed: once re-read, a poll finds nothing new.
+        var second = Path.Combine(flavor, "WTF", "Account", "ACCOUNT2", "SavedVariables");
+        Directory.CreateDirectory(second);
+        File.WriteAllText(Path.Combine(second, "IxneLor.lua"), SavedVariables);
+        await service.SyncNowAsync();
+        Directory.Delete(Path.Combine(flavor, "WTF", "Account", "ACCOUNT2"), recursive: true);
+        await service.SyncNowAsync();
+        Assert.Equal(1, service.Stats.Files);
+        var polled = 0;
+        service.Changed += () => polled++;
+        service.Start();    // its first poll runs at once
+        await Task.Delay(1500);
+        service.Stop();
+        Assert.Equal(0, polled);
     }
 
     [Fact]

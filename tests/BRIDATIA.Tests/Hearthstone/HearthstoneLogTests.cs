@@ -55,6 +55,16 @@ public class HearthstoneLogTests
         Assert.Equal("Big Spells", live.Current.MyDeckName);
         Assert.Equal(2, live.Current.MyDeck.Single(l => l.Name == "Fireball").Remaining);
         Assert.Contains(live.Current.MyDeck, l => l.CardId == "dbf:99999");
+
+        // The local player, named, ends the mulligan; a card the opponent then makes shows as created.
+        foreach (var line in new[] { P("09:02:00.0000000", "    Player EntityID=2 PlayerID=1 GameAccountId=[hi=1 lo=2]"),
+                     "D 09:02:00.0000000 GameState.DebugPrintGame() - PlayerID=1, PlayerName=Me#1234",
+                     P("09:02:01.0000000", "TAG_CHANGE Entity=Me#1234 tag=MULLIGAN_STATE value=DONE"),
+                     P("09:03:00.0000000", "    FULL_ENTITY - Creating ID=40 CardID=CS2_029"),
+                     P("09:03:00.0000000", "        tag=CONTROLLER value=2"), P("09:03:00.0000000", "        tag=ZONE value=PLAY"),
+                     P("09:03:01.0000000", "TAG_CHANGE Entity=GameEntity tag=TURN value=3") })
+            feed.Inject(line);
+        Assert.Equal(LiveCardOrigin.Created, live.Current.OpponentSeen.Single(l => l.Name == "Fireball").Origin);
     }
 
     // Job 5: session folders that began after `since` give their matches, each with the deck queued
