@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using BRIDATIA.Core.Abstractions;
 using BRIDATIA.Core.Models;
 using BRIDATIA.Core.Sync;
+using BRIDATIA.Tests.Games;
 using Xunit;
 
 namespace BRIDATIA.Tests.Core;
@@ -57,13 +58,6 @@ public class RecordSyncTests
         Assert.Equal(outcome == BatchUploadOutcome.RetryLater, result.Stalled);
         var rejectedDir = Path.Combine(dir, "rejected");
         Assert.Equal(rejectedFiles, Directory.Exists(rejectedDir) ? Directory.GetFiles(rejectedDir).Length : 0);
-    }
-
-    private sealed class MemorySettings : IKeyValueSettings
-    {
-        private readonly Dictionary<string, string?> _values = [];
-        public Task<string?> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));
-        public Task SetAsync(string key, string? value) { _values[key] = value; return Task.CompletedTask; }
     }
 
     /// <summary>A game whose read waits until the test lets it go.</summary>
