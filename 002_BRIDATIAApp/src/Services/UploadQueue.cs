@@ -234,24 +234,28 @@ public sealed class UploadQueue : IDisposable
         return env.Kind switch
         {
             Kind.Collection      => await _api.UploadCollectionAsync(
-                                        JsonSerializer.Deserialize<CollectionSnapshot>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
+                                        Payload<CollectionSnapshot>(env), ct),
             Kind.Match           => await _api.UploadMatchAsync(
-                                        JsonSerializer.Deserialize<Match>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
+                                        Payload<Match>(env), ct),
             Kind.DeckPublish     => await PublishAsync(env, ct),
             Kind.DeckDelete      => await _api.DeleteDeckAsync(env.EntityId!, env.OpId!, ct),
             Kind.DeckStats       => await _api.UpdateDeckStatsAsync(env.EntityId!,
-                                        JsonSerializer.Deserialize<DeckStats>(env.Payload, Json) ?? throw new JsonException("Empty payload."), env.OpId!, ct),
+                                        Payload<DeckStats>(env), env.OpId!, ct),
             Kind.DeckVisibility  => await _api.SetDeckVisibilityAsync(env.EntityId!, env.Payload == "true",
                                         env.OpId!, ct),
             Kind.Packs           => await _api.UploadPacksAsync(game,
-                                        JsonSerializer.Deserialize<List<PackStack>>(env.Payload, Json) ?? throw new JsonException("Empty payload."), ct),
+                                        Payload<List<PackStack>>(env), ct),
             _                    => new UploadResult(BatchUploadOutcome.Rejected, null, "Unknown upload kind.")
         };
     }
 
+    /// <summary>The item's payload; one that does not read back throws JsonException, so the item is Rejected.</summary>
+    static T Payload<T>(Envelope env) =>
+        JsonSerializer.Deserialize<T>(env.Payload, Json) ?? throw new JsonException("Empty payload.");
+
     async Task<UploadResult> PublishAsync(Envelope env, CancellationToken ct)
     {
-        var (deck, stats) = JsonSerializer.Deserialize<DeckPublishPayload>(env.Payload, Json) ?? throw new JsonException("Empty payload.");
+        var (deck, stats) = Payload<DeckPublishPayload>(env);
         return await _api.PublishDeckAsync(deck, stats, env.OpId!, ct);
     }
 
