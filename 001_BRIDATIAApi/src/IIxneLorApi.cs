@@ -3,7 +3,7 @@ using BRIDATIA.Core.Models;
 namespace BRIDATIA.Api;
 
 /// <summary>
-/// Phase 3 deliverable per execution plan §3.5 `IIxneLorApi`: the client surface of the
+/// The client surface of the
 /// api-dualwield backend — auth, encrypted data writes, deck mirror operations and news.
 /// </summary>
 public interface IIxneLorApi
@@ -24,14 +24,14 @@ public interface IIxneLorApi
     /// </summary>
     Task<UserAccount?> GetMeAsync(CancellationToken ct = default);
 
-    // --- collection (Card 2 / 35 §2.1) ---
+    // --- collection ---
 
     /// <summary>
     /// Encrypt-then-POST the collection snapshot.
     /// </summary>
     Task<UploadResult> UploadCollectionAsync(CollectionSnapshot snapshot, CancellationToken ct = default);
 
-    // --- match history (Card 3 / 4 §2.2) ---
+    // --- match history ---
 
     Task<UploadResult> UploadMatchAsync(Match match, CancellationToken ct = default);
 
@@ -40,30 +40,30 @@ public interface IIxneLorApi
     /// </summary>
     Task<UploadResult> UploadMatchesAsync(IReadOnlyList<Match> matches, CancellationToken ct = default);
 
-    // --- deck mirror (Card 2 §2.1 `POST /decks` + Stage 3 ops) ---
+    // --- deck mirror (`POST /decks` + ops) ---
 
-    /// <summary>Publish a deck mirror (encrypted small-metadata payload — no PII, §5.5).</summary>
+    /// <summary>Publish a deck mirror (encrypted small-metadata payload — no PII).</summary>
     Task<UploadResult> PublishDeckAsync(Deck deck, DeckStats stats, string opId, CancellationToken ct = default);
     /// <summary>Delete a deck mirror. Idempotent via op_id replay.</summary>
     Task<UploadResult> DeleteDeckAsync(string localId, string opId, CancellationToken ct = default);
     /// <summary>Update cached aggregate stats on the mirror row.</summary>
     Task<UploadResult> UpdateDeckStatsAsync(string localId, DeckStats stats, string opId, CancellationToken ct = default);
-    /// <summary>Toggle the per-deck public-sharing flag (§5.4 — per-deck, not per-account).</summary>
+    /// <summary>Toggle the per-deck public-sharing flag (per-deck, not per-account).</summary>
     Task<UploadResult> SetDeckVisibilityAsync(string localId, bool isPublic, string opId, CancellationToken ct = default);
     /// <summary>Fetch a deck mirror, or <c>null</c> when it doesn't exist / 404.</summary>
     Task<DeckRemoteInfo?> GetDeckInfoAsync(string localId, CancellationToken ct = default);
 
-    // --- pack history (Card 2 / 35 §2.3) ---
+    // --- pack history ---
 
     Task<UploadResult> UploadPacksAsync(GameId game, IReadOnlyList<PackStack> stacks, CancellationToken ct = default);
 
-    // --- services primitives (Batch 2) ---
+    // --- services primitives ---
 
     /// <summary>Encrypt-then-POST a batch of heterogeneous overlay-read items as
     /// <c>POST /data/batch</c>, newest-wins per key server-side.</summary>
     Task<BatchUploadOutcome> UploadDataBatchAsync(DataBatch batch, CancellationToken ct = default);
 
-    /// <summary>Fetch the server news feed (<c>GET /news</c>, Card 30/49 — read-only side-channel,
+    /// <summary>Fetch the server news feed (<c>GET /news</c> — read-only side-channel,
     /// no encryption/signing).</summary>
     Task<IReadOnlyList<NewsItem>> GetNewsAsync(GameId game, int take = 20, CancellationToken ct = default);
 }

@@ -4,8 +4,8 @@ using BRIDATIA.Core.Models;
 namespace BRIDATIA.Api;
 
 /// <summary>
-/// Fetches the server-side news feed (`GET /news`, Cards 30 + 49 handled).
-/// Split out from <see cref="IIxneLorApi"/> per plan doc §3.9.6 for testability.
+/// Fetches the server-side news feed (`GET /news`).
+/// Split out from <see cref="IIxneLorApi"/> for testability.
 /// </summary>
 public interface INewsFeedClient
 {

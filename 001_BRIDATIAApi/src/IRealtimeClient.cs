@@ -1,13 +1,11 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using BRIDATIA.Core.Models;
-using WebSocket = System.Net.WebSockets.ClientWebSocket;
-using WebSocketManaged = System.Net.WebSockets.WebSocket;
 
 namespace BRIDATIA.Api;
 
 /// <summary>
-/// Client surface for the realtime half of the platform spec (§2.4 'live namespace').
+/// Client surface for the realtime half of the platform ('live namespace').
 /// Implementations are pure client surface — they don't hold any data of their own;
 /// consumers wire the events to their own handlers.
 ///
@@ -19,7 +17,7 @@ public interface IRealtimeClient
 {
     bool IsConnected { get; }
     event Action<bool> ConnectionChanged;        // raised on connect/disconnect transitions
-    event Action<RealtimeMessage> MessageReceived; // every message regardless of type — caller routes by .Type
+    event Action<RealtimeMessage> MessageReceived; // every message regardless of type — caller routes by .EventName
 
     /// <summary>
     /// Attach handlers before starting. MockRealtimeClient raises ConnectionChanged inside

@@ -63,7 +63,7 @@ namespace BRIDATIA.Api
         /// Sends an upload authorised by the upload key. A 401/403 on the first attempt
         /// invalidates the cached key and retries once with a fresh one.
         /// </summary>
-        private async Task<UploadResult> SendUploadAsync(System.Func<HttpRequestMessage> makeRequest, CancellationToken ct)
+        private async Task<UploadResult> SendUploadAsync(Func<HttpRequestMessage> makeRequest, CancellationToken ct)
         {
             try
             {
@@ -250,13 +250,13 @@ namespace BRIDATIA.Api
             try
             {
                 // a batch file missing on disk cannot be retried
-                if (!System.IO.File.Exists(batch.FilePath))
+                if (!File.Exists(batch.FilePath))
                     return BatchUploadOutcome.Rejected;
                 return (await SendUploadAsync(() =>
                 {
                     // FileShare.Read lets other readers keep the file open while it uploads. The
                     // stream is disposed along with the request's content.
-                    var fs = new System.IO.FileStream(batch.FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                    var fs = new FileStream(batch.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     var req = new HttpRequestMessage(HttpMethod.Post, Url($"games/{batch.Game}/ingest"));
                     req.Content = new StreamContent(fs);
                     req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
@@ -275,7 +275,7 @@ namespace BRIDATIA.Api
             {
                 throw;
             }
-            catch (System.IO.FileNotFoundException)
+            catch (FileNotFoundException)
             {
                 return BatchUploadOutcome.Rejected;
             }

@@ -1,13 +1,9 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using BRIDATIA.Core.Models;
-using WebSocket = System.Net.WebSockets.ClientWebSocket;
-using WebSocketManaged = System.Net.WebSockets.WebSocket;
-using WebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
-using WebSocketState = System.Net.WebSockets.WebSocketState;
 namespace BRIDATIA.Api;
 /// <summary>
-/// Phase 4 deliverable per execution plan §3.6: an in-process <see cref="IRealtimeClient"/>
+/// An in-process <see cref="IRealtimeClient"/>
 /// implementation backing <c>--mock</c> mode. Once started it emits three synthetic
 /// <c>gameFeedEntry</c> messages, one every 12 seconds, unless stopped first.
 ///

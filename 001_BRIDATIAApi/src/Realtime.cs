@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace BRIDATIA.Api
 {
     /// <summary>One realtime message: event name and its data.</summary>
-    public sealed record RealtimeMessage(string Evt, JsonElement Dt);
+    public sealed record RealtimeMessage(string EventName, JsonElement Data);
 
     /// <summary>
     /// WebSocket keepalive + event stream. Reconnects forever with exponential backoff;
@@ -26,12 +26,12 @@ namespace BRIDATIA.Api
         };
 
         private readonly IxneLorApiOptions _options;
-        private readonly System.Func<string?> _usernameProvider;
+        private readonly Func<string?> _usernameProvider;
         private CancellationTokenSource? _cts;
         private Task? _loop;
         private ClientWebSocket? _socket;
 
-        public ValrefenRealtimeClient(IxneLorApiOptions options, System.Func<string?> usernameProvider)
+        public ValrefenRealtimeClient(IxneLorApiOptions options, Func<string?> usernameProvider)
         {
             _options = options;
             _usernameProvider = usernameProvider;
@@ -39,19 +39,19 @@ namespace BRIDATIA.Api
 
         public bool IsConnected { get; private set; }
 
-        public event System.Action<bool>? ConnectionChanged;
+        public event Action<bool>? ConnectionChanged;
 
         /// <summary>Every parsed data message.</summary>
-        public event System.Action<RealtimeMessage>? MessageReceived;
+        public event Action<RealtimeMessage>? MessageReceived;
 
         public Task StartAsync(CancellationToken ct = default)
         {
             // A second call does nothing while a loop exists. The loop runs on its own token
             // source, so only StopAsync ends it.
-            if (_loop is not null) return System.Threading.Tasks.Task.CompletedTask;
+            if (_loop is not null) return Task.CompletedTask;
             _cts = new CancellationTokenSource();
-            _loop = System.Threading.Tasks.Task.Run(() => RunAsync(_cts.Token));
-            return System.Threading.Tasks.Task.CompletedTask;
+            _loop = Task.Run(() => RunAsync(_cts.Token));
+            return Task.CompletedTask;
         }
 
         public async Task StopAsync()
@@ -121,13 +121,13 @@ namespace BRIDATIA.Api
 
                 try
                 {
-                    await System.Threading.Tasks.Task.Delay(backoff, ct);
+                    await Task.Delay(backoff, ct);
                 }
                 catch (OperationCanceledException)
                 {
                     break;
                 }
-                backoff = TimeSpan.FromSeconds(System.Math.Min(backoff.TotalSeconds * 2, 60));
+                backoff = TimeSpan.FromSeconds(Math.Min(backoff.TotalSeconds * 2, 60));
             }
         }
 
@@ -185,7 +185,7 @@ namespace BRIDATIA.Api
             }
         }
 
-        private async System.Threading.Tasks.Task SendAsync(string evt, object dt, CancellationToken ct)
+        private async Task SendAsync(string evt, object dt, CancellationToken ct)
         {
             // Sending on a closed socket silently does nothing.
             if (_socket is not { State: WebSocketState.Open }) return;

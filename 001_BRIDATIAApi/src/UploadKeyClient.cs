@@ -4,13 +4,13 @@ using System.Text.Json;
 
 namespace BRIDATIA.Api;
 
-/// <summary>A device-bound upload key plus its expiry, for the §2.5 rotation gate.</summary>
+/// <summary>A device-bound upload key plus its expiry, for the rotation gate.</summary>
 public sealed record UploadKey(string Key, DateTimeOffset ExpiresAt)
 {
     /// <summary>True once <see cref="ExpiresAt"/> has passed — the 410 rotate-and-retry case.</summary>
     public bool IsExpired => DateTimeOffset.UtcNow >= ExpiresAt;
 
-    /// <summary>True when inside the 1-hour pre-expiry refresh window (§5.5) — rotate ahead so an
+    /// <summary>True when inside the 1-hour pre-expiry refresh window — rotate ahead so an
     /// upload on the last minute doesn't 410.</summary>
     public bool NeedsRefresh => DateTimeOffset.UtcNow >= ExpiresAt - TimeSpan.FromHours(1);
 }
@@ -30,7 +30,7 @@ public sealed class UploadKeyClient
     }
 
     /// <summary>Authenticated key request — the normal path even for a player with no
-    /// Blizzard/AWS credentials (beta requirement: key request is authenticated, not AWS-gated).</summary>
+    /// Blizzard/AWS credentials (the key request is authenticated, not AWS-gated).</summary>
     public Task<UploadKey?> RequestAsync(string accessToken, string deviceHash, string publicKeyBase64, CancellationToken ct = default) =>
         RequestCoreAsync("key", accessToken, deviceHash, publicKeyBase64, ct);
 

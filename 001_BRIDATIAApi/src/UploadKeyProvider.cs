@@ -1,7 +1,7 @@
 namespace BRIDATIA.Api;
 
-/// <summary>The slice of <see cref="AuthFlow"/>/<see cref="TokenStore"/> that upload-key minting
-/// needs, injectable for tests. Implemented by <see cref="AuthFlow"/>.</summary>
+/// <summary>The slice of <see cref="AuthState"/>/<see cref="TokenStore"/> that upload-key minting
+/// needs, injectable for tests. Implemented by <see cref="AuthState"/>.</summary>
 public interface IAuthProvider
 {
     /// <summary>The current access token, <c>null</c> if there isn't one usable.</summary>
@@ -9,9 +9,9 @@ public interface IAuthProvider
 }
 
 /// <summary>Supplies the upload key for the encrypted data writes. A provider implementation
-/// caches the key, rotates it inside the 1-hour pre-expiry window (§5.5), and prefers the
+/// caches the key, rotates it inside the 1-hour pre-expiry window, and prefers the
 /// authenticated key acquisition (<c>POST /key</c>) over the anonymous one when a token is
-/// available — the §3.5 gate design.</summary>
+/// available.</summary>
 public interface IUploadKeyProvider
 {
     /// <summary>

@@ -93,12 +93,12 @@ public sealed class RealtimeCoordinator(IRealtimeClient client, AuthState auth, 
     /// </summary>
     private void Handle(RealtimeMessage msg)
     {
-        switch (msg.Evt)
+        switch (msg.EventName)
         {
             case "news.published":
                 try
                 {
-                    var item = JsonSerializer.Deserialize<NewsItem>(msg.Dt, Json);
+                    var item = JsonSerializer.Deserialize<NewsItem>(msg.Data, Json);
                     // A null payload returns without adding, toasting or raising Changed.
                     if (item is null) return;
                     liveNews.Add(item);
@@ -111,7 +111,7 @@ public sealed class RealtimeCoordinator(IRealtimeClient client, AuthState auth, 
             case "gameFeedEntry":
                 try
                 {
-                    var entry = JsonSerializer.Deserialize<GameFeedEntry>(msg.Dt, Json);
+                    var entry = JsonSerializer.Deserialize<GameFeedEntry>(msg.Data, Json);
                     if (entry is null) return;
                     liveGames.Add(entry);
                     Changed?.Invoke();
@@ -125,8 +125,8 @@ public sealed class RealtimeCoordinator(IRealtimeClient client, AuthState auth, 
                 {
                     // GetString throws on a non-string value, which the catch absorbs. Without a
                     // title no toast appears; the body is optional.
-                    var title = msg.Dt.TryGetProperty("title", out var t) ? t.GetString() : null;
-                    var body = msg.Dt.TryGetProperty("body", out var b) ? b.GetString() : null;
+                    var title = msg.Data.TryGetProperty("title", out var t) ? t.GetString() : null;
+                    var body = msg.Data.TryGetProperty("body", out var b) ? b.GetString() : null;
                     if (title is not null) toasts.Show(title, body);
                 }
                 catch { }

@@ -117,7 +117,7 @@ public sealed class RealtimeCoordinator
 
     private void Handle(RealtimeMessage msg)
     {
-        switch (msg.Evt)
+        switch (msg.EventName)
         {
             case "gameFeedEntry":
                 try
@@ -125,7 +125,7 @@ public sealed class RealtimeCoordinator
                     // A payload that does not fit GameFeedEntry throws and is dropped by the empty
                     // catch, so one bad message cannot break the handler. Unknown event names are
                     // ignored.
-                    var entry = msg.Dt.Deserialize<GameFeedEntry>(Json);
+                    var entry = msg.Data.Deserialize<GameFeedEntry>(Json);
                     if (entry is null) break;
                     Games.Add(entry);
                     Changed?.Invoke();
@@ -135,7 +135,7 @@ public sealed class RealtimeCoordinator
             case "news.published":
                 try
                 {
-                    var news = msg.Dt.Deserialize<BRIDATIA.Core.Models.NewsItem>(Json);
+                    var news = msg.Data.Deserialize<BRIDATIA.Core.Models.NewsItem>(Json);
                     if (news is null) break;
                     News.Add(news);
                     Toasts.Show("New article published", news.Title);
@@ -147,8 +147,8 @@ public sealed class RealtimeCoordinator
                 try
                 {
                     // A missing or non-string title means no toast; body may be null.
-                    var title = msg.Dt.TryGetProperty("title", out var t) ? t.GetString() : null;
-                    var body = msg.Dt.TryGetProperty("body", out var b) ? b.GetString() : null;
+                    var title = msg.Data.TryGetProperty("title", out var t) ? t.GetString() : null;
+                    var body = msg.Data.TryGetProperty("body", out var b) ? b.GetString() : null;
                     if (title is not null) Toasts.Show(title, body);
                 }
                 catch { }

@@ -58,8 +58,8 @@ public class RealtimeTests
             await ws.SendAsync(frame.AsMemory(0, cut), WebSocketMessageType.Text, false, default);
             await ws.SendAsync(frame.AsMemory(cut), WebSocketMessageType.Text, true, default);
             Assert.True(messages.TryTake(out var msg, Wait));
-            Assert.Equal("gameFeedEntry", msg!.Evt);
-            Assert.Equal("Zoé", msg.Dt.GetProperty("player").GetString());
+            Assert.Equal("gameFeedEntry", msg!.EventName);
+            Assert.Equal("Zoé", msg.Data.GetProperty("player").GetString());
 
             // The server drops the connection: the client comes back and says hello again.
             ctx.Response.Abort();
