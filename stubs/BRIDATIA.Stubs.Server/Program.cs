@@ -2,7 +2,7 @@
 // the sign-in provider (OAuth authorize + token), the profile endpoint (me), the news content API,
 // the game-feed submit endpoint, the realtime websocket, the companion API (upload keys,
 // uploads, deck mirror, data-batch ingest) and the Hearthstone card API. It serves the path of every
-// default URL in 001_BRIDATIAApi/src/IxneLorApiOptions.cs and CardDatabase's endpoint on one
+// default URL in BRIDATIA.Api/src/IxneLorApiOptions.cs and CardDatabase's endpoint on one
 // origin (http for REST, ws for realtime at "/").
 // Everything is kept in memory for the life of the process.
 //
