@@ -36,7 +36,7 @@ public sealed class AppCoordinator
     private readonly Toasts _toasts;
     private readonly Dictionary<GameId, GamePresence> _lastPresence = new();
     private bool _wired;
-    private System.Threading.Timer? _liveTimer;
+    private Timer? _liveTimer;
 
     public AppCoordinator(GameCatalog catalog, IMatchStore matchStore,
         ICollectionStore collectionStore, IDeckStore deckStore, IPackStore packStore, IDeckStatsService deckStats, UploadQueue queue, MatchAttestor attestor, BRIDATIA.Api.IGameFeedClient gameFeed, AuthState auth, AppState state,
@@ -99,10 +99,10 @@ public sealed class AppCoordinator
         _ = FlushPendingAsync();
 
         // Watch for newly opened packs while the game is on screen.
-        _liveTimer ??= new System.Threading.Timer(_ =>
+        _liveTimer ??= new Timer(_ =>
         {
-            if (_state.Presence is Core.Models.GamePresence.Running
-                                or Core.Models.GamePresence.InMatch)
+            if (_state.Presence is GamePresence.Running
+                                or GamePresence.InMatch)
                 _ = CapturePacksAsync(silent: true);
         }, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
     }
@@ -195,11 +195,11 @@ public sealed class AppCoordinator
 
             // A tie, or any other outcome that is not a win or a loss, is toasted as a plain
             // "Match".
-            var verb = match.Outcome == Core.Models.MatchOutcome.Win ? "Victory" :
-                       match.Outcome == Core.Models.MatchOutcome.Loss ? "Defeat" : "Match";
+            var verb = match.Outcome == MatchOutcome.Win ? "Victory" :
+                       match.Outcome == MatchOutcome.Loss ? "Defeat" : "Match";
             _toasts.Show($"{verb} tracked",
                 $"vs {HearthstoneClasses.Display(match.Opponent.ClassId)} · {match.Turns} turns",
-                match.Outcome == Core.Models.MatchOutcome.Win ? ToastKind.Success : ToastKind.Info);
+                match.Outcome == MatchOutcome.Win ? ToastKind.Success : ToastKind.Info);
 
             if (CanUpload)
             {
@@ -226,8 +226,8 @@ public sealed class AppCoordinator
             }
             // Feed sharing is independent of upload queue — a match without
             // a resolved deck still reports as long as both toggles allow.
-            if (_prefs.FeedSharingEnabled && match.Mode != BRIDATIA.Core.Models.GameMode.Practice &&
-                match.Outcome is BRIDATIA.Core.Models.MatchOutcome.Win or BRIDATIA.Core.Models.MatchOutcome.Loss or BRIDATIA.Core.Models.MatchOutcome.Tie)
+            if (_prefs.FeedSharingEnabled && match.Mode != GameMode.Practice &&
+                match.Outcome is MatchOutcome.Win or MatchOutcome.Loss or MatchOutcome.Tie)
             {
                 var username = _auth.Account?.Username;
                 var entry = new BRIDATIA.Api.GameFeedEntry
@@ -238,8 +238,8 @@ public sealed class AppCoordinator
                     OpponentClass = match.Opponent.ClassId.ToUpperInvariant(),
                     Winner = match.Outcome switch
                     {
-                        BRIDATIA.Core.Models.MatchOutcome.Win => "player",
-                        BRIDATIA.Core.Models.MatchOutcome.Loss => "opponent",
+                        MatchOutcome.Win => "player",
+                        MatchOutcome.Loss => "opponent",
                         _ => "tie"
                     },
                     At = match.EndedAt,
@@ -403,7 +403,7 @@ public sealed class AppCoordinator
         if (module?.Packs is null)
             return;
 
-        IReadOnlyList<BRIDATIA.Core.Models.PackStack>? stacks;
+        IReadOnlyList<PackStack>? stacks;
         // A read failure is handled the same way as an empty reading.
         try { stacks = await module.Packs.ReadAsync(); }
         catch { stacks = null; }
@@ -420,7 +420,7 @@ public sealed class AppCoordinator
         var events = await _packStore.UpdateAsync(_state.CurrentGame, stacks);
 
         // Each opening is toasted even on silent runs, because it is new information.
-        foreach (var opened in events.Where(e => e.Kind == BRIDATIA.Core.Models.PackEventKind.Opened))
+        foreach (var opened in events.Where(e => e.Kind == PackEventKind.Opened))
             _toasts.Show($"Opened {opened.Delta} × {opened.Name}", "Pack stats updated.", ToastKind.Success);
 
         if (!silent && events.Count == 0)
@@ -452,10 +452,10 @@ public sealed class AppCoordinator
         if (module?.Decks is null)
             return;
 
-        IReadOnlyList<BRIDATIA.Core.Models.Deck> gameDecks;
+        IReadOnlyList<Deck> gameDecks;
         // A read failure counts as finding no decks, and a silent import never warns.
         try { gameDecks = await module.Decks.ReadFromGameAsync(); }
-        catch { gameDecks = Array.Empty<BRIDATIA.Core.Models.Deck>(); }
+        catch { gameDecks = Array.Empty<Deck>(); }
 
         if (gameDecks.Count == 0)
         {
@@ -477,8 +477,7 @@ public sealed class AppCoordinator
             // own deck.
             if (gd.SourceId is not null && bySource.TryGetValue(gd.SourceId, out var local))
             {
-                var sameContent = SameCards(local.Cards, gd.Cards);
-                if (sameContent)
+                if (SameCards(local.Cards, gd.Cards))
                 {
                     // Same physical deck — refresh its display-only fields so
                     // a rename or re-tune is recognised as the same thing
@@ -523,7 +522,7 @@ public sealed class AppCoordinator
     /// Compares decks as multisets of card counts, ignoring order. Entry counts must match first.
     /// Example: [X×2, Y×1] equals [Y×1, X×2].
     /// </summary>
-    private static bool SameCards(IReadOnlyList<BRIDATIA.Core.Models.DeckCard> a, IReadOnlyList<BRIDATIA.Core.Models.DeckCard> b)
+    private static bool SameCards(IReadOnlyList<DeckCard> a, IReadOnlyList<DeckCard> b)
     {
         if (a.Count != b.Count) return false;
         var left = a.GroupBy(c => c.CardId).ToDictionary(g => g.Key, g => g.Sum(c => c.Count));

@@ -93,13 +93,13 @@ public sealed partial class DeckRowViewModel : ObservableObject
 
     /// <summary>Progress toward the verification threshold, 0..1.</summary>
     public double VerifiedProgress =>
-        Math.Min(1, Stats.VerifiedGames / 20d);
+        Math.Min(1, Stats.VerifiedGames / (double)DeckStats.VerifiedThreshold);
 
     /// <summary>
-    /// This 20 must match the divisor in VerifiedProgress. For example, 7 verified games read "7/20
-    /// to verify" with a 0.35 bar, and 25 games cap the bar at 1.
+    /// For example, 7 verified games read "7/20 to verify" with a 0.35 bar, and 25 games cap the
+    /// bar at 1.
     /// </summary>
     public string VerifiedProgressText => IsVerified
         ? "Verified winrate"
-        : $"{Stats.VerifiedGames}/{20} to verify";
+        : $"{Stats.VerifiedGames}/{DeckStats.VerifiedThreshold} to verify";
 }

@@ -76,20 +76,20 @@ public sealed partial class GameSyncViewModel : PageViewModel
         Refresh();
 
         // Capture the game before awaiting so a switch during the fetch can be detected.
-        var game2 = _state.CurrentGame;
+        var gameId = _state.CurrentGame;
         try
         {
-            var articles = await _news.GetAsync(game2, 3);
+            var articles = await _news.GetAsync(gameId, 3);
             // The results belong to the old game. Returning here keeps the new game's cards and
             // leaves HasNews untouched.
-            if (_state.CurrentGame != game2) return; // switched games while loading
+            if (_state.CurrentGame != gameId) return; // switched games while loading
             TopNews.Clear();
             foreach (var a in articles) TopNews.Add(new NewsCardViewModel(a));
         }
         catch
         {
             // News is optional here, not an error, but another game's cards must not stay.
-            if (_state.CurrentGame == game2) TopNews.Clear();
+            if (_state.CurrentGame == gameId) TopNews.Clear();
         }
         HasNews = TopNews.Count > 0;
     }

@@ -367,7 +367,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // UseShellExecute is needed to open a URL in the default browser. Without it,
             // Process.Start treats the URL as an executable path.
-            System.Diagnostics.Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch
         {

@@ -166,7 +166,7 @@ public sealed class WowAddonsViewModel : PageViewModel
         }
     }
 
-    internal async System.Threading.Tasks.Task InstallAsync(AddonItemViewModel item)
+    internal async Task InstallAsync(AddonItemViewModel item)
     {
         await _actions.InstallAddonAsync(item.Status);
         // If another refresh is already running, this one is dropped and the page shows whatever
@@ -174,7 +174,7 @@ public sealed class WowAddonsViewModel : PageViewModel
         await RefreshAsync();
     }
 
-    internal async System.Threading.Tasks.Task RemoveAsync(AddonItemViewModel item)
+    internal async Task RemoveAsync(AddonItemViewModel item)
     {
         await _actions.RemoveAddonAsync(item.Status);
         await RefreshAsync();

@@ -24,7 +24,7 @@ public sealed class WowForeverViewModel : PageViewModel
     private readonly AuthState _auth;
     private readonly Preferences _prefs;
     private readonly INewsFeedClient _news;
-    private readonly System.IServiceProvider _sp;
+    private readonly IServiceProvider _sp;
 
     public ObservableCollection<InstallCandidateViewModel> Candidates { get; } = new();
     public ObservableCollection<NewsCardViewModel> TopNews { get; } = new();
@@ -35,7 +35,7 @@ public sealed class WowForeverViewModel : PageViewModel
         AuthState auth,
         Preferences prefs,
         INewsFeedClient news,
-        System.IServiceProvider sp)
+        IServiceProvider sp)
     {
         _service = service;
         _actions = actions;
@@ -268,15 +268,15 @@ public sealed class WowForeverViewModel : PageViewModel
         await RefreshAsync();
     }
 
-    private static string Ago(System.DateTimeOffset time)
+    private static string Ago(DateTimeOffset time)
     {
         // The int casts truncate: 90 s gives "1 min ago" and 3 h 20 min gives "3 h ago". A time in
         // the future gives a negative span and reads "just now". From one day on, the local month,
         // day and time are shown.
-        var span = System.DateTimeOffset.UtcNow - time;
-        if (span < System.TimeSpan.FromMinutes(1)) return "just now";
-        if (span < System.TimeSpan.FromHours(1)) return $"{(int)span.TotalMinutes} min ago";
-        if (span < System.TimeSpan.FromDays(1)) return $"{(int)span.TotalHours} h ago";
+        var span = DateTimeOffset.UtcNow - time;
+        if (span < TimeSpan.FromMinutes(1)) return "just now";
+        if (span < TimeSpan.FromHours(1)) return $"{(int)span.TotalMinutes} min ago";
+        if (span < TimeSpan.FromDays(1)) return $"{(int)span.TotalHours} h ago";
         return time.LocalDateTime.ToString("MMM d, h:mm tt");
     }
 
