@@ -273,8 +273,7 @@ public class LocatorEnvironment
 		foreach (var prefix in WinePrefixes.Find())
 		{
 			// The db sits in the prefix's CommonApplicationData (drive_c\ProgramData).
-			string[] seg = [prefix, "drive_c", "ProgramData", "Battle.net", "Agent", "product.db"];
-			var dbPath = Path.Combine(seg);
+			var dbPath = Path.Combine(prefix, "drive_c", "ProgramData", "Battle.net", "Agent", "product.db");
 			foreach (var windowsPath in BattleNetProductDb.ReadWindowsInstallPaths(dbPath))
 			{
 				// Only drives this prefix actually has.
@@ -377,10 +376,10 @@ public class LocatorEnvironment
 
 	public virtual IEnumerable<string> FixedDriveRoots()
 	{
-		System.IO.DriveInfo[] drives;
+		DriveInfo[] drives;
 		try
 		{
-			drives = System.IO.DriveInfo.GetDrives();
+			drives = DriveInfo.GetDrives();
 		}
 		catch
 		{
@@ -391,7 +390,7 @@ public class LocatorEnvironment
 			bool fixedAndReady;
 			try
 			{
-				fixedAndReady = drive.DriveType == System.IO.DriveType.Fixed && drive.IsReady;
+				fixedAndReady = drive.DriveType == DriveType.Fixed && drive.IsReady;
 			}
 			catch
 			{

@@ -6,10 +6,10 @@ namespace BRIDATIA.Games.WowForever;
 /// <summary>Reports whether the located install is running - the session overlay watches this.</summary>
 public sealed class WowForeverPresence(WowForeverService service) : IGamePresenceSource, IDisposable
 {
-	private System.Threading.Timer? _timer;
+	private Timer? _timer;
 	private GamePresence _current;
 	// The timer and the service's Changed event both recompute; one at a time keeps events in order.
-	private readonly System.Threading.Lock _gate = new();
+	private readonly Lock _gate = new();
 
 	public GamePresence Current => _current;
 
@@ -20,7 +20,7 @@ public sealed class WowForeverPresence(WowForeverService service) : IGamePresenc
 		service.Changed += Recompute;
 		// The process list changes without the WOW paths changing (the player starting
 		// the game outside BRIDATIA): poll slowly, the probe is a `ps` on macOS.
-		_timer ??= new System.Threading.Timer(_ => Recompute(), null,
+		_timer ??= new Timer(_ => Recompute(), null,
 			TimeSpan.Zero, TimeSpan.FromSeconds(5));
 	}
 

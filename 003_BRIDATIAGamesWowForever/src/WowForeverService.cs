@@ -346,13 +346,13 @@ public sealed class WowForeverService : IDisposable
             if (!changed && !retryDue && !flush)
                 return;
 
-            string? uploadError = null;
+            string? lastError = null;
             var latest = Stats;
 
             if (changed)
             {
-                var snapshots = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
-                var newWrites = new List<AddonSnapshot>();
+                var entryNames = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+                var snapshots = new List<AddonSnapshot>();
                 DateTimeOffset? lastSaved = null;
                 // Every file still there is recorded again below; a deleted one must not linger.
                 _seenWrites.Clear();
@@ -370,37 +370,36 @@ public sealed class WowForeverService : IDisposable
                     if (snapshot is null)
                     {
                         // Labels the account by the name of the file's grandparent directory.
-                        uploadError = $"Couldn't read the addon's saved data for account {Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(file)))}.";
+                        lastError = $"Couldn't read the addon's saved data for account {Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(file)))}.";
                         continue;
                     }
 
-                    newWrites.Add(snapshot);
+                    snapshots.Add(snapshot);
 
                     if (lastSaved is null || snapshot.WrittenAt > lastSaved)
                         lastSaved = snapshot.WrittenAt;
 
                     foreach (var collection in snapshot.Collections)
                     {
-                        if (!snapshots.TryGetValue(collection.Name, out var names))
-                            snapshots[collection.Name] = names = new HashSet<string>(StringComparer.Ordinal);
+                        if (!entryNames.TryGetValue(collection.Name, out var names))
+                            entryNames[collection.Name] = names = new HashSet<string>(StringComparer.Ordinal);
                         foreach (var entry in collection.Entries)
                             names.Add(entry.Name);
                     }
                 }
 
                 var pending = 0;
-                var wantContext = SharingEnabled;
-                if (wantContext)
+                if (SharingEnabled)
                 {
                     var context = BuildContext(install);
 
-                    foreach (var snapshot in newWrites)
+                    foreach (var snapshot in snapshots)
                         await _sync.QueueAsync(snapshot, context).ConfigureAwait(false);
                 }
 
                 // Pending is counted for every snapshot read, even while sharing is off and
                 // nothing was queued.
-                foreach (var snapshot in newWrites)
+                foreach (var snapshot in snapshots)
                     pending += await _sync.CountPendingAsync(snapshot).ConfigureAwait(false);
 
                 // Files and Collections cover only snapshots that were read. Collections counts
@@ -408,8 +407,8 @@ public sealed class WowForeverService : IDisposable
                 // value when nothing was read.
                 latest = latest with
                 {
-                    Collections = snapshots.ToDictionary(kv => kv.Key, kv => kv.Value.Count),
-                    Files = newWrites.Count,
+                    Collections = entryNames.ToDictionary(kv => kv.Key, kv => kv.Value.Count),
+                    Files = snapshots.Count,
                     LastSavedAt = lastSaved ?? latest.LastSavedAt,
                     Pending = pending,
                 };
@@ -435,17 +434,17 @@ public sealed class WowForeverService : IDisposable
                 {
                     // ??= keeps an earlier saved-data read error ahead of upload errors. The
                     // rejection message below also yields to any earlier error.
-                    uploadError ??= "Couldn't reach Lumora. Your data is saved and will be sent later.";
+                    lastError ??= "Couldn't reach Lumora. Your data is saved and will be sent later.";
                 }
-                else if (result.Rejected > 0 && uploadError is null)
+                else if (result.Rejected > 0 && lastError is null)
                 {
-                    uploadError = "Lumora didn't accept part of the data, so it was set aside.";
+                    lastError = "Lumora didn't accept part of the data, so it was set aside.";
                 }
             }
 
             // The outbox size is read after any flush. A refresh with no error clears LastError to
             // null.
-            Stats = latest with { OutboxBatches = _sync.Outbox().Count, LastError = uploadError };
+            Stats = latest with { OutboxBatches = _sync.Outbox().Count, LastError = lastError };
             Changed?.Invoke();
         }
         catch (Exception ex)

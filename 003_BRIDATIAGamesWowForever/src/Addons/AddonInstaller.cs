@@ -105,12 +105,11 @@ public sealed class AddonInstaller
     {
         var status = GetStatus(install, package);
         var manifest = ReadManifest(status.PrimaryFolder);
-        var want = package.Files;
 
         var changes = new List<PlannedFileChange>();
         var packageRelatives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var f in want)
+        foreach (var f in package.Files)
         {
             packageRelatives.Add(f.RelativePath);
 
@@ -304,7 +303,7 @@ public sealed class AddonInstaller
 
     // ---------------------------------------------------------------- internals
 
-    private const string ManifestFile = ".bridatia-companion.json";
+    private const string ManifestFile = AddonManifest.FileName;
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 

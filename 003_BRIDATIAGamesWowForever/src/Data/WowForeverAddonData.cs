@@ -607,7 +607,7 @@ public sealed class LuaSavedVariables
         var result = new LuaTable();
         // Only positional values advance this counter, so { "a", x = 1, "b" } puts "a" at 1 and
         // "b" at 2.
-        long array = 1;
+        long nextIndex = 1;
         while (true)
         {
             var c = Peek();
@@ -637,7 +637,7 @@ public sealed class LuaSavedVariables
             }
             else
             {
-                key = array++;
+                key = nextIndex++;
             }
 
             var value = Value(depth + 1);
