@@ -101,7 +101,7 @@ public sealed class ClassToBrush : IValueConverter
     /// The lookup is case-sensitive against lower-case keys, so "Mage" falls back to grey.
     /// </summary>
     public object Convert(object v, Type t, object p, CultureInfo c) =>
-        new System.Windows.Media.SolidColorBrush(Colors.TryGetValue(v?.ToString() ?? "", out var col)
+        new SolidColorBrush(Colors.TryGetValue(v?.ToString() ?? "", out var col)
             ? col : (Color)ColorConverter.ConvertFromString("#5C6779"));
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
 }
@@ -155,7 +155,7 @@ public sealed class HexToBrush : IValueConverter
             // A null value falls back to this hex; a non-null string that cannot be parsed goes to
             // the catch and gives the Accent brush.
             var hex = v?.ToString() ?? "#3FB6FF";
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
         catch { return App.Brush("Accent"); }
     }
@@ -167,9 +167,9 @@ public sealed class PresenceToBrush : IValueConverter
 {
     public object Convert(object v, Type t, object p, CultureInfo c) => v is GamePresence gp ? gp switch
     {
-        GamePresence.Stable => App.Brush("Positive"),
-        GamePresence.Shape => App.Brush("Accent"),
-        GamePresence.Trace => App.Brush("Warning"),
+        GamePresence.InMatch => App.Brush("Positive"),
+        GamePresence.Running => App.Brush("Accent"),
+        GamePresence.Installed => App.Brush("Warning"),
         _ => App.Brush("Text.Muted")
     } : App.Brush("Text.Muted");
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;

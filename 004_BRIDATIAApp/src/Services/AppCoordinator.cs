@@ -37,7 +37,7 @@ public sealed class AppCoordinator
     private readonly Toasts _toasts;
     private GamePresence _lastPresence;
     private bool _wired;
-    private System.Threading.Timer? _liveTimer;
+    private Timer? _liveTimer;
 
     public AppCoordinator(GameCatalog catalog, IMatchStore matchStore, ICollectionStore collectionStore,
                           IDeckStore deckStore, IPackStore packStore,
@@ -104,7 +104,7 @@ public sealed class AppCoordinator
 
         // Keep pack stats fresh. Quest progress and freshly opened packs don't
         // raise a presence transition, so poll while the game is in its menus.
-        _liveTimer ??= new System.Threading.Timer(
+        _liveTimer ??= new Timer(
             _ =>
             {
                 if (_state.Presence is GamePresence.InMenu or GamePresence.InCollection)
@@ -192,7 +192,7 @@ public sealed class AppCoordinator
             string verb = match.Outcome == MatchOutcome.Win ? "Victory"
                        : match.Outcome == MatchOutcome.Loss ? "Defeat" : "Match";
             _toasts.Show($"{verb} tracked",
-                $"vs {BRIDATIA.Games.Hearthstone.HearthstoneClasses.Display(match.Opponent.ClassId)} · {match.Turns} turns",
+                $"vs {HearthstoneClasses.Display(match.Opponent.ClassId)} · {match.Turns} turns",
                 match.Outcome == MatchOutcome.Win ? ToastKind.Success : ToastKind.Info);
 
             if (CanUpload)
@@ -637,13 +637,12 @@ public sealed class AppCoordinator
             }
 
             // This skips the install and the restart toast once the config is in place.
-            if (Games.Hearthstone.LogConfigInstaller.IsInstalled())
+            if (LogConfigInstaller.IsInstalled())
             {
                 return;
             }
 
-            bool installed = Games.Hearthstone.LogConfigInstaller.Install();
-            if (installed)
+            if (LogConfigInstaller.Install())
             {
                 this._toasts.Show(
                     "Match tracking enabled",

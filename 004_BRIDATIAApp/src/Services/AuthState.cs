@@ -34,11 +34,10 @@ public sealed partial class AuthState : ObservableObject, IAuthProvider
     /// <summary>Restores a persisted session. A stored legacy "mock." session is discarded.</summary>
     public Task RestoreAsync()
     {
-        var saved = _store.Load();
-        if (saved is { } s)
+        if (_store.Load() is { } s)
         {
             // Legacy "mock." tokens restore nothing.
-            if (s.Tokens.AccessToken.StartsWith("mock.", System.StringComparison.Ordinal))
+            if (s.Tokens.AccessToken.StartsWith("mock.", StringComparison.Ordinal))
             {
                 _store.Clear();
                 return Task.CompletedTask;
@@ -75,8 +74,7 @@ public sealed partial class AuthState : ObservableObject, IAuthProvider
         if (_tokens is not { IsExpired: true, RefreshToken: { Length: > 0 } refresh }) return;
         try
         {
-            var fresh = await oauth.RefreshAsync(refresh);
-            _tokens = fresh;
+            _tokens = await oauth.RefreshAsync(refresh);
             // With no account the refreshed tokens stay in memory only, since TokenStore saves
             // tokens and account together.
             if (Account is not null) _store.Save(_tokens, Account);

@@ -68,8 +68,8 @@ public sealed class RealtimeCoordinator
     private readonly IRealtimeClient Client;
     private readonly AuthState Auth;
     private readonly AppState State;
-    private readonly LiveNewsFeed News;
-    private readonly LiveGameFeed Games;
+    private readonly LiveNewsFeed LiveNews;
+    private readonly LiveGameFeed LiveGames;
     private readonly Toasts Toasts;
 
     public RealtimeCoordinator(IRealtimeClient client, AuthState auth, AppState state,
@@ -78,8 +78,8 @@ public sealed class RealtimeCoordinator
         Client = client;
         Auth = auth;
         State = state;
-        News = liveNews;
-        Games = liveGames;
+        LiveNews = liveNews;
+        LiveGames = liveGames;
         Toasts = toasts;
     }
 
@@ -127,7 +127,7 @@ public sealed class RealtimeCoordinator
                     // ignored.
                     var entry = msg.Data.Deserialize<GameFeedEntry>(Json);
                     if (entry is null) break;
-                    Games.Add(entry);
+                    LiveGames.Add(entry);
                     Changed?.Invoke();
                 }
                 catch { }
@@ -135,9 +135,9 @@ public sealed class RealtimeCoordinator
             case "news.published":
                 try
                 {
-                    var news = msg.Data.Deserialize<BRIDATIA.Core.Models.NewsItem>(Json);
+                    var news = msg.Data.Deserialize<NewsItem>(Json);
                     if (news is null) break;
-                    News.Add(news);
+                    LiveNews.Add(news);
                     Toasts.Show("New article published", news.Title);
                     Changed?.Invoke();
                 }

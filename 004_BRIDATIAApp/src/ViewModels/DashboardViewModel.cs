@@ -61,9 +61,9 @@ public sealed partial class DashboardViewModel : PageViewModel
             var hour = DateTime.Now.Hour;
             // Hours 0 to 4 get "Up late"; the boundaries are exclusive upper bounds, so 12:00 is
             // afternoon and 18:00 is evening.
-            var salut = hour < 5 ? "Up late" : hour < 12 ? "Good morning" : hour < 18 ? "Good afternoon" : "Good evening";
+            var salutation = hour < 5 ? "Up late" : hour < 12 ? "Good morning" : hour < 18 ? "Good afternoon" : "Good evening";
             // A placeholder display name is treated like no name, giving only the salutation.
-            return !string.IsNullOrEmpty(name) && name != "Linked account" ? $"{salut}, {name}!" : $"{salut}!";
+            return !string.IsNullOrEmpty(name) && name != "Linked account" ? $"{salutation}, {name}!" : $"{salutation}!";
         }
     }
 

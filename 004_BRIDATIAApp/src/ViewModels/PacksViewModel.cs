@@ -84,7 +84,7 @@ public sealed partial class PacksViewModel : PageViewModel
             // stays false and the rows are empty.
             if (stacks.Count == 0)
             {
-                await _coordinator.CapturePacksAsync(force: true);
+                await _coordinator.CapturePacksAsync(silent: true);
                 stacks = await _packs.GetAllAsync(game);
             }
 
@@ -128,7 +128,7 @@ public sealed partial class PacksViewModel : PageViewModel
     {
         // Unlike first activation, this capture is not forced. The page then reloads whatever the
         // store holds.
-        await _coordinator.CapturePacksAsync(force: false);
+        await _coordinator.CapturePacksAsync(silent: false);
         await ActivateAsync();
     }
 }

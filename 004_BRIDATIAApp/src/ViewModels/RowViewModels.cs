@@ -87,8 +87,8 @@ public sealed partial class DeckRowViewModel : ObservableObject
     /// <summary>
     /// Progress is capped at 1.0 at 20 verified games; for example, 5 games give 0.25.
     /// </summary>
-    public double VerifiedProgress => Math.Min(1.0, Stats.VerifiedGames / 20.0);
-    public string VerifiedProgressText => Stats.IsVerified ? "Verified winrate" : $"{Stats.VerifiedGames}/{20} to verify";
+    public double VerifiedProgress => Math.Min(1.0, Stats.VerifiedGames / (double)DeckStats.VerifiedThreshold);
+    public string VerifiedProgressText => Stats.IsVerified ? "Verified winrate" : $"{Stats.VerifiedGames}/{DeckStats.VerifiedThreshold} to verify";
 
     [ObservableProperty] private DeckStats _stats;
     [ObservableProperty] private bool _isPublished;

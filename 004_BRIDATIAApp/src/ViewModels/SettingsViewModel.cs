@@ -86,16 +86,16 @@ public sealed partial class SettingsViewModel : PageViewModel
     /// Drops build metadata after '+', so "1.4.2+abc123" shows as "v1.4.2"; with no informational
     /// version attribute it falls back to "v0.1.0".
     /// </summary>
-    public string Version => "v" + (System.Reflection.Assembly.GetExecutingAssembly()
-                                      .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+    public string Version => "v" + (Assembly.GetExecutingAssembly()
+                                      .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                                       ?.InformationalVersion.Split('+')[0] ?? "0.1.0");
 
     /// <summary>
     /// Reads an assembly metadata entry keyed "BuildDate"; shows "unknown" when the build stamped
     /// none.
     /// </summary>
-    public string BuildDate => System.Reflection.Assembly.GetExecutingAssembly()
-                                   .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+    public string BuildDate => Assembly.GetExecutingAssembly()
+                                   .GetCustomAttributes<AssemblyMetadataAttribute>()
                                    .FirstOrDefault(a => a.Key == "BuildDate")?.Value ?? "unknown";
 
     /// <summary>

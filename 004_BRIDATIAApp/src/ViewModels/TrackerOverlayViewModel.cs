@@ -75,7 +75,7 @@ public sealed partial class TrackerOverlayViewModel : CommunityToolkit.Mvvm.Comp
 
     /// <summary>Log parsing happens on a background thread, but view models are UI state and must be
     /// marshaled. Falls back to running inline when no dispatcher is available (design-time / tests).</summary>
-    private static void Dispatch(System.Action action)
+    private static void Dispatch(Action action)
     {
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // Invoke is synchronous, so the parser thread blocks until the panels are updated and

@@ -33,10 +33,10 @@ public partial class TrackerOverlayWindow : Window
     {
         base.OnSourceInitialized(e);
         var hwnd = new WindowInteropHelper(this).Handle;
-        var ex = GetWindowLong(hwnd, GWL_EXSTYLE);
+        var exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
         // Same extended styles as the other overlay: click-through, layered, and hidden from the
         // taskbar and Alt+Tab.
-        SetWindowLong(hwnd, GWL_EXSTYLE, ex | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
+        SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
     }
 
     [DllImport("user32.dll")]

@@ -18,8 +18,8 @@ public sealed class LinuxHead : IDesktopHead
         /// An empty XDG_CONFIG_HOME counts as unset, so ~/.config is used.
         /// </summary>
         private static string DesktopFile => Path.Combine(
-            Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } x
-                ? x : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"),
+            Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } configHome
+                ? configHome : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"),
             "autostart", "syrelio.desktop");
 
         /// <summary>
