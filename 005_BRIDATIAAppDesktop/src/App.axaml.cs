@@ -15,7 +15,7 @@ using BRIDATIA.Games.Hearthstone;
 
 namespace BRIDATIA.App.Desktop;
 
-public class App : Avalonia.Application
+public class App : Application
 {
     /// <summary>
     /// Must be assigned before Avalonia calls OnFrameworkInitializationCompleted, because that
@@ -100,14 +100,14 @@ public class App : Avalonia.Application
         // Blocks until initialization finishes, since this entry point is synchronous.
         CompanionServices.InitializeAsync(services).GetAwaiter().GetResult();
 
-        Type[] tops =
+        Type[] viewModelTypes =
         {
             typeof(MainViewModel), typeof(HubViewModel), typeof(DashboardViewModel),
             typeof(DecksViewModel), typeof(MatchesViewModel), typeof(NewsViewModel),
             typeof(SettingsViewModel), typeof(WowForeverViewModel), typeof(WowAddonsViewModel),
             typeof(GameSyncViewModel),
         };
-        foreach (var type in tops)
+        foreach (var type in viewModelTypes)
         {
             // GetRequiredService throws when a type cannot be built, so a broken page model ends
             // the test with an exception instead of returning 0.

@@ -14,12 +14,12 @@ public static class Brushes
     /// </summary>
     public static IBrush Get(string key)
     {
-        if (Avalonia.Application.Current is { } app
+        if (Application.Current is { } app
             && app.TryGetResource(key, null, out var resource)
             && resource is IBrush brush)
         {
             return brush;
         }
-        return new SolidColorBrush(Avalonia.Media.Colors.Gray);
+        return new SolidColorBrush(Colors.Gray);
     }
 }

@@ -146,7 +146,7 @@ public sealed class AssetToBitmap : IValueConverter
     public object? ConvertBack(object? v, Type t, object? p, CultureInfo c) => BindingOperations.DoNothing;
 }
 
-public sealed class Positive : IValueConverter
+public sealed class IsPositive : IValueConverter
 {
     /// <summary>
     /// Only an int counts. long, double and null give false.

@@ -20,7 +20,7 @@ namespace BRIDATIA.App.Desktop.Platform
         /// then return their "no answer" value without showing anything.
         /// </summary>
         private static Window? MainWindow =>
-            (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+            (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
         public Task<ConsentAnswer> ConfirmAsync(ConsentRequest request) =>
             UiThread.InvokeAsync(async () =>

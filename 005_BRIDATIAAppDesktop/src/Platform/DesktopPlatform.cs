@@ -50,8 +50,8 @@ public static class DesktopPlatform
         /// On the UI thread the work runs synchronously, so an exception throws straight to the
         /// caller instead of faulting the returned task.
         /// </summary>
-        public System.Threading.Tasks.Task<T> InvokeAsync<T>(Func<T> work) =>
-            Dispatcher.UIThread.CheckAccess() ? System.Threading.Tasks.Task.FromResult(work())
+        public Task<T> InvokeAsync<T>(Func<T> work) =>
+            Dispatcher.UIThread.CheckAccess() ? Task.FromResult(work())
             : Dispatcher.UIThread.InvokeAsync(work).GetTask();
     }
 
@@ -65,7 +65,7 @@ public static class DesktopPlatform
         /// is no window.
         /// </summary>
         private static Avalonia.Input.Platform.IClipboard? Native =>
-            TopLevel.GetTopLevel((Avalonia.Application.Current?.ApplicationLifetime
+            TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime
                 as IClassicDesktopStyleApplicationLifetime)?.MainWindow)?.Clipboard;
 
         public Task<string?> GetTextAsync() => BRIDATIA.App.Services.UiThread.InvokeAsync(async () =>
@@ -90,7 +90,7 @@ public static class DesktopPlatform
         {
             // A missing or locked file throws from here. The stream is disposed once Decode
             // returns.
-            using var stream = System.IO.File.OpenRead(file);
+            using var stream = File.OpenRead(file);
             // Rows and thumbnails are small, so a 640px-wide decode is enough and keeps large atlases cheap.
             return Bitmap.DecodeToWidth(stream, 640);
         }
