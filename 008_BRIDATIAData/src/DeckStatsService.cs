@@ -35,11 +35,11 @@ FROM matches WHERE deck_local_id=$d;";
             await r.ReadAsync();
             // SUM over zero matching rows is NULL, so a deck with no matches reports 0 for every
             // count.
-            int W(int i) => r.IsDBNull(i) ? 0 : r.GetInt32(i);
+            int SumOrZero(int i) => r.IsDBNull(i) ? 0 : r.GetInt32(i);
             return new DeckStats
             {
                 DeckLocalId = deckLocalId,
-                Wins = W(0), Losses = W(1), VerifiedWins = W(2), VerifiedLosses = W(3)
+                Wins = SumOrZero(0), Losses = SumOrZero(1), VerifiedWins = SumOrZero(2), VerifiedLosses = SumOrZero(3)
             };
         }
         finally { await conn.DisposeAsync(); }

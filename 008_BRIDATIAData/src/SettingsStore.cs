@@ -22,8 +22,7 @@ public sealed class SettingsStore : ISettingsStore
             var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT value FROM settings WHERE key=$k";
             cmd.Parameters.AddWithValue("$k", key);
-            var o = await cmd.ExecuteScalarAsync();
-            return o as string;
+            return await cmd.ExecuteScalarAsync() as string;
         }
         finally { await conn.DisposeAsync(); }
     }

@@ -314,13 +314,13 @@ public sealed class PackStore(Database db) : IPackStore
         log.CommandText = "INSERT INTO pack_events (game, observed_at, page_index, card_id) VALUES ($g,$at,$p,$c)";
         log.Parameters.AddWithValue("$g", game.Value);
         var at = log.Parameters.Add("$at", SqliteType.Integer);
-        var p2 = log.Parameters.Add("$p", SqliteType.Integer);
-        var c2 = log.Parameters.Add("$c", SqliteType.Text);
+        var page = log.Parameters.Add("$p", SqliteType.Integer);
+        var card = log.Parameters.Add("$c", SqliteType.Text);
         foreach (var e in events)
         {
             at.Value = e.ObservedAt.ToUnixTimeSeconds();
-            p2.Value = e.PageIndex;
-            c2.Value = e.CardId;
+            page.Value = e.PageIndex;
+            card.Value = e.CardId;
             log.ExecuteNonQuery();
         }
 
@@ -484,14 +484,14 @@ public sealed class DeckStatsService(Database db) : IDeckStatsService
         await r.ReadAsync();
         // An aggregate without GROUP BY always returns one row, but SUM over no rows is NULL, so a
         // deck with no matches reads as all zeros.
-        int I(int i) => r.IsDBNull(i) ? 0 : r.GetInt32(i);
+        int SumOrZero(int i) => r.IsDBNull(i) ? 0 : r.GetInt32(i);
         return new DeckStats
         {
             DeckLocalId = deckLocalId,
-            Wins = I(0),
-            Losses = I(1),
-            VerifiedWins = I(2),
-            VerifiedLosses = I(3),
+            Wins = SumOrZero(0),
+            Losses = SumOrZero(1),
+            VerifiedWins = SumOrZero(2),
+            VerifiedLosses = SumOrZero(3),
         };
     }
 }

@@ -126,9 +126,8 @@ public sealed class MatchStore : IMatchStore
         var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM matches WHERE game=$g";
         cmd.Parameters.AddWithValue("$g", game.Value);
-        var scalar = await cmd.ExecuteScalarAsync();
         // SQLite returns COUNT as a 64-bit integer, so it is converted rather than cast.
-        return Convert.ToInt32(scalar);
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync());
     }
 
     private static async Task<IReadOnlyList<Match>> ReadAll(SqliteCommand cmd)
