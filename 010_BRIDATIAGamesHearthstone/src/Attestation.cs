@@ -37,7 +37,6 @@ public static class Attestation
     public static string NewDeviceKey()
     {
         // 32 random bytes give a 44-character Base64 key.
-        var bytes = RandomNumberGenerator.GetBytes(32);
-        return Convert.ToBase64String(bytes);
+        return Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
     }
 }

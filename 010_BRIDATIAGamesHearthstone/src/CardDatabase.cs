@@ -32,7 +32,7 @@ public sealed partial class CardDatabase
     public CardDatabase(HttpClient http, string cacheDir, string? origin = null)
     {
         _http = http;
-        _cacheFile = System.IO.Path.Combine(cacheDir, "bridatia-cards.json");
+        _cacheFile = Path.Combine(cacheDir, "bridatia-cards.json");
         _endpoint = string.IsNullOrEmpty(origin) ? Endpoint : origin.TrimEnd('/') + Endpoint[Endpoint.IndexOf('/', "https://".Length)..];
     }
 

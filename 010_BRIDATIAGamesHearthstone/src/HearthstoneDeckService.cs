@@ -90,13 +90,13 @@ public sealed class HearthstoneDeckService(CardDatabase cards, IHearthstoneMemor
     /// </summary>
     private string InferClass(IReadOnlyList<DeckCard> deckCards)
     {
-        var counts = deckCards
+        var mostCommon = deckCards
             .Select(dc => cards.Resolve(dc.CardId)?.ClassId)
             .Where(cls => cls is not null && cls != "neutral")
             .Select(cls => cls!)
             .GroupBy(cls => cls)
             .OrderByDescending(g => g.Count())
             .FirstOrDefault();
-        return counts?.Key ?? "neutral";
+        return mostCommon?.Key ?? "neutral";
     }
 }

@@ -27,10 +27,10 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
     /// </summary>
     private readonly HashSet<int>              _seenOpponentEntities = new();
     /// <summary>
-    /// Origin is true when any counted copy was created during the match rather than coming from
+    /// Created is true when any counted copy was created during the match rather than coming from
     /// the deck.
     /// </summary>
-    private readonly Dictionary<string, (int Count, bool Origin)> _opponentSeen = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (int Count, bool Created)> _opponentSeen = new(StringComparer.Ordinal);
     private          int                       _turn;
 
     /// <summary>
@@ -204,8 +204,8 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
         var myDeck = 0;
         var opHand = 0;
         var opDeck = 0;
-        var myHero = "neutral";
-        var opHero = "neutral";
+        var myClassId = "neutral";
+        var opClassId = "neutral";
 
         foreach( var e in _tracker.Entities.Values )
         {
@@ -230,12 +230,12 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
             if( e.CardId is { Length: > 3 } cid && cid.StartsWith("HERO_") && e.Zone == HsZone.Play )
             {
                 var cls = HeroClassMap.FromHeroCardId(cid);
-                if( mine )                 myHero = cls;
-                else if( e.Controller != 0 ) opHero = cls;
+                if( mine )                 myClassId = cls;
+                else if( e.Controller != 0 ) opClassId = cls;
             }
         }
 
-        var mine2 = _myDeck
+        var myDeckLines = _myDeck
             .Select(kv =>
             {
                 var c = _cards.Resolve(kv.Key);
@@ -264,7 +264,7 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
                     Cost   = c?.ManaCost ?? 0,
                     Rarity = c?.Rarity  ?? CardRarity.Free,
                     Count  = kv.Value.Count,
-                    Origin = kv.Value.Origin ? LiveCardOrigin.Created : LiveCardOrigin.Deck,
+                    Origin = kv.Value.Created ? LiveCardOrigin.Created : LiveCardOrigin.Deck,
                 };
             })
             .OrderBy( l => l.Cost )
@@ -276,11 +276,11 @@ public sealed class HearthstoneLiveTracker : ILiveGameTracker
             InMatch       = true,
             Turn          = ( _turn + 1 ) / 2,
             MyDeckName    = _myDeckName,
-            MyClassId     = myHero,
-            MyDeck        = mine2,
+            MyClassId     = myClassId,
+            MyDeck        = myDeckLines,
             MyHandCount   = myHand,
             MyDeckCount   = myDeck,
-            OpponentClassId  = opHero,
+            OpponentClassId  = opClassId,
             OpponentSeen     = seen,
             OpponentHandCount = opHand,
             OpponentDeckCount = opDeck,

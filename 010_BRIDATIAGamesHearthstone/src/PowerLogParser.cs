@@ -276,7 +276,7 @@ public sealed partial class PowerLogParser
 
         // Numeric and bracket references resolve only through Player EntityID lines, so card
         // entity ids return null.
-        return _entityToPlayerId.TryGetValue(eid, out var pid2) && _byPlayerId.TryGetValue(pid2, out var pl) ? pl : null;
+        return _entityToPlayerId.TryGetValue(eid, out var pid) && _byPlayerId.TryGetValue(pid, out var pl) ? pl : null;
     }
 
     private ParsedPlayer GetPlayer(int pid)

@@ -109,9 +109,9 @@ public sealed class UnitySpyMemoryReader : IHearthstoneMemoryReader, IDisposable
       if (cardId == null) continue;
 
       var premium = Int(card, "m_PremiumType", "m_premiumType");
-      if (!byCard.TryGetValue(cardId, out var q)) byCard[cardId] = q = new int[4];
+      if (!byCard.TryGetValue(cardId, out var counts)) byCard[cardId] = counts = new int[4];
       // Premium values outside 0 to 3 are still counted as a card entry but add no copies.
-      if (premium >= 0 && premium < 4) q[premium] += owned;
+      if (premium >= 0 && premium < 4) counts[premium] += owned;
     }
 
     // An empty result becomes null so a composite caller falls back.
@@ -235,8 +235,8 @@ public sealed class UnitySpyMemoryReader : IHearthstoneMemoryReader, IDisposable
     var names = new Dictionary<int, string>();
     try
     {
-      var bundle = image.GetTypeDefinition("GameDbf")?.GetStaticValue<IManagedObjectInstance>("Booster");
-      foreach (var item in ListItems(Obj(bundle, "m_records")) ?? Array.Empty<object>())
+      var boosterDbf = image.GetTypeDefinition("GameDbf")?.GetStaticValue<IManagedObjectInstance>("Booster");
+      foreach (var item in ListItems(Obj(boosterDbf, "m_records")) ?? Array.Empty<object>())
       {
         if (item is not IManagedObjectInstance record) continue;
         var id = Int(record, "m_ID", "m_id");
