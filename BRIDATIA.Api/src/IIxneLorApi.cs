@@ -3,8 +3,8 @@ using BRIDATIA.Core.Models;
 namespace BRIDATIA.Api;
 
 /// <summary>
-/// The client surface of the
-/// api-dualwield backend — auth, encrypted data writes, deck mirror operations and news.
+/// The client surface of the api-dualwield backend — auth, encrypted data writes, deck mirror
+/// operations and news.
 /// </summary>
 public interface IIxneLorApi
 {

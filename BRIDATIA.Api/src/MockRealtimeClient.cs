@@ -3,9 +3,9 @@ using System.Text.Json;
 using BRIDATIA.Core.Models;
 namespace BRIDATIA.Api;
 /// <summary>
-/// An in-process <see cref="IRealtimeClient"/>
-/// implementation backing <c>--mock</c> mode. Once started it emits three synthetic
-/// <c>gameFeedEntry</c> messages, one every 12 seconds, unless stopped first.
+/// An in-process <see cref="IRealtimeClient"/> implementation backing <c>--mock</c> mode. Once
+/// started it emits three synthetic <c>gameFeedEntry</c> messages, one every 12 seconds, unless
+/// stopped first.
 ///
 /// This is the canonical end-to-end demo of the realtime layer with no server, no Supabase
 /// stack, and no network — first-class use, not a "demo mode".

@@ -126,7 +126,7 @@ public sealed partial class PacksViewModel : PageViewModel
     [RelayCommand]
     private async Task Refresh()
     {
-        // Unlike first activation, this capture is not forced. The page then reloads whatever the
+        // Unlike first activation, this capture is not silent. The page then reloads whatever the
         // store holds.
         await _coordinator.CapturePacksAsync(silent: false);
         await ActivateAsync();
